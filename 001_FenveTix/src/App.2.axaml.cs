@@ -7,17 +7,6 @@ namespace FenveTix;
 
 public partial class App : Application
 {
-    /// <summary>
-    /// Avalonia calls this while the application starts up.
-    /// </summary>
-    public override void Initialize()
-    {
-        // Loads the markup paired with this class into the instance, including its resources and
-        // styles. Without this call nothing declared in the markup reaches the running
-        // application, so it has to stay in Initialize.
-        AvaloniaXamlLoader.Load(this);
-    }
-
     private sealed class Place
     {
         /// <summary>

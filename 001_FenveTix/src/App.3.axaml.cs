@@ -8,41 +8,12 @@ namespace FenveTix;
 
 public partial class App : Application
 {
-    public override void Initialize()
-    {
-        // This loads the markup paired with this class, including its styles and resources.
-        // Without it, anything declared there is never applied.
-        AvaloniaXamlLoader.Load(this);
-    }
-
-    public override void OnFrameworkInitializationCompleted()
-    {
-        // Only the classic desktop lifetime gets a main window here. Under any other lifetime the
-        // method skips window creation and goes straight to the base call.
-        if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
-        {
-            desktop.MainWindow = new MainWindow();
-        }
-
-        // The main window is assigned before this call, so it is already set by the time the base
-        // completion logic runs.
-        base.OnFrameworkInitializationCompleted();
-    }
-
     /// <summary>
     /// Every factory ignores its serviceProvider argument and returns a SolidColorBrush as object.
     /// The result depends only on the constant passed to Solid.
     /// </summary>
-    private class BrushFactories
+    private partial class BrushFactories
     {
-        /// <summary>
-        /// Color.FromUInt32 reads the value as 0xAARRGGBB, with alpha in the top byte. 0xFFA39C8E
-        /// has alpha 0xFF (255), so it is fully opaque. 0x241F7A45 has alpha 0x24 (36), so it is
-        /// about 14% opaque. Each call builds a new brush, so no two callers ever share an
-        /// instance.
-        /// </summary>
-        private static SolidColorBrush Solid(uint argb) => new SolidColorBrush { Color = Color.FromUInt32(argb) };
-
         public static object CreateBrush108(IServiceProvider serviceProvider) => Solid(0xFFA39C8E);
         public static object CreateBrush109(IServiceProvider serviceProvider) => Solid(0xFF0A6FA8);
         public static object CreateBrush110(IServiceProvider serviceProvider) => Solid(0xFF0A72B0);

@@ -13,7 +13,7 @@ namespace FenveTix
         /// Factories for the shared brushes and font; each call builds a new object, so entries
         /// with equal colours still get distinct instances.
         /// </summary>
-        private class BrushFactories
+        private partial class BrushFactories
         {
             /// <summary>
             /// Colours are packed as ARGB: the top byte is alpha, and 0xFF is fully opaque.

@@ -65,7 +65,7 @@ public partial class App : Application
             CenterIcon(path);
             // The weak table ensures a path that loads again gets only one LayoutUpdated handler,
             // and it does not keep the path alive.
-            if (path.Classes.Contains("icon") && !Settled.TryGetValue(path, out _))
+            if (path.Classes.Contains("icon") && !Settled.TryGetValue(path, out var _))
             {
                 Settled.Add(path, new Place());
                 path.LayoutUpdated += (_, _) => SettleIcon(path);
