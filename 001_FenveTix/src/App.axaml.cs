@@ -8,6 +8,7 @@ using Avalonia.Media;
 using Avalonia.Markup.Xaml;
 using Avalonia.Styling;
 using Avalonia.VisualTree;
+using FenveTix.Core;
 using Path = Avalonia.Controls.Shapes.Path;
 
 namespace FenveTix;

@@ -80,7 +80,7 @@ public partial class MainWindow : Window
         /// A new project is on "main" until something sets another branch.
         /// </summary>
         public string Branch = "main";
-        public Dictionary<string, (bool, string, string)> Layers = new();
+        public Dictionary<string, (bool Present, string Kind, string Parent)> Layers = new();
 
         /// <summary>
         /// The title is passed through Lang.T, so the shown name follows the current language while
@@ -131,6 +131,6 @@ public partial class MainWindow : Window
         /// Distance stays null when there is no measured distance, which keeps it apart from a
         /// measured (0, 0).
         /// </summary>
-        public (int, int)? Distance;
+        public (int ahead, int behind)? Distance;
     }
 }

@@ -395,6 +395,6 @@ public partial class MainWindow
         if (JsonOf(json) is { } result)
             AppendLines(["[GUI] " + Lang.F("Импорт реестра: добавлено {0}, уже были {1}.",
                 (result["added"] as JsonArray)?.Count ?? 0, result["skipped"]?.ToString() ?? "0")], false);
-        Then(ReloadRegistry);
+        Then(async () => await ReloadRegistry());
     }
 }

@@ -37,9 +37,9 @@ public partial class MainWindow : Window
         {
             content.Children.Add(Sign("git-branch", "CrumbInk"));
             content.Children.Add(new TextBlock { Classes = { "caption" }, Text = st.Detached ? "HEAD" : st.Branch });
-            if (st.Ahead > 0) content.Children.Add(Ink(new TextBlock { Text = $"↑{st.Ahead}" }, TextBlock.ForegroundProperty, "GitStaged"));
-            if (st.Behind > 0) content.Children.Add(Ink(new TextBlock { Text = $"↓{st.Behind}" }, TextBlock.ForegroundProperty, "GitNew"));
-            if (st.Files.Count > 0) content.Children.Add(Ink(new Ellipse { Width = 6, Height = 6, VerticalAlignment = VerticalAlignment.Center }, Shape.FillProperty, "GitModified"));
+            if (st.Ahead > 0) content.Children.Add(Ui.Ink(new TextBlock { Text = $"↑{st.Ahead}" }, TextBlock.ForegroundProperty, "GitStaged"));
+            if (st.Behind > 0) content.Children.Add(Ui.Ink(new TextBlock { Text = $"↓{st.Behind}" }, TextBlock.ForegroundProperty, "GitNew"));
+            if (st.Files.Count > 0) content.Children.Add(Ui.Ink(new Ellipse { Width = 6, Height = 6, VerticalAlignment = VerticalAlignment.Center }, Shape.FillProperty, "GitModified"));
         }
         else if (_project is not null && _project.Layers.TryGetValue(layer, out var info))
         {
@@ -222,7 +222,7 @@ public partial class MainWindow : Window
             // "2.45.1".
             var version = Regex.Replace(fact?["version"]?.ToString() ?? "", @"\.windows\.\d+$", "");
             var content = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
-            content.Children.Add(Ink(new Ellipse { Width = 7, Height = 7, VerticalAlignment = VerticalAlignment.Center }, Shape.FillProperty, found ? "DotOk" : "DotIdle"));
+            content.Children.Add(Ui.Ink(new Ellipse { Width = 7, Height = 7, VerticalAlignment = VerticalAlignment.Center }, Shape.FillProperty, found ? "DotOk" : "DotIdle"));
             if (icon.Length > 0) { var pk = Icons.Mark(icon, 12); if (pk is not null) content.Children.Add(pk); }
             // The editor is shown by name only, without a version; a missing tool is shown by name
             // with a dash.
@@ -235,7 +235,7 @@ public partial class MainWindow : Window
 
     private void OpenInCode(string folder)
     {
-        if (folder.Length == 0 || !Directory.Exists(folder)) { SetStatus("Папки слоя нет."); return; }
+        if (folder.Length == 0 || !Directory.Exists(folder) && !File.Exists(folder)) { SetStatus("Папки слоя нет."); return; }
         var code = ((_tools?["vscode"] as JsonObject))?["path"]?.ToString() ?? "";
         try
         {

@@ -9,6 +9,7 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using FenveTix.Core;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace FenveTix;
 
@@ -80,10 +81,10 @@ public partial class MainWindow : Window
         }
         _branchRows = rows;
         _branchList.ItemsSource = rows;
-        // Selection prefers the branch named in _pendingBranch, then the current branch, then the
+        // Selection prefers the row kept in _branchPick ("kind:name"), then the current branch, then the
         // first non-header row. Group header rows have a non-empty Head, so they are never picked
         // as the fallback.
-        var pick = rows.FirstOrDefault(r => r.Name == _pendingBranch) ?? rows.FirstOrDefault(r => r.Current)
+        var pick = rows.FirstOrDefault(r => r.Kind + ":" + r.Name == _branchPick) ?? rows.FirstOrDefault(r => r.Current)
                    ?? rows.FirstOrDefault(r => r.Head.Length == 0);
         if (pick is not null) _branchList.SelectedItem = pick;
         else ShowBranchCard(null);

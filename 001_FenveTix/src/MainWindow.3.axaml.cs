@@ -91,11 +91,12 @@ public partial class MainWindow : Window
         return cell;
     }
 
-    internal static Panel Block(string title, string ink, params Control[] buttons)
+    internal static Panel Block(string title, string ink, params Control?[] buttons)
     {
         var wrap = new WrapPanel { Orientation = Avalonia.Layout.Orientation.Horizontal };
-        foreach (Control button in buttons)
+        foreach (Control? button in buttons)
         {
+            if (button is null) continue; // null пропускается
             button.Margin = new Thickness(0, 0, 6, 6);
             wrap.Children.Add(button);
         }

@@ -292,7 +292,6 @@ public partial class MainWindow : Window
                     _diffMode = m;
                     Git.Remember("view", "diffmode", m);
                     _files?.InvalidateVisual();
-                    _ = Narrow();
                     ShowFiles();
                     // This indexes _rows with SelectedIndex, so it relies on a row being selected
                     // after ShowFiles.
@@ -309,17 +308,14 @@ public partial class MainWindow : Window
         StackPanel tools = new() { Orientation = Orientation.Horizontal, Margin = new Thickness(6, 0, 0, 0) };
         Button blame = new() { Classes = { "tool" }, Content = Sign("scan-search") };
         ToolTip.SetTip(blame, Canon.Get("blame").Tip());
-        blame.Click += async (_, _) => await Narrow();
+        blame.Click += (_, _) => RunCanon("blame", new() { ["path"] = row.Path });
         Button hist = new() { Classes = { "tool" }, Content = Sign("history") };
         ToolTip.SetTip(hist, Lang.T("История этого файла: какие коммиты его меняли - раздел ИСТОРИЯ."));
-        hist.Click += async (_, _) =>
+        hist.Click += (_, _) =>
         {
-            // The history button moves to the history section first and narrows it to this file
-            // after the switch completes.
-            Section = "mov";
-            RefreshNav();
-            await Switch("mov");
-            await Narrow();
+            // The history button narrows ИСТОРИЯ to this file: BuildHistory then opens the file view.
+            _historyFile = row.Path;
+            SelectSection("history");
         };
         Button openFile = new() { Classes = { "tool" }, Content = Sign("file-text") };
         ToolTip.SetTip(openFile, Lang.T("Открыть файл в VS Code."));

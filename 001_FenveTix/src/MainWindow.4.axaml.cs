@@ -9,6 +9,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform;
 using FenveTix.Views;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace FenveTix;
 

@@ -56,7 +56,7 @@ namespace FenveTix
             var copy = new Button();
             copy.Classes.Add("tool"); copy.Content = Sign("copy");
             ToolTip.SetTip(copy, Lang.T("Скопировать полный хэш коммита."));
-            copy.Click += async (_, _) => await Copy(c.Hash);
+            copy.Click += async (_, _) => await CopyCommitHash(c);
             Grid.SetColumn(copy, 2);
             header.Children.Add(copy);
             d.Children.Add(header);
@@ -240,8 +240,7 @@ namespace FenveTix
                     new[] { "mirror", "apply", p.Id, "--apply" },
                     "Зеркало: ИСХОДНИК → GIT-КОПИЯ по профилю проекта.",
                     Tell("copied", "deleted", "errors"),
-                    _ => AddAndCommit(p, subject, where,
-                        () => CheckpointNext(queue, subject), Stop), where) });
+                    code => CheckpointMirrored(queue, subject, p, where, code), where) });
         }
 
         // add путей и commit с темой; до git-а пути проверяются профилем проекта.
@@ -265,7 +264,7 @@ namespace FenveTix
             { _markedClean++; AppendLines(new[] { "[OK] " + p.Name + ": " + Lang.T("в GIT-КОПИИ нечего коммитить.") }); next(); return; }
 
             // удалённые пути профилем не проверяются
-            var existing = paths.Where(x => Directory.Exists(Pth.Join(folder, x)) || File.Exists(Pth.Join(folder, x))).ToList();
+            var existing = paths.Where(x => Directory.Exists(Path.Join(folder, x)) || File.Exists(Path.Join(folder, x))).ToList();
             if (existing.Count > 0)
             {
                 var ask = await Hub.Ask(new[] { "check-paths", p.Id, "--layer", "mirror", "--stdin" }, string.Join("\n", existing), 120);
@@ -286,8 +285,7 @@ namespace FenveTix
             // The commit runs only in the continuation of a successful add, and _markedDone is
             // raised only after the commit succeeds.
             RunSteps(new[] { GitStep(add, add.Argv(new Dictionary<string, object> { ["paths"] = paths }), folder,
-                _ => RunSteps(new[] { GitStep(commit, commit.Argv(new Dictionary<string, object> { ["message"] = subject }), folder,
-                    _ => { _markedDone++; next(); }, null, where) }), null, where) });
+                added => CommitAfterAdd(commit, folder, subject, where, next, stop, added), null, where) });
         }
 
         Control BuildMirror()

@@ -406,7 +406,7 @@ public partial class MainWindow
 
         // First throws if the saved section is not in SectionList, even though the switch above
         // falls back to changes.
-        var label = SectionList.First(s => s.Id == _settings.Section).LabelKey;
+        var label = SectionList.First(s => s.Id == _settings.Section).Title;
         CrumbText.Text = Upper(Lang.T(label)) + (_project is null ? "" : " · " + _project.Name);
         Lang.Walk(PageHost);
         ApplyBusy();

@@ -89,7 +89,7 @@ public partial class MainWindow
         else
         {
             var it = new MenuItem { Header = Lang.T("Выбрать в панели папок…") };
-            it.Click += (_, _) => { ShowSection("projects"); FoldersMode(0); Select(_setFolders); };
+            it.Click += (_, _) => PickProjectsRoot();
             menu.Items.Add(it);
         }
         // Resetting to the default root is offered only when the root was chosen here; passing
@@ -139,9 +139,9 @@ public partial class MainWindow
                 var lost = new List<string>();
                 // Each off_layout entry is reported only when non-empty, and lines are appended
                 // together once at least one was found.
-                if (ml(f["source"]) is { Length: > 0 } s) lost.Add("[GUI] " + Lang.F("нет папки ИСХОДНИКА: {0}", s));
-                if (ml(f["projection"]) is { Length: > 0 } g) lost.Add("[GUI] " + Lang.F("GIT-КОПИЯ не в корне GIT-КОПИЙ: {0}", g));
-                if (ml(f["docs"]) is { Length: > 0 } d) lost.Add("[GUI] " + Lang.F("DOCS не в корне DOCS: {0}", d));
+                if (JoinList(f["source"]) is { Length: > 0 } s) lost.Add("[GUI] " + Lang.F("нет папки ИСХОДНИКА: {0}", s));
+                if (JoinList(f["projection"]) is { Length: > 0 } g) lost.Add("[GUI] " + Lang.F("GIT-КОПИЯ не в корне GIT-КОПИЙ: {0}", g));
+                if (JoinList(f["docs"]) is { Length: > 0 } d) lost.Add("[GUI] " + Lang.F("DOCS не в корне DOCS: {0}", d));
                 if (lost.Count > 0) AppendLines(lost, false);
             }
             // Places are dropped before reloading so LoadPlaces reads them anew for the new root

@@ -23,31 +23,9 @@ public partial class MainWindow
         TextBox? search = null;
         StackPanel? rows = null, panel = null;
         Flyout? flyout = null;
-        void Load()
-        {
-            if (rows == null) return;
-            rows.Children.Clear();
-            string q = (search?.Text ?? "").Trim();
-            // Recent(160) is read again below only to tell an empty history apart from a search
-            // that matched nothing.
-            foreach (string command in _commands.Recent(160))
-            {
-                if (q.Length > 0 && !command.Contains(q, StringComparison.OrdinalIgnoreCase)) continue;
-                TextBlock line = Mono(Lang.TypeMarks(command), "white", 12.5);
-                Button row = new() { Classes = { "row" }, Content = line, Padding = new Thickness(0) };
-                ToolTip.SetTip(row, Lang.T("Нажмите, чтобы выполнить") + "\n" + command);
-                row.Click += (_, _) => Run(command);
-                rows.Children.Add(row);
-            }
-            if (rows.Children.Count == 0)
-                rows.Children.Add(new TextBlock { Classes = { "body-muted" },
-                    Text = _commands.Recent(160).Count == 0 ? Lang.T("Здесь появятся команды, которые вы запускаете.")
-                                                            : Lang.T("Ничего не нашлось.") });
-        }
         search = new TextBox { Classes = { "masks" }, PlaceholderText = Lang.T("поиск по списку"),
             MinHeight = 24, Height = 24, Padding = new Thickness(8, 0), VerticalContentAlignment = Avalonia.Layout.VerticalAlignment.Center };
         PixelGrid.Field(search);
-        search.TextChanged += (_, _) => Load();
         rows = new StackPanel { Spacing = 2 };
         panel = new StackPanel { Children =
         {
@@ -57,13 +35,15 @@ public partial class MainWindow
         } };
         flyout = new Flyout { Content = panel, Placement = PlacementMode.TopEdgeAlignedRight };
         CommandHistoryButton.Flyout = flyout;
-        ((Avalonia.Controls.Primitives.PopupFlyoutBase)flyout).Opening += (_, _) => { search.Text = ""; Load(); };
+        ((Avalonia.Controls.Primitives.PopupFlyoutBase)flyout).Opening += (_, _) => search.Text = "";
         flyout.Opened += (_, _) =>
         {
             // На открытии фокус уходит в окошко запуска: печатаешь мимо поиска. Поиск берёт фокус
             // сам, как только список на экране.
             Avalonia.Threading.Dispatcher.UIThread.Post(() => search.Focus());
         };
+        // Взять, закрепить, убрать; закреплённые - первыми.
+        CommandHistory(panel, rows, search, flyout);
     }
 
     async void SendCommand()
@@ -367,7 +347,7 @@ public partial class MainWindow
         {
             // The chip is shown as selected when it matches the current folder; the drives chip
             // matches the empty path.
-            Control chip = Chip(name, Same(_foldersAt ?? "", path), () => FoldersGo(path));
+            Control chip = Chip(name, Same(_foldersAt ?? "", path), () => FoldersGo(path, ""));
             chip.Margin = new Thickness(0, 0, 4, 2);
             ToolTip.SetTip(chip, Lang.T(tip) + (path.Length > 0 ? "\n" + path : ""));
             _placeRow.Children.Add(chip);

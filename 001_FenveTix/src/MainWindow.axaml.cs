@@ -43,11 +43,11 @@ public partial class MainWindow : Window
         var wrap = new WrapPanel();
         // Each rule list is capped (18 include, 10 dir, 12 exclude) to keep the wrap panel short;
         // extra rules are not shown.
-        foreach (var g in ((p["include_globs"] as JsonArray) ?? []).Take(18)) Rule(g!.ToString(), true, wrap);
+        foreach (var g in ((p["include_globs"] as JsonArray) ?? []).Take(18)) AddRule(wrap, g!.ToString(), true);
         // Hidden and forbidden dirs are merged with a trailing "/" and de-duplicated before the
         // limit of 10, so a dir listed in both lists appears once.
-        foreach (var d in ((p["hide_dirs"] as JsonArray) ?? []).Concat((p["forbidden_dirs"] as JsonArray) ?? []).Select(x => x + "/").Distinct().Take(10)) Rule(d, false, wrap);
-        foreach (var x in ((p["exclude_globs"] as JsonArray) ?? []).Take(12)) Rule(x!.ToString(), false, wrap);
+        foreach (var d in ((p["hide_dirs"] as JsonArray) ?? []).Concat((p["forbidden_dirs"] as JsonArray) ?? []).Select(x => x + "/").Distinct().Take(10)) AddRule(wrap, d, false);
+        foreach (var x in ((p["exclude_globs"] as JsonArray) ?? []).Take(12)) AddRule(wrap, x!.ToString(), false);
         _profileBox.Children.Add(wrap);
         _profileBox.Children.Add(Text(Lang.F("ИСХОДНИК: {0}\nGIT-КОПИЯ: {1}", _project.Source, _project.Mirror), "caption"));
     }

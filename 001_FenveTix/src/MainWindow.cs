@@ -168,7 +168,7 @@ namespace FenveTix
         private readonly List<Control> _starters = new();
         private bool _closeAfterRun;
         private bool _closeAsking;
-        private readonly Dictionary<string, (Border Pill, TextBlock Count)> _badges = new();
+        private readonly Dictionary<string, (Border Border, TextBlock Label)> _badges = new();
         private ListBox? _findings, _reports;
         private StackPanel? _checks;
         private JsonObject _safety;
