@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
@@ -124,7 +125,7 @@ public partial class MainWindow
             if (code != 0) return;
             if (_subject != null) _subject.Text = "";
             // The tag goes on the new commit; the next version is proposed after it.
-            if (tag != null) RunCanon("tag", new() { ["tag"] = tag }, _ => _ = NextVersion());
+            if (tag != null) RunCanon("tag", new() { ["tag"] = tag }, done => _ = NextVersion());
         });
     }
 

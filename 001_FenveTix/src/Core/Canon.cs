@@ -67,7 +67,7 @@ public sealed class CanonEntry
 		foreach (var part in Args)
 		{
 			var whole = Slot.Match(part);
-			if (whole.Success && whole.Length == part.Length && Value(whole.Groups[1].Value) is IEnumerable<string> list and not string)
+			if (whole.Success && whole.Length == part.Length && Value(whole.Groups[1].Value) is IEnumerable<string> list)
 			{
 				var items = list.Where(x => x.Length > 0).ToList();
 				argv.AddRange(items.Count > 0 ? items : throw new KeyError(whole.Groups[1].Value));

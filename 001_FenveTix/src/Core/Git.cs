@@ -16,6 +16,8 @@ public sealed class GitFile
 	public char Work { get; init; } = '.';
 	public bool Conflict { get; init; }
 	public bool Untracked { get; init; }
+	/// <summary>Добавлено и удалено строк в индексе и в рабочей папке; -1 - не измерено (двоичный файл).</summary>
+	public int IndexAdded = -1, IndexDeleted = -1, WorkAdded = -1, WorkDeleted = -1;
 
 	/// <summary>Что-то из файла лежит в индексе.</summary>
 	public bool Staged => !Conflict && !Untracked && Index != '.';
@@ -164,7 +166,20 @@ public static class Git
 	public static async Task<GitState?> Status(string root)
 	{
 		var a = await Ask(root, ["status", "--porcelain=v2", "--branch", "-z", "--untracked-files=all"]);
-		return a.Ok ? ParseStatus(a.Out, Underway(root)) : null;
+		if (!a.Ok) return null;
+		var state = ParseStatus(a.Out, Underway(root));
+		foreach (var staged in new[] { true, false })
+		{
+			var n = await Ask(root, staged ? ["diff", "--cached", "--numstat", "-z", "--no-renames"] : ["diff", "--numstat", "-z", "--no-renames"]);
+			foreach (var line in n.Ok ? n.Out.Split('\0') : [])
+				if (line.Split('\t', 3) is [var add, var del, var path] && state.Files.Find(f => f.Path == path) is { } f
+					&& int.TryParse(add, out var plus) && int.TryParse(del, out var minus))
+				{
+					if (staged) { f.IndexAdded = plus; f.IndexDeleted = minus; }
+					else { f.WorkAdded = plus; f.WorkDeleted = minus; }
+				}
+		}
+		return state;
 	}
 
 	/// <summary>Разбирает git status --porcelain=v2 --branch -z.</summary>
