@@ -1,4 +1,5 @@
 using Avalonia;
+using Avalonia.Media.Fonts;
 using FenveTix.Core;
 
 namespace FenveTix;
@@ -12,15 +13,19 @@ public static class Program
     /// <summary>Папка снимков (BRITEREL_SHOT); пусто - обычный запуск.</summary>
     public static string ShotFolder => Environment.GetEnvironmentVariable("BRITEREL_SHOT") ?? "";
 
+    /// <summary>Avalonia с Inter и моноширинным JetBrains Mono (fonts:JetBrainsMono из Assets/fonts).</summary>
+    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>().UsePlatformDetect().WithInterFont()
+        .ConfigureFonts(fonts => fonts.AddFontCollection(new EmbeddedFontCollection(new Uri("fonts:JetBrainsMono"), new Uri("avares://FenveTix/Assets/fonts"))));
+
     [STAThread]
     public static void Main(string[] args)
     {
-        // A second start in the same program folder only brings the running window forward.
+        // Второй запуск в той же папке программы только выводит вперёд уже открытое окно.
         if (!OneWindow.Claim("FenveTix"))
             return;
         try
         {
-            AppBuilder.Configure<App>().UsePlatformDetect().WithInterFont().StartWithClassicDesktopLifetime(args);
+            BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
         }
         catch (Exception error)
         {
