@@ -8,6 +8,7 @@ using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.VisualTree;
 using FenveTix.Controls;
+using FenveTix.Views;
 
 [assembly: Avalonia.Headless.AvaloniaTestApplication(typeof(FenveTix.Tests.Harness))]
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -23,8 +24,11 @@ public static class Harness
 	public static readonly string Repo = FindRepo();
 	public static readonly string Root = Path.Combine(Path.GetTempPath(), "fenvetix-tests-" + Environment.ProcessId);
 
+	static readonly List<AskDialog> Asked = [];
+
 	public static AppBuilder BuildAvaloniaApp()
 	{
+		Window.WindowOpenedEvent.AddClassHandler<AskDialog>((dialog, _) => Asked.Add(dialog));
 		if (Directory.Exists(Root)) Directory.Delete(Root, true);
 		foreach (var part in new[] { "runtime", "system_core" })
 			foreach (var file in Directory.GetFiles(Path.Combine(Repo, "stubs/root", part)).Where(f => !f.Contains("__pycache__")))
@@ -85,6 +89,19 @@ public static class Harness
 
 	/// <summary>Presses the button with this automation id.</summary>
 	public static void Press(Window w, string id) => Find<Button>(w, id).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+	/// <summary>Answers the next question the window asks: yes (typing the word first, if given) or cancel.</summary>
+	public static async Task Answer(bool yes, string typed = "")
+	{
+		await Until(() => Asked.Count > 0);
+		var dialog = Asked[0];
+		Asked.RemoveAt(0);
+		if (typed.Length > 0) dialog.GetLogicalDescendants().OfType<TextBox>().First(b => b.Name == "AskTyped").Text = typed;
+		var button = dialog.GetLogicalDescendants().OfType<Button>().First(b => b.Name == (yes ? "AskYes" : "AskCancel"));
+		if (!button.IsEnabled) { dialog.Close(false); throw new InvalidOperationException("ДА is disabled"); }
+		button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+		await Task.Delay(50);
+	}
 
 	public static async Task Until(Func<bool> done, int ms = 30000)
 	{
