@@ -200,6 +200,8 @@ public partial class MainWindow : Window
     {
         _tools = (await Hub.Ask("tools")).Json;
         ShowTools();
+        // Колонка доступа могла собраться до ответа: gh и glab берутся из этих фактов
+        ShowAccess();
     }
 
     // ShowTools: только внешние программы

@@ -219,6 +219,9 @@ public partial class MainWindow
     {
         if (_remoteList == null) return;
         var root = ActiveRoot(true);
+        // Надпись PUSH следует за ↑N после каждого шага, а не только при сборке страницы
+        if (OpsRow.Children.OfType<Button>().FirstOrDefault(b => Avalonia.Automation.AutomationProperties.GetAutomationId(b) == "op_push")?.Content is StackPanel { Children: [_, TextBlock pushLabel, ..] })
+            pushLabel.Text = _state is { Ahead: > 0 } st ? "PUSH ↑" + st.Ahead : "PUSH";
         if (root == null) { _remoteList.ItemsSource = null; return; }
         var remotes = await Git.Remotes(root);
         string branch = _state?.Branch ?? "";
