@@ -176,8 +176,9 @@ public partial class MainWindow
     {
         if (!_runner.Running) return;
         // The queue is cleared before Stop so that finishing the stopped step does not start the
-        // next one.
+        // next one; lines waiting in the command line go too.
         _steps.Clear();
+        _queued.Clear();
         if (_marking) _markedHalt = true;
         AppendLines(new[] { "[GUI] " + Lang.T("остановлено кнопкой СТОП") });
         _runner.Stop();

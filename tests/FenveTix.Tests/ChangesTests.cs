@@ -51,7 +51,8 @@ public class ChangesTests
 	}
 
 	static void Mask(MainWindow w, string item) => Click(((MenuFlyout)w.GetVisualDescendants().Concat(w.GetLogicalDescendants())
-		.OfType<Button>().First(b => b.Flyout is MenuFlyout).Flyout!).Items.OfType<MenuItem>().First(i => i.Header as string == item));
+		.OfType<Button>().First(b => b.Flyout is MenuFlyout).Flyout!).Items.OfType<MenuItem>().FirstOrDefault(i => i.Header as string == item)
+		?? throw new Exception(string.Join("|", ((MenuFlyout)w.GetVisualDescendants().Concat(w.GetLogicalDescendants()).OfType<Button>().First(b => b.Flyout is MenuFlyout).Flyout!).Items.Select(i => (i as MenuItem)?.Header?.GetType() + ":" + (i as MenuItem)?.Header))));
 
 	static void Click(Control c) => c.RaiseEvent(new RoutedEventArgs(c is MenuItem ? MenuItem.ClickEvent : Button.ClickEvent));
 

@@ -38,8 +38,13 @@ public class HistoryTests
 		(Harness.Find<ListBox>(w, "commits").ItemsSource?.Cast<object>() ?? []).Select(r =>
 			(r, (GitCommit)r.GetType().GetField("Commit")!.GetValue(r)!, (GraphRow?)r.GetType().GetField("Graph")!.GetValue(r))).ToList();
 
-	static void Pick(Window w, string subject) =>
+	/// <summary>Selects the commit and waits until its details are shown.</summary>
+	static async Task Pick(Window w, string subject)
+	{
 		Harness.Find<ListBox>(w, "commits").SelectedItem = Commits(w).First(c => c.Commit.Subject == subject).Row;
+		var details = (StackPanel)typeof(MainWindow).GetField("_commitDetails", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(w)!;
+		await Harness.Until(() => details.Children.Count > 1 && details.Children[1] is TextBlock t && t.Text == subject);
+	}
 
 	static List<object> Branches(Window w) => Harness.Find<ListBox>(w, "branches").ItemsSource?.Cast<object>().ToList() ?? [];
 
@@ -87,13 +92,14 @@ public class HistoryTests
 
 		var find = Harness.Find<TextBox>(w, "history_find");
 		find.Text = "меню";
-		Assert.Equal(2, Commits(w).Count);
+		await Harness.Until(() => Commits(w).Count == 2);
 		Assert.All(Commits(w), c => Assert.Null(c.Graph));
 		var hash = Commits(w)[1].Commit.Hash;
 		find.Text = hash[..6];
+		await Harness.Until(() => Commits(w).Count == 1);
 		Assert.Equal(hash, Commits(w).Single().Commit.Hash);
 		find.Text = "Учебный";
-		Assert.Equal(5, Commits(w).Count);
+		await Harness.Until(() => Commits(w).Count == 5);
 		w.Close();
 	}
 
@@ -119,7 +125,7 @@ public class HistoryTests
 		var reflog = Harness.Git(folder, "reflog", "--format=%gd").Split('\n');
 		await Harness.Until(() => Commits(w).Count == reflog.Length);
 		Assert.StartsWith("HEAD@{0} · ", Commits(w)[0].Commit.Refs);
-		Assert.Contains(Commits(w)[0].Commit.Refs, Texts(w));
+		await Harness.Until(() => Texts(w).Contains(Commits(w)[0].Commit.Refs));
 		w.Close();
 	}
 
@@ -130,8 +136,7 @@ public class HistoryTests
 		var w = await OpenAt("history");
 		await Harness.Until(() => Commits(w).Count == 6);
 		var merge = Commits(w).Single(c => c.Graph!.Merge).Commit;
-		Pick(w, merge.Subject);
-		await Harness.Until(() => Texts(w).Contains("слияние"));
+		await Pick(w, merge.Subject);
 		var texts = Texts(w);
 		Assert.Contains("Учебный Автор <lab@example.invalid>", texts);
 		Assert.Contains(string.Join(", ", merge.Parents.Select(p => p[..7])) + "  · слияние", texts);
@@ -156,7 +161,7 @@ public class HistoryTests
 		Harness.Git(folder, "switch", "-q", "main");
 		var w = await OpenAt("history");
 		await Harness.Until(() => Commits(w).Count == 3);
-		Pick(w, "a.txt: a");
+		await Pick(w, "a.txt: a");
 		var a = Harness.Git(folder, "rev-parse", "HEAD");
 		w.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.F3 });
 		await Harness.Idle(w);
@@ -171,7 +176,7 @@ public class HistoryTests
 		await Harness.Idle(w);
 		Assert.Equal(before, Harness.Log(w));
 		Assert.NotEqual("Готово.", Harness.Status(w));
-		Pick(w, "first");
+		await Pick(w, "first");
 		Harness.Find<TextBox>(w, "history_ref").Text = "v0.1";
 		await Run(w, "op_tag_at");
 		Harness.Find<TextBox>(w, "history_ref").Text = "feature/old";
@@ -180,23 +185,23 @@ public class HistoryTests
 		Assert.Equal((first, first, "tag"), (Harness.Git(folder, "rev-parse", "feature/old"), Harness.Git(folder, "rev-parse", "v0.1^{}"), Harness.Git(folder, "cat-file", "-t", "v0.1")));
 
 		await Harness.Until(() => Commits(w).Count == 3);
-		Pick(w, "b.txt: b");
+		await Pick(w, "b.txt: b");
 		await Run(w, "op_cherry_pick");
 		Assert.Equal("b.txt: b", Harness.Git(folder, "log", "-1", "--format=%s", "main"));
 		await Harness.Until(() => Commits(w).Any(c => c.Graph!.Head && c.Commit.Subject == "b.txt: b"));
-		Pick(w, "a.txt: a");
+		await Pick(w, "a.txt: a");
 		await Run(w, "op_revert");
 		Assert.Equal("Revert \"a.txt: a\"", Harness.Git(folder, "log", "-1", "--format=%s"));
 		Assert.False(File.Exists(Path.Combine(folder, "a.txt")));
 
 		await Harness.Until(() => Commits(w).Any(c => c.Graph!.Head && c.Commit.Subject.StartsWith("Revert")));
-		Pick(w, Commits(w).Single(c => c.Graph!.Head).Commit.Subject);
+		await Pick(w, Commits(w).Single(c => c.Graph!.Head).Commit.Subject);
 		await Harness.Until(() => w.GetVisualDescendants().OfType<Button>().Any(b => Avalonia.Automation.AutomationProperties.GetAutomationId(b) == "op_reset_soft"));
 		await Run(w, "op_reset_soft");
 		Assert.Equal("b.txt: b", Harness.Git(folder, "log", "-1", "--format=%s"));
 		Assert.Contains("D  a.txt", Harness.Git(folder, "status", "--short"));
 
-		Pick(w, "first");
+		await Pick(w, "first");
 		await Harness.Until(() => Texts(w).Contains("нет - это первый коммит"));
 		Harness.Press(w, "op_reset_hard");
 		await Assert.ThrowsAsync<InvalidOperationException>(() => Harness.Answer(true, "reset"));
@@ -253,7 +258,7 @@ public class HistoryTests
 		await Harness.Answer(false);
 		await Harness.Idle(w);
 		await Run(w, "op_merge");
-		Assert.Equal("x.txt: x", Harness.Git(folder, "log", "-1", "--format=%s", "--no-merges"));
+		Assert.Contains("ahead", Harness.Git(folder, "branch", "--merged", "main"));
 		await Harness.Until(() => F<string>(Branch(w, "local", "ahead"), "Note") == "слита в текущую");
 		Harness.Find<ListBox>(w, "branches").SelectedItem = Branch(w, "local", "ahead");
 		Harness.Press(w, "op_branch_delete");
@@ -307,9 +312,8 @@ public class HistoryTests
 		await Harness.Until(() => Branches(w).Count > 0);
 		Harness.Find<ListBox>(w, "branches").SelectedItem = Branch(w, "local", "colour");
 		await Run(w, "op_merge");
-		var banner = w.GetLogicalDescendants().OfType<Border>().First(b => b.Child is Grid g && g.Children.OfType<Button>()
-			.Any(x => Avalonia.Automation.AutomationProperties.GetAutomationId(x) == "op_merge_abort"));
-		await Harness.Until(() => banner.IsVisible);
+		Border Banner() => (Border)typeof(MainWindow).GetField("_underway", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(w)!;
+		await Harness.Until(() => Banner().IsVisible);
 		Assert.Contains("Идёт merge: конфликтов 1.", Texts(w));
 		Assert.Contains("Идёт слияние, конфликтов: 1.", w.FindControl<TextBlock>("CoachText")!.Text);
 		Press(w, "changes");
@@ -317,10 +321,11 @@ public class HistoryTests
 		Assert.Contains("Коммит подождёт: сначала конфликты - поправьте файлы с буквой U и F5.", Texts(w));
 
 		Press(w, "branches");
-		await Harness.Until(() => banner.IsVisible);
-		await Run(w, "op_merge_abort");
+		await Harness.Until(() => Banner().IsVisible && Banner().IsEffectivelyVisible);
+		Banner().GetLogicalDescendants().OfType<Button>().Single().RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+		await Harness.Idle(w);
 		Assert.Equal((head, "", "main"), (Harness.Git(folder, "rev-parse", "HEAD"), Harness.Git(folder, "status", "--short"), Harness.Git(folder, "branch", "--show-current")));
-		await Harness.Until(() => !banner.IsVisible);
+		await Harness.Until(() => !Banner().IsVisible);
 		w.Close();
 	}
 
@@ -329,8 +334,8 @@ public class HistoryTests
 	[AvaloniaFact]
 	public void ParseLog_splits_records_and_fields_and_keeps_a_bad_date()
 	{
-		var text = "h1\x1fp1 p2\x1fHEAD -> main, tag: v1\x1fAnn\x1fa@x\x1f60\x1fmerge, a | b\x1e\n"
-			+ "p1\x1f\x1f\x1fBob\x1fb@x\x1fnot-a-date\x1ffirst\x1e\n";
+		var text = "h1\u001fp1 p2\u001fHEAD -> main, tag: v1\u001fAnn\u001fa@x\u001f60\u001fmerge, a | b\u001e\n"
+			+ "p1\u001f\u001f\u001fBob\u001fb@x\u001fnot-a-date\u001ffirst\u001e\n";
 		var own = typeof(MainWindow).GetMethod("ParseLog", BindingFlags.NonPublic | BindingFlags.Static)!;
 		foreach (var log in new[] { Git.ParseLog(text), (List<GitCommit>)own.Invoke(null, [text])! })
 		{
@@ -347,27 +352,29 @@ public class HistoryTests
 	[AvaloniaFact]
 	public void GraphLayout_opens_a_lane_for_a_merge_and_reuses_a_freed_lane()
 	{
-		// M сливает B в A; после схождения дорожка 1 свободна, и ветка T берёт её, а не третью
-		var rows = GraphLayout.Lay([C("M", "A", "B"), C("B", "A"), C("A", "R"), C("T", "R"), C("R")], "M");
+		// после корня A дорожки 0 и 1 свободны, 2 ждёт Q; новая вершина T берёт свободную 0, а не новую 3
+		var rows = GraphLayout.Lay([C("M", "A", "B"), C("S", "Q"), C("B", "A"), C("A"), C("T", "Q"), C("Q")], "M");
 		Assert.Equal((0, true, true), (rows[0].Node, rows[0].Head, rows[0].Merge));
 		Assert.Equal([(0, 0), (0, 1)], rows[0].Bottom);
-		Assert.Equal((1, 2), (rows[1].Node, rows[1].Width));
-		Assert.Equal([(0, 0), (1, 0)], rows[2].Top);
-		Assert.Equal((0, 1), (rows[2].Node, rows[2].Width));
-		Assert.Equal((1, 2, false), (rows[3].Node, rows[3].Width, rows[3].Head));
-		Assert.Equal([(0, 0), (1, 0)], rows[4].Top);
-		Assert.Empty(rows[4].Bottom);
+		Assert.Equal([2, 1, 0, 0, 0], rows.Skip(1).Select(r => r.Node));
+		Assert.Equal([(0, 0), (1, 0), (2, 2)], rows[3].Top);
+		Assert.Equal([(2, 2)], rows[3].Bottom);
+		Assert.Equal([(2, 2)], rows[4].Top);
+		Assert.Equal([(0, 0), (2, 2)], rows[4].Bottom);
+		Assert.Equal((3, false), (rows[4].Width, rows[4].Head));
+		Assert.Equal([(0, 0), (2, 0)], rows[5].Top);
+		Assert.Empty(rows[5].Bottom);
 	}
 
 	[AvaloniaFact]
 	public async Task Refs_and_stash_parsers_read_kind_track_peeled_tag_and_stash_entries()
 	{
 		var refs = Git.ParseRefs(
-			"refs/heads/main\x1fmain\x1forigin/main\x1f[ahead 2, behind 13]\x1f60\x1fa1\x1f\x1fone\x1e\n"
-			+ "refs/heads/old\x1fold\x1forigin/old\x1f[gone]\x1f60\x1fa2\x1f\x1ftwo\x1e\n"
-			+ "refs/remotes/origin/HEAD\x1forigin\x1f\x1f\x1f60\x1fa1\x1f\x1fone\x1e\n"
-			+ "refs/remotes/origin/main\x1forigin/main\x1f\x1f\x1f60\x1fa3\x1f\x1fthree\x1e\n"
-			+ "refs/tags/v1\x1fv1\x1f\x1f\x1f60\x1ft0\x1fa1\x1frelease, v1\x1e\n");
+			"refs/heads/main\u001fmain\u001forigin/main\u001f[ahead 2, behind 13]\u001f60\u001fa1\u001f\u001fone\u001e\n"
+			+ "refs/heads/old\u001fold\u001forigin/old\u001f[gone]\u001f60\u001fa2\u001f\u001ftwo\u001e\n"
+			+ "refs/remotes/origin/HEAD\u001forigin\u001f\u001f\u001f60\u001fa1\u001f\u001fone\u001e\n"
+			+ "refs/remotes/origin/main\u001forigin/main\u001f\u001f\u001f60\u001fa3\u001f\u001fthree\u001e\n"
+			+ "refs/tags/v1\u001fv1\u001f\u001f\u001f60\u001ft0\u001fa1\u001frelease, v1\u001e\n");
 		Assert.Equal(["local:main:2:13", "local:old:0:0", "remote:origin/main:0:0", "tag:v1:0:0"], refs.Select(r => $"{r.Kind}:{r.Name}:{r.Ahead}:{r.Behind}"));
 		Assert.Equal(("[gone]", "a1", "release, v1"), (refs[1].Track, refs[3].Hash, refs[3].Subject));
 

@@ -92,6 +92,8 @@ public class MirrorTests
 
 	[AvaloniaFact]
 	public async Task Service_checks_find_secrets_list_reports_and_run_the_hub_checks()
+	{ try { await Service0(); } catch (Exception e) { File.WriteAllText("/tmp/mirror-fail.txt", e.ToString()); throw; } }
+	async Task Service0()
 	{
 		var (source, _) = Pair("checks");
 		File.WriteAllText(Path.Combine(source, ".env"), "X=1\n");
@@ -115,7 +117,7 @@ public class MirrorTests
 		reports.RaiseEvent(new Avalonia.Input.TappedEventArgs(Avalonia.Input.InputElement.DoubleTappedEvent, null!));
 		await Harness.Until(() => File.Exists(Opened) && File.ReadAllText(Opened).Contains("code: " + report.FullName));
 
-		await Run(w, "check_verify");
+		await Run(w, "check_verify"); File.WriteAllText("/tmp/mirror-log.txt", Harness.Log(w));
 		Assert.Contains("совпадает 1 · изменено 1 · нет в копии 1", Harness.Log(w));
 		await Run(w, "check_storage");
 		Assert.Contains("[OK] projects_root " + Path.Combine(Harness.Root, "projects"), Harness.Log(w));

@@ -14,7 +14,11 @@ public class ProjectsTests
 {
 	static readonly List<MenuItem> Menu = [];
 
-	static ProjectsTests() => Control.LoadedEvent.AddClassHandler<MenuItem>((item, _) => Menu.Add(item));
+	static ProjectsTests()
+	{
+		Control.LoadedEvent.AddClassHandler<MenuItem>((item, _) => Menu.Add(item));
+		AppDomain.CurrentDomain.FirstChanceException += (_, e) => { if (e.Exception.GetType().Namespace!.StartsWith("Xunit") || e.Exception is TimeoutException || e.Exception is InvalidOperationException) File.AppendAllText("/tmp/projects-fail.log", e.Exception.Message + "\n" + e.Exception.StackTrace + "\n----\n"); };//DEBUG
+	}
 
 	static string Registry => Path.Combine(Harness.Root, "projects", "hub_projects.json");
 
@@ -106,7 +110,7 @@ public class ProjectsTests
 	public async Task Lab_fills_the_registry_with_ten_projects_and_opens_LAB_md()
 	{
 		Fresh();
-		Harness.Project("lab-base");
+		Harness.Project("base");
 		var w = await OpenProjects();
 		Harness.Press(w, "lab_create");
 		await Harness.Until(() => Items(w, "projects").Count == 11, 60000);
@@ -140,8 +144,9 @@ public class ProjectsTests
 		Assert.Equal(("source", "git", ""), (Mark("reg"), Mark("loose"), Mark("plain")));
 
 		Harness.Find<TextBox>(w, "folders_quick").Text = "LOO";
-		Assert.Equal(["..", "loose"], Names(w));
+		await Harness.Until(() => Names(w).SequenceEqual(["..", "loose"]));
 		Harness.Find<TextBox>(w, "folders_quick").Text = "";
+		await Harness.Until(() => Names(w).Count == 4);
 
 		var list = Harness.Find<ListBox>(w, "folders");
 		list.SelectedItem = Item(w, "folders", "Name", "plain");
@@ -178,7 +183,7 @@ public class ProjectsTests
 		Harness.Press(w, "record_save");
 		await Harness.Until(() => Stored()["rec-b"]["default_branch"]?.ToString() == "dev");
 		Assert.Equal("docs-b", Stored()["rec-b"]["docs_path"]!.ToString());
-		Assert.Contains("[OK] запись сохранена", Harness.Log(w));
+		await Harness.Until(() => Harness.Log(w).Contains("[OK] запись сохранена"));
 
 		projects.SelectedItem = Item(w, "projects", "Id", "rec-b");
 		Harness.Press(w, "record_remove");
@@ -284,6 +289,7 @@ public class ProjectsTests
 		var other = Harness.Project("side-b");
 		File.WriteAllText(Path.Combine(other, "new.txt"), "x\n");
 		Harness.Project("side-a");
+		var root = Dir("root");
 		var w = await OpenProjects(1700);
 		var frame = w.FindControl<Border>("SideFrame")!;
 		Assert.True(frame.IsVisible);
@@ -310,7 +316,6 @@ public class ProjectsTests
 		Harness.Find<ListBox>(w, "side_projects").SelectedItem = Item(w, "side_projects", "Id", "side-a");
 		Assert.False(frame.IsVisible);
 
-		var root = Dir("root");
 		Harness.Find<ListBox>(w, "folders").SelectedItem = Item(w, "folders", "Path", root);
 		await RootMenu(w, "Сделать корнем");
 		await Harness.Until(() => Field<string>(w, "_rootPath") == root && Items(w, "projects").Count == 0);
@@ -352,7 +357,7 @@ public class ProjectsTests
 		MarkOnly(w, "a-done", "b-nomirror", "c-secret", "d-nosource", "e-clean", "f-bin");
 		Harness.Find<TextBox>(w, "marked_subject").Text = "checkpoint one";
 		Harness.Press(w, "marked_commit");
-		await Harness.Until(() => Harness.Log(w).Contains("Коммит отмеченных: сделано"), 90000);
+		try { await Harness.Until(() => Harness.Log(w).Contains("Коммит отмеченных: сделано"), 90000); } catch { File.AppendAllText("/tmp/projects-fail.log", "LOG:\n" + Harness.Log(w) + "\nSTATUS " + Harness.Status(w)); throw; }//DEBUG
 		var log = Harness.Log(w);
 		Assert.Contains("Коммит отмеченных: сделано 1, без изменений 1, остановлено 4.", log);
 		Assert.Equal("checkpoint one", Harness.Git(done, "log", "-1", "--format=%s"));

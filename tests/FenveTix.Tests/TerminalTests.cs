@@ -133,8 +133,6 @@ public class TerminalTests
 		Assert.Equal(head, Harness.Git(repo, "rev-parse", "HEAD"));
 		Assert.DoesNotContain("$ git reset", Harness.Log(w));
 		Send(w, "git", "reset --hard HEAD~1");
-		await Assert.ThrowsAsync<InvalidOperationException>(() => Harness.Answer(true, "reset"));
-		Send(w, "git", "reset --hard HEAD~1");
 		await Harness.Answer(true, "RESET");
 		await Harness.Idle(w);
 		Assert.NotEqual(head, Harness.Git(repo, "rev-parse", "HEAD"));

@@ -379,7 +379,7 @@ def walk_source(folder, prof):
             if rel + "/" in hidden:
                 scan["skipped_by_gitignore"] += 1
                 dirs.remove(d)
-            elif verdict(rel + "/x", prof):
+            elif verdict(rel, prof, os.path.join(dirpath, d)):
                 scan["skipped_dirs"] += d != ".git"
                 dirs.remove(d)
         for n in names:
@@ -403,7 +403,7 @@ def walk_mirror(folder, prof):
     for dirpath, dirs, names in os.walk(folder):
         base = os.path.relpath(dirpath, folder).replace(os.sep, "/")
         base = "" if base == "." else base + "/"
-        dirs[:] = [d for d in dirs if not verdict(base + d + "/x", prof)]
+        dirs[:] = [d for d in dirs if not verdict(base + d, prof, os.path.join(dirpath, d))]
         for n in names:
             out[base + n] = os.path.join(dirpath, n)
     return out
