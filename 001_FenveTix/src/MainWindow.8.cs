@@ -209,6 +209,7 @@ public partial class MainWindow
                 var summary = result["summary"] as JsonObject;
                 AppendLines(new[] { (code == 0 ? "[OK] " : "[ERR] ") + Lang.F("находок {0}: блокирующих {1}, предупреждений {2}",
                     summary?["findings"], summary?["blockers"], summary?["warnings"]) });
+                ShowChecks();
                 ShowFindings();
             }
             else if (result != null)

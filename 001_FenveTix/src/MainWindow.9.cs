@@ -120,6 +120,8 @@ public partial class MainWindow
             if (path != null) { try { File.Copy(RegistryFile, path, true); } catch (Exception) { } }
         };
         menu.Items.Add(exp);
+        // «_» в заголовке - клавиша доступа: в путях (hub_projects.json) он удваивается
+        foreach (var mi in menu.Items.OfType<MenuItem>()) mi.Header = (mi.Header as string)?.Replace("_", "__");
         menu.ShowAt(_rootButton);
     }
 

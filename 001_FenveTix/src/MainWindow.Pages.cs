@@ -153,7 +153,8 @@ public partial class MainWindow
     /// <summary>Форма нового remote: площадка, вид адреса, имя, владелец, репозиторий (и сервер с портом для своего), готовый адрес и кнопка записи.</summary>
     private Control BuildRemoteForm()
     {
-        _platformRow = new StackPanel { Orientation = Orientation.Horizontal };
+        // Площадок шесть: в узкой колонке они переносятся, а не обрезаются
+        _platformRow = new WrapPanel { Orientation = Orientation.Horizontal };
         _typeRow2 = new StackPanel { Orientation = Orientation.Horizontal };
         // Typed values survive a page rebuild.
         _remoteName = Field("origin", _remoteName?.Text ?? "origin", 120, "Имя remote в этом репозитории: обычно origin.", "remote_name");

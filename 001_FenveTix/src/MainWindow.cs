@@ -192,7 +192,7 @@ namespace FenveTix
         private string _platform = "github", _urlType = "ssh";
         private TextBox? _remoteName, _owner, _repoName, _server, _sshPort;
         private TextBlock? _builtUrl;
-        private StackPanel? _platformRow, _typeRow2;
+        private Panel? _platformRow, _typeRow2;
         private JsonObject _authReport;
         private string _url = "";
         private TextBox? _forgejoUrl, _forgejoLogin, _forgejoToken;

@@ -50,9 +50,8 @@ public class ChangesTests
 		await Task.Delay(100);
 	}
 
-	static void Mask(MainWindow w, string item) => Click(((MenuFlyout)w.GetVisualDescendants().Concat(w.GetLogicalDescendants())
-		.OfType<Button>().First(b => b.Flyout is MenuFlyout).Flyout!).Items.OfType<MenuItem>().FirstOrDefault(i => i.Header as string == item)
-		?? throw new Exception(string.Join("|", ((MenuFlyout)w.GetVisualDescendants().Concat(w.GetLogicalDescendants()).OfType<Button>().First(b => b.Flyout is MenuFlyout).Flyout!).Items.Select(i => (i as MenuItem)?.Header?.GetType() + ":" + (i as MenuItem)?.Header))));
+	static void Mask(MainWindow w, string item) => Click(((MenuFlyout)w.GetVisualDescendants().OfType<Button>()
+		.First(b => (ToolTip.GetTip(b) as string ?? "").StartsWith("Отметить по выбору")).Flyout!).Items.OfType<MenuItem>().First(i => i.Header as string == item));
 
 	static void Click(Control c) => c.RaiseEvent(new RoutedEventArgs(c is MenuItem ? MenuItem.ClickEvent : Button.ClickEvent));
 
@@ -206,11 +205,12 @@ public class ChangesTests
 		await Refreshed(w, () => Harness.Git(repo, "diff", "--cached", "--name-only") == "notes.md");
 		Assert.Contains("?? debug.log", Harness.Git(repo, "status", "--short"));
 
+		await Harness.Until(() => FileRows(w).Any(r => r.Path == "notes.md" && r.Group == "staged"));
 		Select(w, "notes.md", "staged");
 		Harness.Press(w, "op_unstage");
 		await Refreshed(w, () => Harness.Git(repo, "diff", "--cached", "--name-only") == "");
 
-		await Harness.Until(() => FileRows(w).Any(r => r.Path == "readme.txt"));
+		await Harness.Until(() => FileRows(w).Any(r => r.Path == "notes.md" && r.Group == "new"));
 		Select(w, "readme.txt", "changed");
 		Harness.Press(w, "op_restore");
 		await Harness.Answer(false);

@@ -56,7 +56,7 @@ public class HistoryTests
 
 	static Button Tipped(Window w, string tip) => w.GetVisualDescendants().OfType<Button>().First(b => ToolTip.GetTip(b) as string == tip);
 
-	static string Toasted(Window w) => OverlayLayer.GetOverlayLayer(w)!.Children.OfType<Border>()
+	static string Toasted(Window w) => OverlayLayer.GetOverlayLayer(w)!.Children.OfType<Panel>().SelectMany(h => h.Children.OfType<Border>())
 		.Select(b => (b.Child as TextBlock)?.Text).FirstOrDefault(t => t is not null) ?? "";
 
 	static async Task Run(Window w, string id)
@@ -168,6 +168,7 @@ public class HistoryTests
 		Assert.Contains("git show --stat " + a, Harness.Log(w));
 		await Run(w, "op_log");
 		await Run(w, "op_reflog");
+		Assert.Contains("git log --oneline --graph", Harness.Log(w));
 		Assert.Contains("git reflog -n 40", Harness.Log(w));
 
 		// пустое имя: подсказка, ничего не идёт
@@ -196,19 +197,23 @@ public class HistoryTests
 
 		await Harness.Until(() => Commits(w).Any(c => c.Graph!.Head && c.Commit.Subject.StartsWith("Revert")));
 		await Pick(w, Commits(w).Single(c => c.Graph!.Head).Commit.Subject);
-		await Harness.Until(() => w.GetVisualDescendants().OfType<Button>().Any(b => Avalonia.Automation.AutomationProperties.GetAutomationId(b) == "op_reset_soft"));
 		await Run(w, "op_reset_soft");
 		Assert.Equal("b.txt: b", Harness.Git(folder, "log", "-1", "--format=%s"));
 		Assert.Contains("D  a.txt", Harness.Git(folder, "status", "--short"));
 
 		await Pick(w, "first");
-		await Harness.Until(() => Texts(w).Contains("нет - это первый коммит"));
 		Harness.Press(w, "op_reset_hard");
-		await Assert.ThrowsAsync<InvalidOperationException>(() => Harness.Answer(true, "reset"));
-		await Harness.Idle(w);
+		// TextChanged приходит позже присвоения: слово вписывается здесь, а отвечает Harness
+		await Harness.Until(() => w.OwnedWindows.OfType<AskDialog>().Any());
+		var ask = w.OwnedWindows.OfType<AskDialog>().Single().GetLogicalDescendants().ToList();
+		var (word, yes) = (ask.OfType<TextBox>().Single(b => b.Name == "AskTyped"), ask.OfType<Button>().Single(b => b.Name == "AskYes"));
+		word.Text = "reset";
+		await Task.Delay(200);
+		Assert.False(yes.IsEnabled);
 		Assert.NotEqual(first, Harness.Git(folder, "rev-parse", "HEAD"));
-		Harness.Press(w, "op_reset_hard");
-		await Harness.Answer(true, "RESET");
+		word.Text = "RESET";
+		await Harness.Until(() => yes.IsEnabled);
+		await Harness.Answer(true);
 		await Harness.Idle(w);
 		Assert.Equal(first, Harness.Git(folder, "rev-parse", "HEAD"));
 		Assert.Equal("", Harness.Git(folder, "status", "--short"));
@@ -340,8 +345,8 @@ public class HistoryTests
 		foreach (var log in new[] { Git.ParseLog(text), (List<GitCommit>)own.Invoke(null, [text])! })
 		{
 			Assert.Equal(2, log.Count);
-			Assert.Equal(("h1", new[] { "p1", "p2" }, "HEAD -> main, tag: v1", "Ann", "a@x", "merge, a | b"),
-				(log[0].Hash, log[0].Parents, log[0].Refs, log[0].Author, log[0].Mail, log[0].Subject));
+			Assert.Equal(("h1", "p1|p2", "HEAD -> main, tag: v1", "Ann", "a@x", "merge, a | b"),
+				(log[0].Hash, string.Join("|", log[0].Parents), log[0].Refs, log[0].Author, log[0].Mail, log[0].Subject));
 			Assert.Equal(DateTimeOffset.FromUnixTimeSeconds(60).LocalDateTime, log[0].When);
 			Assert.Equal((0, "", DateTimeOffset.FromUnixTimeSeconds(0).LocalDateTime), (log[1].Parents.Length, log[1].Refs, log[1].When));
 		}

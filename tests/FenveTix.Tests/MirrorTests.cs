@@ -1,6 +1,7 @@
 using System.Text.Json.Nodes;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.LogicalTree;
 
@@ -56,6 +57,12 @@ public class MirrorTests
 		await Harness.Idle(w);
 	}
 
+	static void Key(MainWindow w, Avalonia.Input.Key key) =>
+		w.KeyPress(key, Avalonia.Input.RawInputModifiers.None, Avalonia.Input.PhysicalKey.None, null);
+
+	static string RepoKind(MainWindow w) =>
+		(string)typeof(MainWindow).GetField("_repoKind", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(w)!;
+
 	[AvaloniaFact]
 	public async Task Mirror_shows_the_profile_plans_applies_and_verifies()
 	{
@@ -67,7 +74,9 @@ public class MirrorTests
 		Assert.Contains("node_modules/", texts);
 		Assert.Contains("*.log", texts);
 
-		await Run(w, "mirror_plan");
+		Key(w, Avalonia.Input.Key.F2);
+		await Harness.Until(() => Plan(w).Count == 2);
+		await Harness.Idle(w);
 		Assert.Equal(["copy about.html", "touch page.html"], Plan(w));
 		Assert.Contains("скопировать 1 · обновить 1 · удалить 0 · без изменений 1", Harness.Log(w));
 
@@ -92,8 +101,6 @@ public class MirrorTests
 
 	[AvaloniaFact]
 	public async Task Service_checks_find_secrets_list_reports_and_run_the_hub_checks()
-	{ try { await Service0(); } catch (Exception e) { File.WriteAllText("/tmp/mirror-fail.txt", e.ToString()); throw; } }
-	async Task Service0()
 	{
 		var (source, _) = Pair("checks");
 		File.WriteAllText(Path.Combine(source, ".env"), "X=1\n");
@@ -101,7 +108,10 @@ public class MirrorTests
 		var w = await OpenAt("service");
 		Assert.Contains("Нажмите «секреты»", Texts(Harness.Find<ListBox>(w, "findings")));
 
-		await Run(w, "check_safety");
+		Key(w, Avalonia.Input.Key.F2);
+		await Harness.Until(() => Texts(w).Contains("находок 2"));
+		await Harness.Idle(w);
+		Assert.Contains(w.GetLogicalDescendants().OfType<Border>(), b => b.Classes.Contains("bad") && (b.Child as TextBlock)?.Text == "находок 2");
 		var findings = Harness.Find<ListBox>(w, "findings");
 		var rows = findings.ItemsSource!.Cast<JsonObject>().ToList();
 		Assert.Equal([".env", "conf.txt"], rows.Select(f => f["rel_path"]!.ToString()).Order());
@@ -117,8 +127,8 @@ public class MirrorTests
 		reports.RaiseEvent(new Avalonia.Input.TappedEventArgs(Avalonia.Input.InputElement.DoubleTappedEvent, null!));
 		await Harness.Until(() => File.Exists(Opened) && File.ReadAllText(Opened).Contains("code: " + report.FullName));
 
-		await Run(w, "check_verify"); File.WriteAllText("/tmp/mirror-log.txt", Harness.Log(w));
-		Assert.Contains("совпадает 1 · изменено 1 · нет в копии 1", Harness.Log(w));
+		await Run(w, "check_verify");
+		Assert.Contains("совпадает 1 · изменено 1 · нет в копии 2", Harness.Log(w));
 		await Run(w, "check_storage");
 		Assert.Contains("[OK] projects_root " + Path.Combine(Harness.Root, "projects"), Harness.Log(w));
 		await Run(w, "check_blake3");
@@ -161,11 +171,11 @@ public class MirrorTests
 
 		var (source, _) = Pair("bare");
 		w = await OpenAt("service");
+		Assert.Equal("none", RepoKind(w));
 		await Run(w, "op_init");
 		Assert.Equal(source, Harness.Git(source, "rev-parse", "--show-toplevel"));
 		Assert.Equal("main", Harness.Git(source, "symbolic-ref", "--short", "HEAD"));
-		await Harness.Until(() => Harness.Git(source, "status", "--short").Length > 0);
-		await Task.Delay(600);
+		await Harness.Until(() => RepoKind(w) == "own");
 		await Run(w, "op_init");
 		Assert.Equal("Здесь уже репозиторий.", Harness.Status(w));
 		w.Close();

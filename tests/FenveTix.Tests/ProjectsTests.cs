@@ -330,10 +330,12 @@ public class ProjectsTests
 	}
 
 	/// <summary>Отмечает в боковой колонке ровно эти проекты.</summary>
-	static void MarkOnly(Window w, params string[] ids)
+	static async Task MarkOnly(Window w, params string[] ids)
 	{
 		Click(ByText<ToggleButton>(w, "CLEAR"));
-		foreach (var item in Harness.Find<ListBox>(w, "side_projects").GetVisualDescendants().OfType<ListBoxItem>())
+		var side = Harness.Find<ListBox>(w, "side_projects");
+		await Harness.Until(() => side.GetVisualDescendants().OfType<ListBoxItem>().Count(i => i.DataContext != null) == Items(w, "side_projects").Count);
+		foreach (var item in side.GetVisualDescendants().OfType<ListBoxItem>())
 			if (ids.Contains(Field<string>(item.DataContext!, "Id")))
 				item.GetVisualDescendants().OfType<CheckBox>().First().IsChecked = true;
 	}
@@ -354,7 +356,7 @@ public class ProjectsTests
 		Harness.Door("projects", "active", "a-done");
 		var w = await OpenProjects(1700);
 		await Harness.Until(() => Harness.Find<ListBox>(w, "side_projects").GetVisualDescendants().OfType<CheckBox>().Count() == 6);
-		MarkOnly(w, "a-done", "b-nomirror", "c-secret", "d-nosource", "e-clean", "f-bin");
+		await MarkOnly(w, "a-done", "b-nomirror", "c-secret", "d-nosource", "e-clean", "f-bin");
 		Harness.Find<TextBox>(w, "marked_subject").Text = "checkpoint one";
 		Harness.Press(w, "marked_commit");
 		try { await Harness.Until(() => Harness.Log(w).Contains("Коммит отмеченных: сделано"), 90000); } catch { File.AppendAllText("/tmp/projects-fail.log", "LOG:\n" + Harness.Log(w) + "\nSTATUS " + Harness.Status(w)); throw; }//DEBUG
@@ -370,7 +372,7 @@ public class ProjectsTests
 		Assert.Equal("first", Harness.Git(bin, "log", "-1", "--format=%s"));
 
 		await Harness.Idle(w);
-		MarkOnly(w, "a-done", "e-clean");
+		await MarkOnly(w, "a-done", "e-clean");
 		File.WriteAllText(Path.Combine(done, "..", "source", "more.txt"), "more\n");
 		Harness.Press(w, "marked_commit");
 		Harness.Press(w, "stop");

@@ -13,7 +13,6 @@ namespace FenveTix.Tests;
 
 public class SyncTests
 {
-	static SyncTests() => AppDomain.CurrentDomain.FirstChanceException += (_, e) => { if (e.Exception.GetType().Name.Contains("Exception") && e.Exception.GetType().Namespace!.StartsWith("Xunit")) File.AppendAllText("/tmp/sync-fail.log", e.Exception.Message + "\n" + e.Exception.StackTrace + "\n----\n"); };//DEBUG
 	/// <summary>A bare repository on this machine that serves as the remote.</summary>
 	static string Bare()
 	{

@@ -133,6 +133,10 @@ public class TerminalTests
 		Assert.Equal(head, Harness.Git(repo, "rev-parse", "HEAD"));
 		Assert.DoesNotContain("$ git reset", Harness.Log(w));
 		Send(w, "git", "reset --hard HEAD~1");
+		await Task.Delay(500);
+		var asked = (System.Collections.IList)typeof(Harness).GetField("Asked", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.GetValue(null)!;
+		Console.WriteLine("DEBUG asked " + asked.Count + " " + string.Join(",", asked.Cast<Window>().Select(d => d.IsVisible + "/" + d.GetHashCode())));
+		foreach (var d in asked.Cast<Window>()) { var tb = d.GetLogicalDescendants().OfType<TextBox>().First(b => b.Name == "AskTyped"); Console.WriteLine("DEBUG box '" + tb.Text + "' ph " + tb.PlaceholderText + " " + string.Join("|", d.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text))); tb.Text = "RESET"; await Task.Delay(100); Console.WriteLine("DEBUG yes " + d.GetLogicalDescendants().OfType<Button>().First(b => b.Name == "AskYes").IsEnabled); }
 		await Harness.Answer(true, "RESET");
 		await Harness.Idle(w);
 		Assert.NotEqual(head, Harness.Git(repo, "rev-parse", "HEAD"));

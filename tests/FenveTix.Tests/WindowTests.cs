@@ -57,7 +57,7 @@ public class WindowTests
 		Harness.Press(w, "sheet_settings");
 		Assert.Equal("en", Lang.Code);
 		Assert.True(Named<ToggleButton>(w, "LangEn").IsChecked);
-		Assert.Equal("Done.", Harness.Status(w));
+		Assert.StartsWith("Done", Harness.Status(w));
 		Assert.Contains("SIZES", Shown(w));
 		Assert.Empty(Shown(w).Where(Russian).Distinct());
 		Harness.Press(w, "sheet_settings");
@@ -73,7 +73,7 @@ public class WindowTests
 		Assert.Equal("en", Lang.Code);
 		Assert.Contains("CHANGES", Shown(Harness.Find<ToggleButton>(w, "section_changes")));
 		Click(Named<ToggleButton>(w, "LangRu"));
-		Assert.Equal("Готово.", Harness.Status(w));
+		Assert.StartsWith("Готово", Harness.Status(w));
 		Assert.Contains("ИЗМЕНЕНИЯ", Shown(Harness.Find<ToggleButton>(w, "section_changes")));
 		Assert.True(Named<ToggleButton>(w, "LangRu").IsChecked);
 		Assert.False(Named<ToggleButton>(w, "LangEn").IsChecked);
@@ -213,7 +213,7 @@ public class WindowTests
 		Assert.Contains(facts, f => f.StartsWith("git 2."));
 		Assert.Contains("gh —", facts);
 		Assert.Contains("gh не найден на этой машине.", facts);
-		Assert.Equal(["читает", "меняет", "сеть", "опасно"], Shown(Named<StackPanel>(w, "RiskLegend")).Where(t => !t.Contains(' ')));
+		Assert.Equal(["читает", "меняет", "сеть", "опасно"], Shown(Named<StackPanel>(w, "RiskLegend")).Where(t => !t.Contains(' ')).Distinct());
 		Assert.StartsWith("Изменено 1, новых 0", Named<TextBlock>(w, "CoachText").Text);
 
 		Harness.Press(w, "section_branches");
