@@ -96,7 +96,11 @@ public static class Harness
 		await Until(() => Asked.Count > 0);
 		var dialog = Asked[0];
 		Asked.RemoveAt(0);
-		if (typed.Length > 0) dialog.GetLogicalDescendants().OfType<TextBox>().First(b => b.Name == "AskTyped").Text = typed;
+		if (typed.Length > 0)
+		{
+			dialog.GetLogicalDescendants().OfType<TextBox>().First(b => b.Name == "AskTyped").Text = typed;
+			await Task.Delay(100); // TextChanged comes a moment later
+		}
 		var button = dialog.GetLogicalDescendants().OfType<Button>().First(b => b.Name == (yes ? "AskYes" : "AskCancel"));
 		if (!button.IsEnabled) { dialog.Close(false); throw new InvalidOperationException("ДА is disabled"); }
 		button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));

@@ -14,11 +14,7 @@ public class ProjectsTests
 {
 	static readonly List<MenuItem> Menu = [];
 
-	static ProjectsTests()
-	{
-		Control.LoadedEvent.AddClassHandler<MenuItem>((item, _) => Menu.Add(item));
-		AppDomain.CurrentDomain.FirstChanceException += (_, e) => { if (e.Exception.GetType().Namespace!.StartsWith("Xunit") || e.Exception is TimeoutException || e.Exception is InvalidOperationException) File.AppendAllText("/tmp/projects-fail.log", e.Exception.Message + "\n" + e.Exception.StackTrace + "\n----\n"); };//DEBUG
-	}
+	static ProjectsTests() => Control.LoadedEvent.AddClassHandler<MenuItem>((item, _) => Menu.Add(item));
 
 	static string Registry => Path.Combine(Harness.Root, "projects", "hub_projects.json");
 
@@ -84,8 +80,6 @@ public class ProjectsTests
 		Items(w, list).First(o => Field<object>(o, field)?.ToString() == value);
 
 	static List<string> Names(Window w) => Items(w, "folders").Select(o => Field<string>(o, "Name")).ToList();
-
-	static string Current(Window w) => Field<object>(w, "_project") is { } p ? Field<string>(p, "Id") : "";
 
 	static void Click(Control c) => c.RaiseEvent(new RoutedEventArgs(c is MenuItem ? MenuItem.ClickEvent : Button.ClickEvent));
 
@@ -168,7 +162,7 @@ public class ProjectsTests
 	public async Task Record_shows_saves_removes_and_a_double_click_opens_the_project()
 	{
 		Fresh();
-		var a = Harness.Project("rec-a");
+		Harness.Project("rec-a");
 		var b = Harness.Project("rec-b");
 		Harness.Door("projects", "active", "rec-a");
 		var w = await OpenProjects();
@@ -194,7 +188,7 @@ public class ProjectsTests
 		projects.SelectedItem = Item(w, "projects", "Id", "rec-a");
 		projects.RaiseEvent(new TappedEventArgs(InputElement.DoubleTappedEvent, null!));
 		await Harness.Until(() => Harness.Find<ToggleButton>(w, "section_changes").IsChecked == true);
-		Assert.Equal("rec-a", Current(w));
+		Assert.Equal("rec-a", Field<string>(Field<object>(w, "_project"), "Id"));
 		w.Close();
 	}
 
@@ -359,7 +353,7 @@ public class ProjectsTests
 		await MarkOnly(w, "a-done", "b-nomirror", "c-secret", "d-nosource", "e-clean", "f-bin");
 		Harness.Find<TextBox>(w, "marked_subject").Text = "checkpoint one";
 		Harness.Press(w, "marked_commit");
-		try { await Harness.Until(() => Harness.Log(w).Contains("Коммит отмеченных: сделано"), 90000); } catch { File.AppendAllText("/tmp/projects-fail.log", "LOG:\n" + Harness.Log(w) + "\nSTATUS " + Harness.Status(w)); throw; }//DEBUG
+		await Harness.Until(() => Harness.Log(w).Contains("Коммит отмеченных: сделано"), 90000);
 		var log = Harness.Log(w);
 		Assert.Contains("Коммит отмеченных: сделано 1, без изменений 1, остановлено 4.", log);
 		Assert.Equal("checkpoint one", Harness.Git(done, "log", "-1", "--format=%s"));
