@@ -282,7 +282,7 @@ public partial class MainWindow : Window
                 Avalonia.Controls.Primitives.ToggleButton item = new() { Classes = { "switch" }, Content = Lang.T(label), IsChecked = current, Margin = new Thickness(0, 0, 3, 0) };
                 if (Canon.Find(id) is CanonEntry def)
                 {
-                    ToolTip.SetTip(item, def.Tip(Canon.Show(def.Argv(new Dictionary<string, object?> { ["path"] = row.Path }))));
+                    ToolTip.SetTip(item, Lang.T(def.Tip(Canon.Show(def.Argv(new Dictionary<string, object?> { ["path"] = row.Path })))));
                 }
                 // Switching mode is remembered, the list is redrawn and the diff is rebuilt for
                 // the row then selected; the row is looked up again because ShowFiles rebuilds
@@ -307,7 +307,7 @@ public partial class MainWindow : Window
         // Кнопки файла: авторство строк, история, открыть в VS Code.
         StackPanel tools = new() { Orientation = Orientation.Horizontal, Margin = new Thickness(6, 0, 0, 0) };
         Button blame = new() { Classes = { "tool" }, Content = Sign("scan-search") };
-        ToolTip.SetTip(blame, Canon.Get("blame").Tip());
+        ToolTip.SetTip(blame, Lang.T(Canon.Get("blame").Tip()));
         blame.Click += (_, _) => RunCanon("blame", new() { ["path"] = row.Path });
         Button hist = new() { Classes = { "tool" }, Content = Sign("history") };
         ToolTip.SetTip(hist, Lang.T("История этого файла: какие коммиты его меняли - раздел ИСТОРИЯ."));

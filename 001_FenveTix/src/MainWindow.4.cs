@@ -167,7 +167,7 @@ public partial class MainWindow
     {
         if (_version == null || ActiveRoot(true) is not { } root) return;
         HubAnswer answer = await Hub.Ask(["next-version", "--repo", root,
-            "--series", _settings.VersionSeries.Length > 0 ? _settings.VersionSeries : "projection",
+            "--series", _settings.VersionSeries.Length > 0 ? _settings.VersionSeries : "checkpoint",
             "--bump", _settings.VersionBump]);
         // The version field can be gone by the time the answer arrives, so it is checked again. A
         // failed answer leaves the typed version as it is.

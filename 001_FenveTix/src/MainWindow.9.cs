@@ -268,7 +268,7 @@ public partial class MainWindow
         else drift.Children.Add(Cell("—", null, true));
         // Единственное действие строки - fetch с этого remote
         var get = new Button { Classes = { "tool" }, Content = Sign("cloud-download") };
-        ToolTip.SetTip(get, Canon.Get("fetch_remote").Tip(Canon.Show(Canon.Get("fetch_remote").Argv(new() { ["remote"] = row.Name }))));
+        ToolTip.SetTip(get, Lang.T(Canon.Get("fetch_remote").Tip(Canon.Show(Canon.Get("fetch_remote").Argv(new() { ["remote"] = row.Name })))));
         get.Click += (_, _) => RunCanon("fetch_remote", new() { ["remote"] = row.Name });
         // The button is registered in _starters together with other run buttons.
         _starters.Add(get);

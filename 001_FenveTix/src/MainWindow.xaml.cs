@@ -74,7 +74,7 @@ public partial class MainWindow : Window
             },
         };
         CanonEntry entry = Canon.Find(canonId);
-        if (entry != null) ToolTip.SetTip(caption, entry.Tip());
+        if (entry != null) ToolTip.SetTip(caption, Lang.T(entry.Tip()));
         return caption;
     }
 

@@ -177,9 +177,11 @@ public class ProjectsTests
 		Harness.Press(w, "record_save");
 		await Harness.Until(() => Stored()["rec-b"]["default_branch"]?.ToString() == "dev");
 		Assert.Equal("docs-b", Stored()["rec-b"]["docs_path"]!.ToString());
-		await Harness.Until(() => Harness.Log(w).Contains("[OK] запись сохранена"));
-
+		await Harness.Until(() => Harness.Log(w).Contains("[OK] запись сохранена") && Field<string>(Item(w, "projects", "Id", "rec-b"), "Docs") == docs);
+		await Harness.Idle(w);
+		await Task.Delay(300);
 		projects.SelectedItem = Item(w, "projects", "Id", "rec-b");
+		Assert.Equal(b, Field<TextBox>(w, "_recSource").Text);
 		Harness.Press(w, "record_remove");
 		await Harness.Answer(true);
 		await Harness.Until(() => !Stored().ContainsKey("rec-b") && Items(w, "projects").Count == 1);

@@ -26,6 +26,15 @@ public class TerminalTests
 	static void Key(Window w, Key key) => Harness.Find<TextBox>(w, "command_box")
 		.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = key });
 
+	/// <summary>Types the word into the open question and answers yes once ДА has come alive.</summary>
+	static async Task AnswerTyped(Window w, string word)
+	{
+		await Harness.Until(() => w.OwnedWindows.Count > 0);
+		w.OwnedWindows[^1].GetLogicalDescendants().OfType<TextBox>().First(b => b.Name == "AskTyped").Text = word;
+		await Task.Delay(100);
+		await Harness.Answer(true);
+	}
+
 	static IEnumerable<Run> Runs(Window w) => w.FindControl<StackPanel>("LogPages")!.Children.OfType<LogPage>()
 		.SelectMany(p => p.Inlines?.OfType<Run>() ?? []);
 
@@ -133,11 +142,7 @@ public class TerminalTests
 		Assert.Equal(head, Harness.Git(repo, "rev-parse", "HEAD"));
 		Assert.DoesNotContain("$ git reset", Harness.Log(w));
 		Send(w, "git", "reset --hard HEAD~1");
-		await Task.Delay(500);
-		var asked = (System.Collections.IList)typeof(Harness).GetField("Asked", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.GetValue(null)!;
-		Console.WriteLine("DEBUG asked " + asked.Count + " " + string.Join(",", asked.Cast<Window>().Select(d => d.IsVisible + "/" + d.GetHashCode())));
-		foreach (var d in asked.Cast<Window>()) { var tb = d.GetLogicalDescendants().OfType<TextBox>().First(b => b.Name == "AskTyped"); Console.WriteLine("DEBUG box '" + tb.Text + "' ph " + tb.PlaceholderText + " " + string.Join("|", d.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text))); tb.Text = "RESET"; await Task.Delay(100); Console.WriteLine("DEBUG yes " + d.GetLogicalDescendants().OfType<Button>().First(b => b.Name == "AskYes").IsEnabled); }
-		await Harness.Answer(true, "RESET");
+		await AnswerTyped(w, "RESET");
 		await Harness.Idle(w);
 		Assert.NotEqual(head, Harness.Git(repo, "rev-parse", "HEAD"));
 		Send(w, "git", "   ");

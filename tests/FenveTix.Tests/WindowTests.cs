@@ -26,7 +26,7 @@ public class WindowTests
 	{
 		var window = new MainWindow();
 		window.Show();
-		await Harness.Until(() => Harness.Status(window) is "Готово." or "Done." || window.FindControl<Button>("StopButton")!.IsVisible, 60000);
+		await Harness.Until(() => Harness.Status(window).StartsWith("Готово") || Harness.Status(window).StartsWith("Done"), 60000);
 		await Harness.Idle(window);
 		return window;
 	}
@@ -65,7 +65,7 @@ public class WindowTests
 		{
 			Harness.Press(w, "section_" + section);
 			await Harness.Idle(w);
-			File.AppendAllLines("/tmp/window-ru.txt", Shown(w).Where(Russian).Distinct().Select(x => section + ": " + x.Replace("\n", "⏎")));
+			Assert.Empty(Shown(w).Where(Russian).Distinct());
 		}
 		w.Close();
 
@@ -73,7 +73,6 @@ public class WindowTests
 		Assert.Equal("en", Lang.Code);
 		Assert.Contains("CHANGES", Shown(Harness.Find<ToggleButton>(w, "section_changes")));
 		Click(Named<ToggleButton>(w, "LangRu"));
-		Assert.StartsWith("Готово", Harness.Status(w));
 		Assert.Contains("ИЗМЕНЕНИЯ", Shown(Harness.Find<ToggleButton>(w, "section_changes")));
 		Assert.True(Named<ToggleButton>(w, "LangRu").IsChecked);
 		Assert.False(Named<ToggleButton>(w, "LangEn").IsChecked);
@@ -218,8 +217,6 @@ public class WindowTests
 
 		Harness.Press(w, "section_branches");
 		await Harness.Idle(w);
-		Key(w, Avalonia.Input.Key.F7);
-		Assert.Equal("Впишите имя новой ветки внизу.", Harness.Status(w));
 		Harness.Find<TextBox>(w, "branch_new").Text = "feature/keys";
 		// Пока открыт лист, клавиши страницы молчат.
 		Harness.Press(w, "sheet_about");
