@@ -200,8 +200,9 @@ public class ChangesTests
 		await Harness.Until(() => FileRows(w).Any(r => r.Path == "debug.log" && r.Out));
 		Mask(w, "Отметить все новые");
 		Key(w, Avalonia.Input.Key.F5);
-		var asked = Harness.Answer(true);
-		await asked;
+		await Harness.Until(() => w.OwnedWindows.OfType<AskDialog>().Any());
+		Assert.Contains(Texts(w.OwnedWindows.OfType<AskDialog>().First()), t => t.Contains("debug.log  (exclude *.log)") && t.Contains("Взять остальные (1)?"));
+		await Harness.Answer(true);
 		await Refreshed(w, () => Harness.Git(repo, "diff", "--cached", "--name-only") == "notes.md");
 		Assert.Contains("?? debug.log", Harness.Git(repo, "status", "--short"));
 
@@ -284,6 +285,87 @@ public class ChangesTests
 		await Next("Всё закоммичено и отправлено.");
 		Harness.Git(repo, "commit", "-q", "--allow-empty", "-m", "ahead");
 		await Next("Ветка впереди сервера на 1");
+		w.Close();
+	}
+
+	// ===== правила =====
+
+	[Fact]
+	public void Status_parser_reads_renames_conflicts_untracked_and_no_commits()
+	{
+		var s = Git.ParseStatus(string.Join("\0", "# branch.oid 1234567890abcdef", "# branch.head main", "# branch.upstream origin/main",
+			"# branch.ab +2 -1", "1 .M N... 100644 100644 100644 aaa bbb readme.txt",
+			"2 R. N... 100644 100644 100644 aaa bbb R100 new name.txt", "old name.txt",
+			"u UU N... 100644 100644 100644 100644 h1 h2 h3 c.txt", "? dir/a b.txt", ""));
+		Assert.Equal(("main", "origin/main", 2, 1, false), (s.Branch, s.Upstream, s.Ahead, s.Behind, s.NoCommits));
+		Assert.Equal(["readme.txt", "new name.txt", "c.txt", "dir/a b.txt"], s.Files.Select(f => f.Path));
+		Assert.Equal("MRU?", new string(s.Files.Select(f => f.Letter).ToArray()));
+		Assert.Equal((1, 1, 1, 1), (s.StagedCount, s.ChangedCount, s.ConflictCount, s.NewCount));
+		Assert.True(s.Files[1].Staged && !s.Files[1].Unstaged && s.Files[2].Unstaged && !s.Files[2].Staged);
+
+		var empty = Git.ParseStatus("# branch.oid (initial)\0# branch.head main\0A  x\01 A. N... 000000 100644 100644 000 ccc x\0");
+		Assert.True(empty.NoCommits && empty.Upstream == "" && empty.StagedCount == 1);
+		var detached = Git.ParseStatus("# branch.oid abc\0# branch.head (detached)\0");
+		Assert.True(detached.Detached && detached.Branch == "" && !detached.NoCommits);
+	}
+
+	[AvaloniaFact]
+	public async Task Commit_message_and_tag_name_rules()
+	{
+		Harness.Project();
+		var w = await Harness.Open();
+		await Harness.Until(() => Harness.Find<TextBox>(w, "version_value").Text is { Length: > 0 });
+		w.GetVisualDescendants().OfType<CheckBox>().First(c => c.Content as string == "поставить тег").IsChecked = true;
+		foreach (var (scope, series, version, shown) in new[]
+		{
+			("ui", "My Proj", "0.2.0", "docs(ui): My Proj 0.2.0 - тема   🏷 my-proj-v0.2.0"),
+			("", "Web", "", "docs: тема   🏷 web-v"),
+			("", "", "v1.0.0", "docs: v1.0.0 - тема   🏷 checkpoint-v1.0.0"),
+			(" ", "--Ab  C__", "v2", "docs: --Ab  C__ v2 - тема   🏷 ab-c-v2"),
+		})
+		{
+			await Type(w, "commit_scope", scope);
+			await Type(w, "version_series", series);
+			await Type(w, "version_value", version);
+			await Type(w, "commit_subject", " тема ");
+			Assert.Contains(shown, Texts(w));
+		}
+		w.Close();
+	}
+
+	[AvaloniaFact]
+	public async Task Picked_marks_win_over_selection_group_and_headers_are_kept_out()
+	{
+		var repo = Harness.Project();
+		Write(repo, "readme.txt", "second\n");
+		Write(repo, "notes.md", "n\n");
+		Write(repo, "staged.txt", "s\n");
+		Write(repo, "other.txt", "o\n");
+		Harness.Git(repo, "add", "staged.txt", "other.txt");
+		var w = await Harness.Open();
+		await Harness.Until(() => FileRows(w).Count == 4);
+		Select(w, "notes.md");
+		Key(Files(w), Avalonia.Input.Key.Space);
+		Select(w, "readme.txt");
+		Key(w, Avalonia.Input.Key.F5);
+		await Refreshed(w, () => FileRows(w).Any(r => r.Path == "notes.md" && r.Group == "staged"));
+		Assert.Equal("M readme.txt", Harness.Git(repo, "status", "--short", "readme.txt"));
+
+		Files(w).SelectedItem = Files(w).ItemsSource!.Cast<object>().First(o => Field<string>(o, "Head").StartsWith("В ИНДЕКСЕ"));
+		Harness.Press(w, "op_unstage");
+		Assert.Equal("Выберите или отметьте файлы из группы В ИНДЕКСЕ.", Harness.Status(w));
+		Select(w, "readme.txt");
+		Harness.Press(w, "op_unstage");
+		Assert.Equal("Выберите или отметьте файлы из группы В ИНДЕКСЕ.", Harness.Status(w));
+
+		Select(w, "staged.txt");
+		Key(Files(w), Avalonia.Input.Key.Space);
+		w.GetVisualDescendants().OfType<CheckBox>().First(c => c.Content as string == "только отмеченные").IsChecked = true;
+		await Type(w, "commit_subject", "часть");
+		Harness.Press(w, "op_commit");
+		await Refreshed(w, () => Harness.Git(repo, "log", "-1", "--format=%s").EndsWith("часть"));
+		Assert.Equal("staged.txt", Harness.Git(repo, "show", "--format=", "--name-only", "HEAD"));
+		Assert.Equal(["notes.md", "other.txt"], Harness.Git(repo, "diff", "--cached", "--name-only").Split('\n'));
 		w.Close();
 	}
 }

@@ -62,7 +62,7 @@ public static class Harness
 		File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "window_settings.json"), $"{{\"Lang\":\"{lang}\"}}");
 		var window = new MainWindow { Width = 1500, Height = 900 };
 		window.Show();
-		await Until(() => Status(window) is "Готово." or "Done." || Running(window) != "", 60000);
+		await Until(() => Status(window).StartsWith("Готово") || Status(window).StartsWith("Done") || Running(window) != "", 60000);
 		await Idle(window);
 		return window;
 	}

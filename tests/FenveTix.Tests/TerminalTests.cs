@@ -234,6 +234,27 @@ public class TerminalTests
 		Assert.False(File.Exists(Path.Combine(repo, "late.txt")));
 	}
 
+	[Fact]
+	public void Ps_host_alone_runs_a_command_and_without_arguments_is_a_prompt()
+	{
+		string Run(string input, params string[] args)
+		{
+			var start = new System.Diagnostics.ProcessStartInfo(Paths.Ps) { RedirectStandardOutput = true, RedirectStandardInput = true, WorkingDirectory = Harness.Root };
+			foreach (var a in args) start.ArgumentList.Add(a);
+			using var p = System.Diagnostics.Process.Start(start)!;
+			p.StandardInput.Write(input);
+			p.StandardInput.Close();
+			var output = p.StandardOutput.ReadToEnd();
+			Assert.True(p.WaitForExit(60000));
+			return output;
+		}
+		Assert.NotEqual("", Paths.Ps);
+		Assert.Equal("4", Run("", "-NoLogo", "-NoProfile", "-Command", "2+2").Trim());
+		var prompt = Run("6*7\nexit\n", "-NoLogo", "-NoProfile");
+		Assert.Contains("PS " + Harness.Root + ">", prompt);
+		Assert.Contains("42", prompt);
+	}
+
 	[AvaloniaFact]
 	public async Task A_failed_step_drops_the_rest_of_its_chain()
 	{

@@ -50,7 +50,7 @@ public class WindowTests
 
 	[AvaloniaFact]
 	public async Task Language_switch_turns_the_whole_window_english_and_back_and_survives_restart()
-	{ try {
+	{
 		Harness.Project();
 		var w = await Harness.Open();
 		Click(Named<ToggleButton>(w, "LangEn"));
@@ -77,7 +77,6 @@ public class WindowTests
 		Assert.True(Named<ToggleButton>(w, "LangRu").IsChecked);
 		Assert.False(Named<ToggleButton>(w, "LangEn").IsChecked);
 		w.Close();
-	} catch (Exception e) { File.AppendAllText("/tmp/window-fail.txt", "Language_switch_turns_the_whole_window_english_and_back_and_survives_restart: "+e+"\n\n"); throw; }
 	}
 
 	[AvaloniaFact]
@@ -170,7 +169,7 @@ public class WindowTests
 
 	[AvaloniaFact]
 	public async Task Layer_chips_switch_the_folder_and_the_openers_get_it()
-	{ try {
+	{
 		var source = Harness.Project("layers");
 		var mirror = source + "-mirror";
 		Harness.Git(Path.GetDirectoryName(source)!, "clone", "-q", source, mirror);
@@ -197,12 +196,11 @@ public class WindowTests
 		await Harness.Until(() => Named<TextBlock>(w, "LayerPath").Text == source);
 		await Harness.Idle(w);
 		w.Close();
-	} catch (Exception e) { File.AppendAllText("/tmp/window-fail.txt", "Layer_chips_switch_the_folder_and_the_openers_get_it: "+e+"\n\n"); throw; }
 	}
 
 	[AvaloniaFact]
 	public async Task Tools_legend_coach_and_page_keys()
-	{ try {
+	{
 		var repo = Harness.Project();
 		File.WriteAllText(Path.Combine(repo, "readme.txt"), "changed\n");
 		var w = await Harness.Open();
@@ -228,7 +226,6 @@ public class WindowTests
 		await Harness.Idle(w);
 		Assert.Equal("feature/keys", Harness.Git(repo, "branch", "--show-current"));
 		w.Close();
-	} catch (Exception e) { File.AppendAllText("/tmp/window-fail.txt", "Tools_legend_coach_and_page_keys: "+e+"\n\n"); throw; }
 	}
 
 	[AvaloniaFact]
