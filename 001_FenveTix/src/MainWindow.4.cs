@@ -165,7 +165,9 @@ public partial class MainWindow
     /// <summary>Предложить следующий номер версии по тегам серии.</summary>
     private async Task NextVersion()
     {
-        if (_version == null || ActiveRoot(true) is not { } root) return;
+        // Страница строится до первого чтения состояния (_repoKind ещё не известен): берётся сама
+        // папка слоя, не-репозиторию хаб откажет.
+        if (_version == null || LayerFolder() is not { Length: > 0 } root) return;
         HubAnswer answer = await Hub.Ask(["next-version", "--repo", root,
             "--series", _settings.VersionSeries.Length > 0 ? _settings.VersionSeries : "checkpoint",
             "--bump", _settings.VersionBump]);

@@ -201,7 +201,9 @@ public class ChangesTests
 		Mask(w, "Отметить все новые");
 		Key(w, Avalonia.Input.Key.F5);
 		await Harness.Until(() => w.OwnedWindows.OfType<AskDialog>().Any());
-		Assert.Contains(Texts(w.OwnedWindows.OfType<AskDialog>().First()), t => t.Contains("debug.log  (exclude *.log)") && t.Contains("Взять остальные (1)?"));
+		var question = Texts(w.OwnedWindows.OfType<AskDialog>().First()).ToList();
+		Assert.Contains("debug.log  (exclude *.log)", question);
+		Assert.Contains("Взять остальные (1)?", question);
 		await Harness.Answer(true);
 		await Refreshed(w, () => Harness.Git(repo, "diff", "--cached", "--name-only") == "notes.md");
 		Assert.Contains("?? debug.log", Harness.Git(repo, "status", "--short"));

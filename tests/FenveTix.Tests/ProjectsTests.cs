@@ -14,11 +14,7 @@ public class ProjectsTests
 {
 	static readonly List<MenuItem> Menu = [];
 
-	static ProjectsTests()
-	{
-		Control.LoadedEvent.AddClassHandler<MenuItem>((item, _) => Menu.Add(item));
-		AppDomain.CurrentDomain.FirstChanceException += (_, e) => { if (e.Exception.GetType().Namespace!.StartsWith("Xunit") || e.Exception is TimeoutException || e.Exception is InvalidOperationException || e.Exception is KeyNotFoundException) File.AppendAllText("/tmp/projects-fail.log", e.Exception.Message + "\n" + e.Exception.StackTrace + "\n----\n"); };//DEBUG
-	}
+	static ProjectsTests() => Control.LoadedEvent.AddClassHandler<MenuItem>((item, _) => Menu.Add(item));
 
 	static string Registry => Path.Combine(Harness.Root, "projects", "hub_projects.json");
 

@@ -239,7 +239,7 @@ public class TerminalTests
 	{
 		string Run(string input, params string[] args)
 		{
-			var start = new System.Diagnostics.ProcessStartInfo(Paths.Ps) { RedirectStandardOutput = true, RedirectStandardInput = true, WorkingDirectory = Harness.Root };
+			var start = new System.Diagnostics.ProcessStartInfo(Paths.Ps) { RedirectStandardOutput = true, RedirectStandardInput = true, WorkingDirectory = Harness.Repo };
 			foreach (var a in args) start.ArgumentList.Add(a);
 			using var p = System.Diagnostics.Process.Start(start)!;
 			p.StandardInput.Write(input);
@@ -251,7 +251,7 @@ public class TerminalTests
 		Assert.NotEqual("", Paths.Ps);
 		Assert.Equal("4", Run("", "-NoLogo", "-NoProfile", "-Command", "2+2").Trim());
 		var prompt = Run("6*7\nexit\n", "-NoLogo", "-NoProfile");
-		Assert.Contains("PS " + Harness.Root + ">", prompt);
+		Assert.Contains("PS " + Harness.Repo + ">", prompt);
 		Assert.Contains("42", prompt);
 	}
 
