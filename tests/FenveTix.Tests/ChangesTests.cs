@@ -25,12 +25,8 @@ public class ChangesTests
 
 	static List<Row> FileRows(MainWindow w) => Rows(w).Where(r => r.Head.Length == 0).ToList();
 
-	static void Select(MainWindow w, string path, string group = "")
-	{
-		var list = Files(w);
-		list.SelectedItem = list.ItemsSource!.Cast<object>().First(o => Field<string>(o, "Path") == path
-			&& Field<string>(o, "Head").Length == 0 && (group.Length == 0 || Field<string>(o, "Group") == group));
-	}
+	static void Select(MainWindow w, string path, string group = "") => Files(w).SelectedItem = Files(w).ItemsSource!.Cast<object>()
+		.First(o => Field<string>(o, "Path") == path && Field<string>(o, "Head").Length == 0 && (group.Length == 0 || Field<string>(o, "Group") == group));
 
 	static void Key(Control c, Key key, KeyModifiers mods = KeyModifiers.None) =>
 		c.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = key, KeyModifiers = mods });
@@ -40,15 +36,10 @@ public class ChangesTests
 
 	static string PanelStatus(MainWindow w) => Texts(w).First(t => t.StartsWith("изменений:") || t.StartsWith("нет репозитория"));
 
-	static string Coach(MainWindow w) => w.FindControl<TextBlock>("CoachText")?.Text
-		?? w.GetLogicalDescendants().OfType<TextBlock>().First(t => t.Name == "CoachText").Text ?? "";
+	static string Coach(MainWindow w) => w.FindControl<TextBlock>("CoachText")!.Text ?? "";
 
 	/// <summary>Вписывает текст в поле; TextChanged окно получает через диспетчер.</summary>
-	static async Task Type(MainWindow w, string id, string text)
-	{
-		Harness.Find<TextBox>(w, id).Text = text;
-		await Task.Delay(100);
-	}
+	static async Task Type(MainWindow w, string id, string text) { Harness.Find<TextBox>(w, id).Text = text; await Task.Delay(100); }
 
 	static void Mask(MainWindow w, string item) => Click(((MenuFlyout)w.GetVisualDescendants().OfType<Button>()
 		.First(b => (ToolTip.GetTip(b) as string ?? "").StartsWith("Отметить по выбору")).Flyout!).Items.OfType<MenuItem>().First(i => i.Header as string == item));
@@ -61,11 +52,10 @@ public class ChangesTests
 	static void Refresh(MainWindow w) => Click(w.GetVisualDescendants().OfType<Button>()
 		.First(b => ToolTip.GetTip(b) as string == "Перечитать состояние репозитория (без записи в терминал)."));
 
-	static async Task Refreshed(MainWindow w, Func<bool> done)
-	{
-		await Harness.Idle(w);
-		await Harness.Until(done);
-	}
+	static void Tick(MainWindow w, string content, bool on) =>
+		w.GetVisualDescendants().OfType<CheckBox>().First(c => c.Content as string == content).IsChecked = on;
+
+	static async Task Refreshed(MainWindow w, Func<bool> done) { await Harness.Idle(w); await Harness.Until(done); }
 
 	static void Write(string folder, string file, string text)
 	{
@@ -103,14 +93,10 @@ public class ChangesTests
 		Mixed();
 		var w = await Harness.Open();
 		await Harness.Until(() => FileRows(w).Count == 5);
-		var rows = Rows(w);
-		Assert.Contains(rows, r => r.Group == "conflict" && r.Path == "c.txt" && r.Letter == 'U');
-		Assert.Contains(rows, r => r.Group == "staged" && r.Path == "staged.txt" && r.Letter == 'A');
-		Assert.Contains(rows, r => r.Group == "changed" && r.Path == "readme.txt" && r.Letter == 'M');
-		Assert.Contains(rows, r => r.Group == "new" && r.Path == "docs/plan.md" && r.Letter == '?');
-		Assert.Contains(rows, r => r.Head.StartsWith("НОВЫЕ") && r.Head.EndsWith("· 2"));
-		var flow = string.Join("|", Texts(Harness.Find<ToggleButton>(w, "stage_all")).Concat(Texts(Harness.Find<ToggleButton>(w, "stage_work")))
-			.Concat(Texts(Harness.Find<ToggleButton>(w, "stage_index"))));
+		Assert.Superset(new HashSet<(string, string, char)> { ("conflict", "c.txt", 'U'), ("staged", "staged.txt", 'A'),
+			("changed", "readme.txt", 'M'), ("new", "docs/plan.md", '?') }, FileRows(w).Select(r => (r.Group, r.Path, r.Letter)).ToHashSet());
+		Assert.Contains(Rows(w), r => r.Head.StartsWith("НОВЫЕ") && r.Head.EndsWith("· 2"));
+		var flow = string.Join("|", new[] { "all", "work", "index" }.SelectMany(id => Texts(Harness.Find<ToggleButton>(w, "stage_" + id))));
 		Assert.Contains("1 - поправьте", flow);
 		Assert.Contains("изменено 1 · новых 2", flow);
 		Assert.Contains("файлов 1", flow);
@@ -238,7 +224,7 @@ public class ChangesTests
 		await Type(w, "version_series", "Web");
 		Toggle(w, "minor");
 		await Harness.Until(() => Harness.Find<TextBox>(w, "version_value").Text == "v0.4.0");
-		w.GetVisualDescendants().OfType<CheckBox>().First(c => c.Content as string == "поставить тег").IsChecked = true;
+		Tick(w, "поставить тег", true);
 
 		Key(w, Avalonia.Input.Key.Enter, KeyModifiers.Control);
 		Assert.Equal("Впишите тему коммита внизу.", Harness.Status(w));
@@ -252,8 +238,8 @@ public class ChangesTests
 		Assert.Equal(Harness.Git(repo, "rev-parse", "HEAD"), Harness.Git(repo, "rev-parse", "web-v0.4.0^{commit}"));
 		await Harness.Until(() => Harness.Find<TextBox>(w, "version_value").Text == "v0.5.0");
 
-		w.GetVisualDescendants().OfType<CheckBox>().First(c => c.Content as string == "поставить тег").IsChecked = false;
-		w.GetVisualDescendants().OfType<CheckBox>().First(c => c.Content as string == "исправить прошлый (--amend)").IsChecked = true;
+		Tick(w, "поставить тег", false);
+		Tick(w, "исправить прошлый (--amend)", true);
 		await Type(w, "commit_subject", "иначе");
 		Harness.Press(w, "op_commit");
 		await Harness.Answer(true);
@@ -317,7 +303,7 @@ public class ChangesTests
 		Harness.Project();
 		var w = await Harness.Open();
 		await Harness.Until(() => Harness.Find<TextBox>(w, "version_value").Text is { Length: > 0 });
-		w.GetVisualDescendants().OfType<CheckBox>().First(c => c.Content as string == "поставить тег").IsChecked = true;
+		Tick(w, "поставить тег", true);
 		foreach (var (scope, series, version, shown) in new[]
 		{
 			("ui", "My Proj", "0.2.0", "docs(ui): My Proj 0.2.0 - тема   🏷 my-proj-v0.2.0"),
@@ -362,7 +348,7 @@ public class ChangesTests
 
 		Select(w, "staged.txt");
 		Key(Files(w), Avalonia.Input.Key.Space);
-		w.GetVisualDescendants().OfType<CheckBox>().First(c => c.Content as string == "только отмеченные").IsChecked = true;
+		Tick(w, "только отмеченные", true);
 		await Type(w, "commit_subject", "часть");
 		Harness.Press(w, "op_commit");
 		await Refreshed(w, () => Harness.Git(repo, "log", "-1", "--format=%s").EndsWith("часть"));

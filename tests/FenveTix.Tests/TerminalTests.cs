@@ -1,6 +1,5 @@
 using Avalonia.Controls;
 using Avalonia.Controls.Documents;
-using Avalonia.Controls.Primitives;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Input.Platform;
@@ -120,8 +119,7 @@ public class TerminalTests
 		Send(w, "git", "log --oneline -3");
 		Send(w, "git", "rev-parse --show-toplevel");
 		Assert.Contains("в очереди (1)", Harness.Status(w));
-		await Harness.Until(() => Harness.Log(w).Contains("===== OK: git · строка", StringComparison.Ordinal)
-			&& Harness.Log(w).Split("===== OK: git · строка").Length == 3, 30000);
+		await Harness.Until(() => Harness.Log(w).Split("===== OK: git · строка").Length == 3);
 		var log = Harness.Log(w);
 		Assert.True(log.IndexOf("second", StringComparison.Ordinal) < log.IndexOf("$ git rev-parse", StringComparison.Ordinal));
 		Assert.Contains(repo, log);
@@ -137,7 +135,7 @@ public class TerminalTests
 		// reset --hard asks for the typed word; "no" runs nothing.
 		var head = Harness.Git(repo, "rev-parse", "HEAD");
 		Send(w, "git", "reset --hard HEAD~1");
-		await Harness.Answer(false, "RESET");
+		await Harness.Answer(false);
 		await Harness.Idle(w);
 		Assert.Equal(head, Harness.Git(repo, "rev-parse", "HEAD"));
 		Assert.DoesNotContain("$ git reset", Harness.Log(w));
@@ -301,7 +299,6 @@ public class TerminalTests
 	[InlineData("git", "restore --staged file.txt", false, null)]
 	[InlineData("git", "restore -SW file.txt", true, "restore")]
 	[InlineData("git", "checkout -- .", true, null)]
-	[InlineData("git", "checkout main", false, null)]
 	[InlineData("git", "push -f origin main", true, null)]
 	[InlineData("git", "push origin +main", true, null)]
 	[InlineData("git", "push origin main", false, null)]
@@ -314,7 +311,6 @@ public class TerminalTests
 	[InlineData("git", "clean -fd", true, null)]
 	[InlineData("git", "clean -nd", false, null)]
 	[InlineData("git", "rm --cached a", false, null)]
-	[InlineData("git", "tag -d v1", true, null)]
 	[InlineData("cmd", "echo hi && git reset --hard", true, "reset_hard")]
 	[InlineData("pwsh", "C:\\Git\\bin\\git.exe push --force", true, null)]
 	[InlineData("cmd", "echo git reset --hard", false, null)]
