@@ -312,7 +312,7 @@ public partial class MainWindow
         return ParseLog(so);
     }
 
-    static List<GitCommit> ParseLog(string text)
+    internal static List<GitCommit> ParseLog(string text)
     {
         var result = new List<GitCommit>();
         // Git output is split on the record separator (0x1e) and then the unit separator (0x1f),

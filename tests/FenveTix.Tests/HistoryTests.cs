@@ -342,14 +342,12 @@ public class HistoryTests
 		var text = "h1\u001fp1 p2\u001fHEAD -> main, tag: v1\u001fAnn\u001fa@x\u001f60\u001fmerge, a | b\u001e\n"
 			+ "p1\u001f\u001f\u001fBob\u001fb@x\u001fnot-a-date\u001ffirst\u001e\n";
 		var own = typeof(MainWindow).GetMethod("ParseLog", BindingFlags.NonPublic | BindingFlags.Static)!;
-		foreach (var log in new[] { Git.ParseLog(text), (List<GitCommit>)own.Invoke(null, [text])! })
-		{
-			Assert.Equal(2, log.Count);
-			Assert.Equal(("h1", "p1|p2", "HEAD -> main, tag: v1", "Ann", "a@x", "merge, a | b"),
-				(log[0].Hash, string.Join("|", log[0].Parents), log[0].Refs, log[0].Author, log[0].Mail, log[0].Subject));
-			Assert.Equal(DateTimeOffset.FromUnixTimeSeconds(60).LocalDateTime, log[0].When);
-			Assert.Equal((0, "", DateTimeOffset.FromUnixTimeSeconds(0).LocalDateTime), (log[1].Parents.Length, log[1].Refs, log[1].When));
-		}
+		var log = (List<GitCommit>)own.Invoke(null, [text])!;
+		Assert.Equal(2, log.Count);
+		Assert.Equal(("h1", "p1|p2", "HEAD -> main, tag: v1", "Ann", "a@x", "merge, a | b"),
+			(log[0].Hash, string.Join("|", log[0].Parents), log[0].Refs, log[0].Author, log[0].Mail, log[0].Subject));
+		Assert.Equal(DateTimeOffset.FromUnixTimeSeconds(60).LocalDateTime, log[0].When);
+		Assert.Equal((0, "", DateTimeOffset.FromUnixTimeSeconds(0).LocalDateTime), (log[1].Parents.Length, log[1].Refs, log[1].When));
 	}
 
 	static GitCommit C(string hash, params string[] parents) => new() { Hash = hash, Parents = parents };

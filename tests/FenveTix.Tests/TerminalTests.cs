@@ -26,14 +26,6 @@ public class TerminalTests
 		.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = key });
 
 	/// <summary>Types the word into the open question and answers yes once ДА has come alive.</summary>
-	static async Task AnswerTyped(Window w, string word)
-	{
-		await Harness.Until(() => w.OwnedWindows.Count > 0);
-		w.OwnedWindows[^1].GetLogicalDescendants().OfType<TextBox>().First(b => b.Name == "AskTyped").Text = word;
-		await Task.Delay(100);
-		await Harness.Answer(true);
-	}
-
 	static IEnumerable<Run> Runs(Window w) => w.FindControl<StackPanel>("LogPages")!.Children.OfType<LogPage>()
 		.SelectMany(p => p.Inlines?.OfType<Run>() ?? []);
 
@@ -140,7 +132,7 @@ public class TerminalTests
 		Assert.Equal(head, Harness.Git(repo, "rev-parse", "HEAD"));
 		Assert.DoesNotContain("$ git reset", Harness.Log(w));
 		Send(w, "git", "reset --hard HEAD~1");
-		await AnswerTyped(w, "RESET");
+		await Harness.Answer(true, "RESET");
 		await Harness.Idle(w);
 		Assert.NotEqual(head, Harness.Git(repo, "rev-parse", "HEAD"));
 		Send(w, "git", "   ");

@@ -264,29 +264,10 @@ public static class Git
 
 	const string LogFormat = "--format=%H%x1f%P%x1f%D%x1f%an%x1f%ae%x1f%at%x1f%s%x1e";
 
-	/// <summary>Последние коммиты текущей ветки или всех веток, remote и тегов (без stash).</summary>
+	/// <summary>Последние коммиты текущей ветки или всех веток, remote и тегов (без stash); разбирает их ParseLog окна.</summary>
 	public static async Task<List<GitCommit>> Log(string root, int count, bool all) =>
-		ParseLog((await Ask(root, ["log", "--date-order", "-n", count.ToString(), LogFormat,
+		MainWindow.ParseLog((await Ask(root, ["log", "--date-order", "-n", count.ToString(), LogFormat,
 			.. all ? new[] { "--branches", "--remotes", "--tags", "HEAD" } : ["HEAD"], "--"])).Out);
-
-	/// <summary>Записи через 0x1e, поля через 0x1f: хэш, родители, ссылки, автор, почта, время, тема.</summary>
-	public static List<GitCommit> ParseLog(string text)
-	{
-		var result = new List<GitCommit>();
-		foreach (var rec in text.Split('\x1e'))
-		{
-			var p = rec.Trim('\n', '\r').Split('\x1f');
-			if (p.Length < 7)
-				continue;
-			long.TryParse(p[5], out var epoch);
-			result.Add(new GitCommit
-			{
-				Hash = p[0], Parents = p[1].Split(' ', StringSplitOptions.RemoveEmptyEntries), Refs = p[2],
-				Author = p[3], Mail = p[4], When = DateTimeOffset.FromUnixTimeSeconds(epoch).LocalDateTime, Subject = p[6],
-			});
-		}
-		return result;
-	}
 
 	/// <summary>Файлы коммита против первого родителя: буква, путь (новый у переименования), +строк, -строк.</summary>
 	public static async Task<List<(char Status, string Path, int Add, int Del)>> CommitFiles(string root, string hash)

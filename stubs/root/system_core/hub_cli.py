@@ -409,13 +409,18 @@ def walk_mirror(folder, prof):
     return out
 
 
-def mirror_plan(p):
+def walk_pair(p):
+    """Профиль, папки ИСХОДНИКА и GIT-КОПИИ и их файлы по профилю."""
     prof = profile_of(p)
     src, dst = layer_folder(p, "source"), layer_folder(p, "mirror")
     if not Path(src).is_dir():
         raise No(f"нет папки ИСХОДНИКА: {src}")
     files, scan = walk_source(src, prof)
-    there = walk_mirror(dst, prof) if Path(dst).is_dir() else {}
+    return prof, src, dst, files, scan, walk_mirror(dst, prof) if Path(dst).is_dir() else {}
+
+
+def mirror_plan(p):
+    prof, src, dst, files, scan, there = walk_pair(p)
     items, summary = [], {"copy": 0, "touch": 0, "delete": 0, "same": 0, "errors": 0}
     for rel in sorted(files):
         if rel not in there:
@@ -470,12 +475,7 @@ def mirror_apply(p, plan, write):
 
 
 def mirror_verify(p):
-    prof = profile_of(p)
-    src, dst = layer_folder(p, "source"), layer_folder(p, "mirror")
-    if not Path(src).is_dir():
-        raise No(f"нет папки ИСХОДНИКА: {src}")
-    files, _ = walk_source(src, prof)
-    there = walk_mirror(dst, prof) if Path(dst).is_dir() else {}
+    prof, src, dst, files, _, there = walk_pair(p)
     items, s = [], {"same": 0, "changed": 0, "missing": 0, "extra": 0, "errors": 0}
     for rel in sorted(files):
         if rel not in there:
