@@ -256,6 +256,40 @@ public partial class MainWindow
     }
 
     // --- проекты: карточка записи регистра ------------------------
+    // Builds one labelled row: a field, plus a button that copies the folder picked in the
+    // side panel. The registry changes only when save is pressed.
+    private TextBox Row(Grid grid, int r, string name, string value, string tip)
+    {
+        var head = Text(name, "colhead");
+        Grid.SetRow(head, r);
+        grid.Children.Add(head);
+        var box = Field("", value, double.NaN, tip);
+        Grid.SetRow(box, r);
+        Grid.SetColumn(box, 1);
+        grid.Children.Add(box);
+        var pick = new Button
+        {
+            Classes = { "tool" },
+            Content = Sign("folder-input"),
+            Margin = new Thickness(6, 0, 0, 0),
+            VerticalAlignment = VerticalAlignment.Center
+        };
+        ToolTip.SetTip(pick, Lang.T("Взять папку, выбранную в панели слева. Запишет её кнопка «сохранить»."));
+        // The automation id comes from the row index: 0 gives source, 2 gives mirror, any
+        // other row gives docs. Its callers (RecordCard, ShowRecord) must keep these indices.
+        AutomationProperties.SetAutomationId(pick, "record_pick_" +
+            (r == 0 ? "source" : r == 2 ? "mirror" : "docs"));
+        pick.Click += (_, _) =>
+        {
+            if (PickedFolder() is { } picked) box.Text = picked;
+            else SetStatus("Выберите папку в панели слева.");
+        };
+        Grid.SetRow(pick, r);
+        Grid.SetColumn(pick, 2);
+        grid.Children.Add(pick);
+        return box;
+    }
+
     private StackPanel RecordCard(ProjectItem p)
     {
         var grid = new Grid
@@ -264,45 +298,12 @@ public partial class MainWindow
             RowDefinitions = new RowDefinitions("Auto,Auto,Auto,Auto,Auto"),
             Width = App.SizeOf("RecordWidth", 640)
         };
-        // Builds one labelled row: a field, plus a button that copies the folder picked in the
-        // side panel. The registry changes only when save is pressed.
-        TextBox Row(int r, string name, string value, string tip)
-        {
-            var head = Text(name, "colhead");
-            Grid.SetRow(head, r);
-            grid.Children.Add(head);
-            var box = Field("", value, double.NaN, tip);
-            Grid.SetRow(box, r);
-            Grid.SetColumn(box, 1);
-            grid.Children.Add(box);
-            var pick = new Button
-            {
-                Classes = { "tool" },
-                Content = Sign("folder-input"),
-                Margin = new Thickness(6, 0, 0, 0),
-                VerticalAlignment = VerticalAlignment.Center
-            };
-            ToolTip.SetTip(pick, Lang.T("Взять папку, выбранную в панели слева. Запишет её кнопка «сохранить»."));
-            // The automation id comes from the row index: 0 gives source, 2 gives mirror, any
-            // other row gives docs. The three calls below must keep these indices.
-            AutomationProperties.SetAutomationId(pick, "record_pick_" +
-                (r == 0 ? "source" : r == 2 ? "mirror" : "docs"));
-            pick.Click += (_, _) =>
-            {
-                if (PickedFolder() is { } picked) box.Text = picked;
-                else SetStatus("Выберите папку в панели слева.");
-            };
-            Grid.SetRow(pick, r);
-            Grid.SetColumn(pick, 2);
-            grid.Children.Add(pick);
-            return box;
-        }
         // Row 1 is left empty, and row 4 holds the action buttons.
-        _ = Row(0, Lang.T("Основной корень"), p.Source,
+        _ = Row(grid, 0, Lang.T("Основной корень"), p.Source,
             Lang.T("Корень проекта. От него считаются архив, сверка и снимки."));
-        _ = Row(2, Lang.T("Зеркало облака"), p.Mirror,
+        _ = Row(grid, 2, Lang.T("Зеркало облака"), p.Mirror,
             Lang.T("Локальная папка зеркала. Может быть другим диском или рядом."));
-        _ = Row(3, Lang.T("Папка бэкапа"), p.Docs,
+        _ = Row(grid, 3, Lang.T("Папка бэкапа"), p.Docs,
             Lang.T("Разовые бэкапы из регистра - сюда."));
         var actions = new StackPanel
         {

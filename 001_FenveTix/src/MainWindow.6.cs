@@ -116,29 +116,8 @@ namespace FenveTix
                 ColumnDefinitions = new ColumnDefinitions("92,*,Auto"),
                 RowDefinitions = new RowDefinitions("Auto,6,Auto,6,Auto,6,Auto,10,Auto"),
             };
-            // Строка слоя: подпись, поле папки и кнопка, берущая папку из панели слева.
-            TextBox LayerRow(int r, string name, string value, string tip)
-            {
-                var head = Text(name, "colhead");
-                Grid.SetRow(head, r);
-                grid.Children.Add(head);
-                var box = Field("", value, double.NaN, tip);
-                Grid.SetRow(box, r);
-                Grid.SetColumn(box, 1);
-                grid.Children.Add(box);
-                var pick = new Button { Classes = { "tool" }, Content = Sign("folder-input"), Margin = new Thickness(6, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
-                ToolTip.SetTip(pick, Lang.T("Взять папку, выбранную в панели слева. Запишет её кнопка «сохранить»."));
-                Avalonia.Automation.AutomationProperties.SetAutomationId(pick, "record_pick_" + (r == 0 ? "source" : r == 2 ? "mirror" : "docs"));
-                pick.Click += (_, _) =>
-                {
-                    if (PickedFolder() is { } picked) box.Text = picked;
-                    else SetStatus("Выберите папку в панели слева.");
-                };
-                Grid.SetRow(pick, r);
-                Grid.SetColumn(pick, 2);
-                grid.Children.Add(pick);
-                return box;
-            }
+            // Строка слоя: подпись, поле папки и кнопка, берущая папку из панели слева (как в RecordCard).
+            TextBox LayerRow(int r, string name, string value, string tip) => Row(grid, r, name, value, tip);
             _recSource = LayerRow(0, "ИСХОДНИК", p.Source, "Папка живого проекта целиком - источник истины.");
             _recMirror = LayerRow(2, "GIT-КОПИЯ", p.Mirror, "Папка чистого зеркала проекта: сюда зеркало копирует то, что пропускает профиль.");
             _recDocs = LayerRow(4, "DOCS", p.Docs, "Папка документов для чтения (необязательно).");
