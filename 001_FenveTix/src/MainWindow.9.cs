@@ -197,7 +197,7 @@ public partial class MainWindow
             null,
             Grow(new Border()),
             Op("во все remote", PushAll, Canon.Get("push_all").Tip(null), "net", null, "", "op_push_all", false, Canon.Get("push_all").Short),
-            Op(_state is { Ahead: > 0 } st ? "PUSH ↑" + st.Ahead : "PUSH", () => RunCanon("push", PushValues()), Canon.Get("push").Tip(null), "net", null, "fill", "op_push", false, Canon.Get("push").Short));
+            Op(PushLabel(), () => RunCanon("push", PushValues()), Canon.Get("push").Tip(null), "net", null, "fill", "op_push", false, Canon.Get("push").Short));
         // F2 is bound to the same fetch as the fetch button's shortcut.
         _keys[Key.F2] = () => RunCanon("fetch");
         return root;
@@ -217,13 +217,16 @@ public partial class MainWindow
         RunSteps(_remoteNames.Select(remote => GitStep(entry, entry.Argv(new() { ["remote"] = remote, ["branch"] = branch }), root, null, "git push → " + remote)).ToArray());
     }
 
+    /// <summary>Надпись PUSH: с ↑N, когда ветка впереди сервера.</summary>
+    string PushLabel() => _state is { Ahead: > 0 } st ? "PUSH ↑" + st.Ahead : "PUSH";
+
     async Task UpdateSync()
     {
         if (_remoteList == null) return;
         var root = ActiveRoot(true);
         // Надпись PUSH следует за ↑N после каждого шага, а не только при сборке страницы
         if (OpsRow.Children.OfType<Button>().FirstOrDefault(b => Avalonia.Automation.AutomationProperties.GetAutomationId(b) == "op_push")?.Content is StackPanel { Children: [_, TextBlock pushLabel, ..] })
-            pushLabel.Text = _state is { Ahead: > 0 } st ? "PUSH ↑" + st.Ahead : "PUSH";
+            pushLabel.Text = PushLabel();
         if (root == null) { _remoteList.ItemsSource = null; return; }
         var remotes = await Git.Remotes(root);
         string branch = _state?.Branch ?? "";
