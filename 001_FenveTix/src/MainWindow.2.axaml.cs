@@ -114,7 +114,7 @@ public partial class MainWindow : Window
                 // Status and remotes are read only for a repository with its own .git; for
                 // "parent" the folder sits inside another repository, and reading it would show
                 // that repository's state.
-                _state = _repoKind == "own" ? await Git.Status(folder) : null;
+                _state = _repoKind == "own" ? await Git.Status(folder, counts: true) : null;
                 _remoteNames = _repoKind == "own" ? [.. (await Git.Remotes(folder)).Select(r => r.Name)] : [];
                 // Docs is never queried; LayerChip shows no branch or counts for it.
                 foreach (var layer in new[] { "source", "mirror" })

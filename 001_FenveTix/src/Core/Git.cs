@@ -162,13 +162,13 @@ public static class Git
 		return top.Ok && top.Out.Trim() is { Length: > 0 } t ? ("parent", t) : ("none", "");
 	}
 
-	/// <summary>Состояние репозитория; null, если git не ответил.</summary>
-	public static async Task<GitState?> Status(string root)
+	/// <summary>Состояние репозитория; null, если git не ответил. counts - ещё и ± строк файлов (для панели файлов).</summary>
+	public static async Task<GitState?> Status(string root, bool counts = false)
 	{
 		var a = await Ask(root, ["status", "--porcelain=v2", "--branch", "-z", "--untracked-files=all"]);
 		if (!a.Ok) return null;
 		var state = ParseStatus(a.Out, Underway(root));
-		foreach (var staged in new[] { true, false })
+		foreach (var staged in counts ? new[] { true, false } : [])
 		{
 			var n = await Ask(root, staged ? ["diff", "--cached", "--numstat", "-z", "--no-renames"] : ["diff", "--numstat", "-z", "--no-renames"]);
 			foreach (var line in n.Ok ? n.Out.Split('\0') : [])
