@@ -53,9 +53,6 @@ public sealed class CommandHistory
 		if (History.Count > Keep) History.RemoveRange(Keep, History.Count - Keep);
 	}
 
-	/// <summary>Последние {count} строк истории, новые первыми.</summary>
-	public List<string> Recent(int count) => History.Take(count).ToList();
-
 	/// <summary>Список для показа: закреплённые первыми, затем остальная история.</summary>
 	public List<string> Listed() => _pinned.Concat(History.Where(h => !_pinned.Contains(h))).ToList();
 
