@@ -83,8 +83,7 @@ public class HistoryTests
 		Assert.True(head.Graph!.Merge);
 		Assert.Equal([(0, 0), (0, 1)], head.Graph.Bottom);
 		Assert.Contains(Commits(w), c => c.Graph!.Node == 1);
-		Assert.Contains("HEAD → main", Texts(w));
-		Assert.Contains("feature/footer", Texts(w));
+		await Harness.Until(() => Texts(w).Contains("HEAD → main") && Texts(w).Contains("feature/footer")); // rows come with the next layout
 
 		w.GetLogicalDescendants().OfType<ToggleButton>().First(c => c.Content as string == "ТЕКУЩАЯ").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 		await Harness.Until(() => Commits(w).Count == 5);
