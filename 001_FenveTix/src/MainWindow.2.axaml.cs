@@ -200,8 +200,9 @@ public partial class MainWindow : Window
     {
         _tools = (await Hub.Ask("tools")).Json;
         ShowTools();
-        // Колонка доступа могла собраться до ответа: gh и glab берутся из этих фактов
+        // Колонка доступа и блок проверок могли собраться до ответа: gh, glab и движок хэшей берутся из этих фактов
         ShowAccess();
+        ShowChecks();
     }
 
     // ShowTools: только внешние программы

@@ -320,7 +320,7 @@ namespace FenveTix
                     }
                     string e = b?["error"]?.ToString();
                     if (e != null && e.Length > 0) { AppendLines(new[] { "[ERR] " + e }, false); }
-                    LoadProjects().ContinueWith(_ => Dispatcher.UIThread.Post(() => _ = UpdateProjects()));
+                    LoadProjects().ContinueWith(_ => Dispatcher.UIThread.Post(() => { ShowProject(); _ = UpdateProjects(); }));
                 }) });
         }
 
@@ -386,7 +386,7 @@ namespace FenveTix
                     RunSteps(new[] { HubStep("в реестр",
                         new[] { "projects", "scan", dest, "--import", "--depth", "0" },
                         "Вносит склонированный проект в реестр.",
-                        (_, _) => { LoadProjects().ContinueWith(_ => Dispatcher.UIThread.Post(() => _ = UpdateProjects())); }) });
+                        (_, _) => { LoadProjects().ContinueWith(_ => Dispatcher.UIThread.Post(() => { ShowProject(); _ = UpdateProjects(); })); }) });
                 }) });
         }
 

@@ -63,6 +63,7 @@ public partial class MainWindow
             ShowTools();
             ShowProject();
             ShowSection();
+            _ = UpdateSection();
             Lang.Walk(this);
             FillSheet();
         }
@@ -80,7 +81,7 @@ public partial class MainWindow
         MarkTheme();
         // Colours are read by the views, so after the switch they are read again - in the background,
         // behind what is already on screen.
-        Avalonia.Threading.Dispatcher.UIThread.Post(() => { Recolour(); ShowTools(); ShowSection(); }, Avalonia.Threading.DispatcherPriority.Background);
+        Avalonia.Threading.Dispatcher.UIThread.Post(() => { Recolour(); ShowTools(); ShowSection(); _ = UpdateSection(); }, Avalonia.Threading.DispatcherPriority.Background);
         // FillSheet runs at once, before the posted recolour.
         FillSheet();
     }

@@ -234,6 +234,7 @@ public class ProjectsTests
 		Harness.Press(w, "projects_clone");
 		await Harness.Answer(true);
 		await Harness.Until(() => Items(w, "projects").Count == 2, 60000);
+		await Harness.Until(() => Items(w, "side_projects").Count == 2);
 		Assert.True(Directory.Exists(Path.Combine(dest, "app", ".git")));
 		Assert.Equal(Path.Combine(dest, "app"), Stored()["app"]["source_path"]!.ToString());
 		w.Close();

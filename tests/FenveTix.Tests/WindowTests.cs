@@ -53,7 +53,11 @@ public class WindowTests
 	{
 		Harness.Project();
 		var w = await Harness.Open();
+		Harness.Press(w, "section_branches");
+		await Harness.Idle(w);
 		Click(Named<ToggleButton>(w, "LangEn"));
+		// Открытая страница собирается заново и снова заполняет свой список.
+		await Harness.Until(() => Harness.Find<ListBox>(w, "branches").ItemsSource?.Cast<object>().Any() == true);
 		Harness.Press(w, "sheet_settings");
 		Assert.Equal("en", Lang.Code);
 		Assert.True(Named<ToggleButton>(w, "LangEn").IsChecked);
