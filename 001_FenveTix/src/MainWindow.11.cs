@@ -299,11 +299,11 @@ public partial class MainWindow
             Width = App.SizeOf("RecordWidth", 640)
         };
         // Row 1 is left empty, and row 4 holds the action buttons.
-        _ = Row(grid, 0, Lang.T("Основной корень"), p.Source,
+        _recSource = Row(grid, 0, Lang.T("Основной корень"), p.Source,
             Lang.T("Корень проекта. От него считаются архив, сверка и снимки."));
-        _ = Row(grid, 2, Lang.T("Зеркало облака"), p.Mirror,
+        _recMirror = Row(grid, 2, Lang.T("Зеркало облака"), p.Mirror,
             Lang.T("Локальная папка зеркала. Может быть другим диском или рядом."));
-        _ = Row(grid, 3, Lang.T("Папка бэкапа"), p.Docs,
+        _recDocs = Row(grid, 3, Lang.T("Папка бэкапа"), p.Docs,
             Lang.T("Разовые бэкапы из регистра - сюда."));
         var actions = new StackPanel
         {

@@ -243,9 +243,10 @@ public partial class MainWindow : Window
         try
         {
             // Started through cmd so that a "code" launcher script on PATH is found when no path
-            // was detected; /d skips AutoRun commands.
+            // was detected; /d skips AutoRun commands. /s strips only the outer pair of quotes, so
+            // the quoted editor and folder keep theirs even when both hold spaces.
             Process.Start(new ProcessStartInfo("cmd.exe")
-            { ArgumentList = { "/d", "/c", code.Length > 0 ? code : "code", folder }, UseShellExecute = false, CreateNoWindow = true });
+            { Arguments = "/d /s /c \"\"" + (code.Length > 0 ? code : "code") + "\" \"" + folder + "\"\"", UseShellExecute = false, CreateNoWindow = true });
         }
         catch (Exception ex) { SetStatus(Lang.F("VS Code не открылся: {0}", ex.Message)); }
     }

@@ -362,18 +362,21 @@ public partial class MainWindow : Window
             // a and b are the running old and new line numbers; each "@@" hunk header resets them,
             // then context lines advance both, "-" lines only a, "+" lines only b.
             int a = 0, b = 0;
+            bool inHunk = false;
             foreach (string l in text.Replace("\r\n", "\n").Split('\n').Take(6000))
             {
                 // Git's file headers carry no line content, so they are dropped before numbering
-                // starts; "--- " and "+++ " must be skipped here or they would be taken for a
-                // deleted and an added line.
-                if (l.StartsWith("diff --git") || l.StartsWith("index ") || l.StartsWith("--- ") || l.StartsWith("+++ ")
-                    || l.StartsWith("new file") || l.StartsWith("deleted file") || l.StartsWith("similarity") || l.StartsWith("rename "))
+                // starts; "--- " and "+++ " must be skipped there or they would be taken for a
+                // deleted and an added line. Inside a hunk they are such lines ("-- x" removed).
+                inHunk &= !l.StartsWith("diff --git");
+                if (!inHunk && (l.StartsWith("diff --git") || l.StartsWith("index ") || l.StartsWith("--- ") || l.StartsWith("+++ ")
+                    || l.StartsWith("new file") || l.StartsWith("deleted file") || l.StartsWith("similarity") || l.StartsWith("rename ")))
                 {
                     continue;
                 }
                 if (l.StartsWith("@@"))
                 {
+                    inHunk = true;
                     // Only the start lines are read; the counts after the commas are optional in a
                     // hunk header and unused. Example: "@@ -12,5 +14,7 @@" gives a = 12, b = 14.
                     Match hunk = Regex.Match(l, @"@@ -(\d+)(?:,\d+)? \+(\d+)");

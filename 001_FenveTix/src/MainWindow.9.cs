@@ -116,8 +116,8 @@ public partial class MainWindow
         exp.Click += async (_, _) =>
         {
             var path = await SaveFile(Lang.T("Реестр проектов"), "hub_projects.json", FilesExportFilter);
-            // Export failures are swallowed: a cancelled or failed copy leaves no message.
-            if (path != null) { try { File.Copy(RegistryFile, path, true); } catch (Exception) { } }
+            // A cancelled pick leaves no message; a failed copy is reported in the terminal.
+            if (path != null) { try { File.Copy(RegistryFile, path, true); } catch (Exception ex) { AppendLines(new[] { "[GUI] " + Lang.F("реестр не записан: {0}", ex.Message) }, false); } }
         };
         menu.Items.Add(exp);
         // «_» в заголовке - клавиша доступа: в путях (hub_projects.json) он удваивается

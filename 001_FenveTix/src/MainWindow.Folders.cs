@@ -259,6 +259,7 @@ public partial class MainWindow
     {
         if (_commits is null)
             return;
+        var asked = ++_historyAsked;
         var root = ActiveRoot(true);
         if (root is null)
         {
@@ -274,8 +275,11 @@ public partial class MainWindow
             "tags" => await TagLog(root),
             _ => await Git.Log(root, 400, _historyAll),
         };
-        // _log is replaced only after the await finishes. ShowCommits filters this cached list, so
+        // _log is replaced only after the await finishes, and only by the newest query: an older,
+        // slower one that finishes last is dropped. ShowCommits filters this cached list, so
         // typing in the finder does not rerun git.
+        if (asked != _historyAsked)
+            return;
         _log = log;
         ShowCommits();
     }

@@ -84,8 +84,9 @@ public partial class MainWindow : Window
             // clearing it.
             if (action == "plan" && result != null) { _plan = result; ShowPlan(); }
             // The plan is dropped and the view refreshed only after a real apply that exited with
-            // code 0; a dry run or a failed apply keeps the current plan on screen.
-            if (action == "apply" && _dryRun?.IsChecked == false && code == 0)
+            // code 0; a dry run or a failed apply keeps the current plan on screen. The command
+            // sent tells which it was, not the box, which may have been toggled since.
+            if (action == "apply" && cmd.Contains("--apply") && code == 0)
             {
                 _plan = null; ShowPlan();
                 RefreshSoon(400);

@@ -113,6 +113,7 @@ namespace FenveTix
         private string? _commit;
         private string _historyFile = "";
         private string _historyView = "graph";
+        private int _historyAsked;
         private bool _historyAll = true;
         private string _historyFind = "";
         private ListBox? _commits;

@@ -152,16 +152,16 @@ public class ChangesTests
 	public async Task Diff_modes_new_file_whole_binary_and_big_notes()
 	{
 		var repo = Harness.Project();
-		Write(repo, "readme.txt", "first\nstaged line\n");
+		Write(repo, "readme.txt", "first\n-- old\nstaged line\n");
 		Harness.Git(repo, "add", "readme.txt");
-		Write(repo, "readme.txt", "first\nstaged line\nwork line\n");
+		Write(repo, "readme.txt", "first\nstaged line\nwork line\n++ new\n");
 		Write(repo, "fresh.txt", "alpha\nbeta\n");
 		File.WriteAllBytes(Path.Combine(repo, "blob.bin"), [1, 0, 2]);
 		File.WriteAllText(Path.Combine(repo, "big.txt"), new string('x', 1_100_000));
 		var w = await Harness.Open();
 		await Harness.Until(() => FileRows(w).Count == 5);
 		Select(w, "readme.txt", "changed");
-		await Harness.Until(() => Texts(w).Contains("work line"));
+		await Harness.Until(() => Texts(w).Contains("work line") && Texts(w).Contains("-- old") && Texts(w).Contains("++ new"));
 		Toggle(w, "В ИНДЕКСЕ");
 		await Harness.Until(() => Texts(w).Contains("staged line") && !Texts(w).Contains("work line"));
 		Toggle(w, "ПРОТИВ HEAD");
@@ -300,9 +300,13 @@ public class ChangesTests
 	[AvaloniaFact]
 	public async Task Commit_message_and_tag_name_rules()
 	{
-		Harness.Project();
+		Harness.Git(Harness.Project(), "tag", "checkpoint-v1.2.3");
 		var w = await Harness.Open();
 		await Harness.Until(() => Harness.Find<TextBox>(w, "version_value").Text is { Length: > 0 });
+		// An empty series proposes the next version from the tags it names: checkpoint-v*.
+		await Type(w, "version_series", "");
+		Toggle(w, "patch");
+		await Harness.Until(() => Harness.Find<TextBox>(w, "version_value").Text == "v1.2.4");
 		Tick(w, "поставить тег", true);
 		foreach (var (scope, series, version, shown) in new[]
 		{

@@ -136,9 +136,8 @@ public sealed class AskDialog : Window
                     Text = Lang.F("Чтобы подтвердить, введите {0}:", typed)
                 });
                 lines.Children.Add(box);
-                // This handler runs after the earlier focus one is registered? No: it is
-                // registered before line 129, so the later handler runs last and focus ends on
-                // cancel.
+                // The word is typed first, so focus starts in the box and not on cancel.
+                first = null;
                 Opened += (_, _) => box.Focus();
             }
         }
@@ -149,8 +148,8 @@ public sealed class AskDialog : Window
             first.IsDefault = true;
             first.IsCancel = true;
         }
-        // first is always assigned in both branches before this runs.
-        Opened += (_, _) => first!.Focus();
+        // first is null only when the typed box takes the focus.
+        Opened += (_, _) => first?.Focus();
 
         var heading = new TextBlock
         {

@@ -66,6 +66,9 @@ public static class GraphLayout
                     at = Free(lanes, col + 1);
                     if (at == lanes.Count) lanes.Add(parent); else lanes[at] = parent;
                 }
+                // A lane already waiting for this parent keeps passing straight down beside the
+                // line from the node.
+                else row.Bottom.Add((at, at));
                 bottoms.Add(at);
             }
             for (var i = 0; i < lanes.Count; i++)
