@@ -169,7 +169,7 @@ public partial class MainWindow : Window
             }
             // Only the remote part of Upstream() is used; the branch name comes from the selected
             // row, not the current branch.
-            var remote = Upstream().Item1;
+            var remote = Upstream().Remote;
             Act(OpCanon("push_upstream", "push -u", () => new Dictionary<string, object?> { ["remote"] = remote, ["branch"] = name }));
             inner.Children.Add(actions);
             _branchCard.Children.Add(Block(Lang.T("ВЕТКА") + " " + name, row.Current ? "GitStaged" : "Quasar", inner,

@@ -21,13 +21,13 @@ public partial class MainWindow : Window
     private async Task UpdateMirror()
     {
         if (_profileBox == null || _project == null) return;
-        var a = await Hub.Ask("profile", _project.Id);
+        var answer = await Hub.Ask("profile", _project.Id);
         _profileBox.Children.Clear();
-        var p = a.Json?["profile"] as JsonObject;
-        if (p == null)
+        var profile = answer.Json?["profile"] as JsonObject;
+        if (profile == null)
         {
             // An empty error string falls back to the generic "profile not read" note.
-            _profileBox.Children.Add(Text(a.Error.Length > 0 ? a.Error : "Профиль не прочитан.", "note"));
+            _profileBox.Children.Add(Text(answer.Error.Length > 0 ? answer.Error : "Профиль не прочитан.", "note"));
             return;
         }
         _profileBox.Children.Add(new StackPanel
@@ -35,19 +35,19 @@ public partial class MainWindow : Window
             Orientation = Orientation.Horizontal, Spacing = 8,
             Children =
             {
-                new TextBlock { Text = p["id"]?.ToString() ?? "", FontWeight = FontWeight.Bold, VerticalAlignment = VerticalAlignment.Center },
-                Pill(Lang.F("сравнение: {0}", p["compare_mode"]?.ToString() ?? ""), "info"),
-                Pill((p["mirror"]?.GetValue<bool>() ?? false) ? "точное зеркало: лишнее удаляется" : "только добавляет", ""),
+                new TextBlock { Text = profile["id"]?.ToString() ?? "", FontWeight = FontWeight.Bold, VerticalAlignment = VerticalAlignment.Center },
+                Pill(Lang.F("сравнение: {0}", profile["compare_mode"]?.ToString() ?? ""), "info"),
+                Pill((profile["mirror"]?.GetValue<bool>() ?? false) ? "точное зеркало: лишнее удаляется" : "только добавляет", ""),
             },
         });
         var wrap = new WrapPanel();
         // Each rule list is capped (18 include, 10 dir, 12 exclude) to keep the wrap panel short;
         // extra rules are not shown.
-        foreach (var g in ((p["include_globs"] as JsonArray) ?? []).Take(18)) AddRule(wrap, g!.ToString(), true);
+        foreach (var g in ((profile["include_globs"] as JsonArray) ?? []).Take(18)) AddRule(wrap, g!.ToString(), true);
         // Hidden and forbidden dirs are merged with a trailing "/" and de-duplicated before the
         // limit of 10, so a dir listed in both lists appears once.
-        foreach (var d in ((p["hide_dirs"] as JsonArray) ?? []).Concat((p["forbidden_dirs"] as JsonArray) ?? []).Select(x => x + "/").Distinct().Take(10)) AddRule(wrap, d, false);
-        foreach (var x in ((p["exclude_globs"] as JsonArray) ?? []).Take(12)) AddRule(wrap, x!.ToString(), false);
+        foreach (var d in ((profile["hide_dirs"] as JsonArray) ?? []).Concat((profile["forbidden_dirs"] as JsonArray) ?? []).Select(x => x + "/").Distinct().Take(10)) AddRule(wrap, d, false);
+        foreach (var x in ((profile["exclude_globs"] as JsonArray) ?? []).Take(12)) AddRule(wrap, x!.ToString(), false);
         _profileBox.Children.Add(wrap);
         _profileBox.Children.Add(Text(Lang.F("ИСХОДНИК: {0}\nGIT-КОПИЯ: {1}", _project.Source, _project.Mirror), "caption"));
     }
@@ -202,12 +202,12 @@ public partial class MainWindow : Window
             return;
         }
         SetStatus("Читаю канон Git и реестр проектов…");
-        var canon = await Canon.Load();
+        var canonError = await Canon.Load();
         // Canon.Load returns an error text here; a non-empty string stops start-up before the
         // projects are loaded.
-        if (canon.Length > 0)
+        if (canonError.Length > 0)
         {
-            ShowNote(Lang.F("Консольная команда не отдала канон Git: {0}", canon));
+            ShowNote(Lang.F("Консольная команда не отдала канон Git: {0}", canonError));
             SetStatus("Канон Git не прочитан.");
             return;
         }
@@ -233,9 +233,9 @@ public partial class MainWindow : Window
 
     private async Task LoadProjects()
     {
-        var a = await Hub.Ask("projects", "list");
+        var answer = await Hub.Ask("projects", "list");
         _projects.Clear();
-        if (a.Json?["projects"] is JsonArray list)
+        if (answer.Json?["projects"] is JsonArray list)
             foreach (var p in list.OfType<JsonObject>())
             {
                 var item = new ProjectItem
@@ -251,18 +251,18 @@ public partial class MainWindow : Window
                             item.Layers[name] = (l["exists"]?.GetValue<bool>() ?? false, l["repo"]?.ToString() ?? "none", l["parent"]?.ToString() ?? "");
                 _projects.Add(item);
             }
-        var active = a.Json?["active_project_id"]?.ToString() ?? "";
-        _registryFile = a.Json?["config"]?.ToString() ?? "";
+        var active = answer.Json?["active_project_id"]?.ToString() ?? "";
+        _registryFile = answer.Json?["config"]?.ToString() ?? "";
         // The current project is kept by id across reloads; if it is gone, the registry's active
         // project is chosen, then the first entry, or null for an empty list.
         _project = _projects.FirstOrDefault(p => p.Id == (_project?.Id ?? active))
                    ?? _projects.FirstOrDefault(p => p.Id == active)
                    ?? _projects.FirstOrDefault();
-        var load = a.Json?["load_error"]?.ToString();
-        if (load is { Length: > 0 }) AppendLines(["[GUI] " + load]);
+        var loadError = answer.Json?["load_error"]?.ToString();
+        if (loadError is { Length: > 0 }) AppendLines(["[GUI] " + loadError]);
         // A failed registry read leaves _projects empty and _project null, but it still adds an
         // error line.
-        if (!a.Said) AppendLines(["[ERR] " + Lang.F("реестр проектов не прочитан: {0}", a.Error)]);
+        if (!answer.Said) AppendLines(["[ERR] " + Lang.F("реестр проектов не прочитан: {0}", answer.Error)]);
     }
 
     private async Task SelectProject(ProjectItem project)

@@ -321,7 +321,7 @@ public partial class MainWindow : Window
             _cloneUrl,
             Op("клонировать", () => Clone(), Canon.Get("clone").Tip(), "net", null, "", "projects_clone"),
             null,
-            Op("workspace", () => Hubbed("workspace", new[] { "workspace" }, "Общий .code-workspace для VS Code со всеми проектами реестра."),
+            Op("workspace", () => RunHubStep("workspace", new[] { "workspace" }, "Общий .code-workspace для VS Code со всеми проектами реестра."),
                 "Общий .code-workspace для VS Code со всеми проектами реестра.", "local", null, "", "projects_workspace"),
             Op("почистить реестр", CleanRegistry, "Убирает из реестра записи без папки ИСХОДНИКА и дубли. Сами папки не удаляет. Перед записью покажет, что уйдёт.", "local", null, "burn", "projects_clean"));
         // F2 runs the same batch status as the button.

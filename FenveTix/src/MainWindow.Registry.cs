@@ -23,24 +23,23 @@ namespace FenveTix
             _batchStatus.TryGetValue(p.Id, out JsonObject? batchStatus);
             var markStack = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 5 };
             markStack.VerticalAlignment = VerticalAlignment.Center;
-            var markPanels = markStack;
             foreach ((string layer, string icon) in new[] { ("source", "folder-code"),
                                                             ("mirror", "folder-git"),
                                                             ("docs", "book-open-text") })
             {
-                p.Layers.TryGetValue(layer, out (bool Exists, string Kind, string Marker) info);
-                // A missing layer folder yields the default tuple (Exists false), so it gets the
+                p.Layers.TryGetValue(layer, out (bool Present, string Kind, string Parent) info);
+                // A missing layer folder yields the default tuple (Present false), so it gets the
                 // dim colour and the "no folder" tip.
-                Control sign = Sign(icon, !info.Exists ? "CrumbInk"
+                Control sign = Sign(icon, !info.Present ? "CrumbInk"
                     : info.Kind == "own" ? "Quasar" : "GitModified");
                 ToolTip.SetTip(sign, Lang.T(LayerName(layer)) + ": " +
-                                     (!info.Exists ? Lang.T("нет папки")
+                                     (!info.Present ? Lang.T("нет папки")
                                       : info.Kind == "own" ? Lang.T("репозиторий")
                                       : info.Kind == "parent" ? Lang.T("внутри чужого репозитория")
                                       : Lang.T("без git")));
-                markPanels.Children.Add(sign);
+                markStack.Children.Add(sign);
             }
-            Control subView;
+            Control stateCell;
             if (batchStatus != null)
             {
                 // Any "error" key that is present wins over the other fields; a clean count comes
@@ -48,49 +47,48 @@ namespace FenveTix
                 // unreadable count shows as clean.
                 if (batchStatus["error"] != null)
                 {
-                    subView = Pill("ошибка", "bad");
+                    stateCell = Pill("ошибка", "bad");
                 }
                 else if (batchStatus["repo"]?.ToString() == "none")
                 {
-                    subView = Pill("без git", "");
+                    stateCell = Pill("без git", "");
                 }
-                else if (!int.TryParse(batchStatus["files"]?.ToString(), out int wd) || wd <= 0)
+                else if (!int.TryParse(batchStatus["files"]?.ToString(), out int files) || files <= 0)
                 {
-                    subView = Pill("чисто", "ok");
+                    stateCell = Pill("чисто", "ok");
                 }
                 else
                 {
-                    subView = Pill(Lang.F("{0} изм.", wd), "mod");
+                    stateCell = Pill(Lang.F("{0} изм.", files), "mod");
                 }
             }
             else
             {
                 // A project with no batch status yet shows a dash rather than a state.
-                subView = Cell("—", null, true);
+                stateCell = Cell("—", null, true);
             }
-            Control cell = subView;
-            if (batchStatus?["error"] is JsonNode se)
+            if (batchStatus?["error"] is JsonNode error)
             {
-                ToolTip.SetTip(cell, se.ToString());
+                ToolTip.SetTip(stateCell, error.ToString());
             }
-            else if ((batchStatus?["inside"]?.ToString() is string subInside) && subInside.Length > 0)
+            else if ((batchStatus?["inside"]?.ToString() is string inside) && inside.Length > 0)
             {
-                ToolTip.SetTip(cell, Lang.F("Своего репозитория нет: папка лежит внутри {0}.", subInside));
+                ToolTip.SetTip(stateCell, Lang.F("Своего репозитория нет: папка лежит внутри {0}.", inside));
             }
-            p.Layers.TryGetValue("mirror", out (bool Exists, string Kind, string Marker) info2);
+            p.Layers.TryGetValue("mirror", out (bool Present, string Kind, string Parent) mirror);
             var nameCell = Cell(p.Name, null, false, p.Id == _project?.Id);
             var branchCell = Cell(batchStatus?["branch"]?.ToString() ?? "", null, true);
             string aheadStr = batchStatus?["ahead"]?.ToString();
             // The ahead count is shown only when it is non-empty and not "0", for example "↑3";
             // otherwise the cell stays blank.
-            Control upcountCell = Cell(aheadStr != null && aheadStr.Length > 0 && aheadStr != "0" ? "↑" + aheadStr : "", "GitStaged", false);
+            Control aheadCell = Cell(aheadStr != null && aheadStr.Length > 0 && aheadStr != "0" ? "↑" + aheadStr : "", "GitStaged", false);
             Control grid = Cells(ProjectColumns,
                 Sign("folder-git-2", p.Id == _project?.Id ? "Quasar" : "CrumbInk"),
                 nameCell,
                 branchCell,
-                cell,
-                upcountCell,
-                Pill(info2.Exists ? "на месте" : "нет", info2.Exists ? "ok" : ""),
+                stateCell,
+                aheadCell,
+                Pill(mirror.Present ? "на месте" : "нет", mirror.Present ? "ok" : ""),
                 markStack);
             grid.MinHeight = 30;
             ToolTip.SetTip(grid, p.Source);
@@ -180,14 +178,14 @@ namespace FenveTix
                         // falls through to nothing, so a bad reply logs nothing instead of
                         // throwing.
                         try { b = JsonNode.Parse(json) as JsonObject; } catch { }
-                        JsonObject? j = b?["repos"] as JsonObject;
-                        if (j != null)
+                        JsonObject? repos = b?["repos"] as JsonObject;
+                        if (repos != null)
                         {
                             AppendLines(new[] { "[OK] " + string.Join("  ",
-                                j.Select(r => r.Key)) }, false);
+                                repos.Select(r => r.Key)) }, false);
                         }
-                        string le = b?["error"]?.ToString();
-                        if (le != null && le.Length > 0) { AppendLines(new[] { "[ERR] " + le }, false); }
+                        string error = b?["error"]?.ToString();
+                        if (error != null && error.Length > 0) { AppendLines(new[] { "[ERR] " + error }, false); }
                         // LoadProjects finishes on another thread, so the redraw is posted back to
                         // the UI thread.
                         LoadProjects().ContinueWith(_ => Dispatcher.UIThread.Post(() => { ShowProject(); _ = UpdateProjects(); }));
@@ -216,11 +214,11 @@ namespace FenveTix
             RunSteps(new[] { HubStep("batch " + action, new[] { "batch", action }, hint,
                 (_, json) => { JsonObject? b = null;
                     try { b = JsonNode.Parse(json) as JsonObject; } catch { }
-                    JsonObject? mix = b?["summary"] as JsonObject;
-                    if (mix != null)
+                    JsonObject? summary = b?["summary"] as JsonObject;
+                    if (summary != null)
                     {
                         AppendLines(new[] { "[GUI] " + string.Join(" · ",
-                            mix.Select(kv => kv.Key + " " + kv.Value?.ToString())) }, false);
+                            summary.Select(kv => kv.Key + " " + kv.Value?.ToString())) }, false);
                     }
                     JsonArray? rows = b?["results"] as JsonArray;
                     if (rows != null)
@@ -228,19 +226,19 @@ namespace FenveTix
                         // Rows that are not JSON objects are skipped.
                         foreach (JsonObject row in rows.OfType<JsonObject>())
                         {
-                            string subId = row["project_id"]?.ToString() ?? "";
+                            string projectId = row["project_id"]?.ToString() ?? "";
                             if (action == "status")
                             {
                                 // Only a status batch replaces the cached row per project id,
                                 // which the project table uses for its state pills; other batch
                                 // kinds only write to the log.
-                                _batchStatus[subId] = row;
+                                _batchStatus[projectId] = row;
                             }
-                            string rErr = row["error"]?.ToString();
-                            AppendLines(new[] { (rErr == null ? "  " : "[ERR] ") +
-                                Lang.T(row["title"]?.ToString() ?? subId) + ": " +
-                                (rErr ?? (row["summary"] is JsonObject sm
-                                    ? string.Join(", ", sm.Where(kv => kv.Value is JsonValue)
+                            string rowError = row["error"]?.ToString();
+                            AppendLines(new[] { (rowError == null ? "  " : "[ERR] ") +
+                                Lang.T(row["title"]?.ToString() ?? projectId) + ": " +
+                                (rowError ?? (row["summary"] is JsonObject rowSummary
+                                    ? string.Join(", ", rowSummary.Where(kv => kv.Value is JsonValue)
                                         .Take(6).Select(kv => kv.Key + " " + kv.Value?.ToString()))
                                     : row["repo"]?.ToString() == "none"
                                         ? Lang.T(LayerName(row["layer"]?.ToString() ?? "source")) + " · " + Lang.T("без git")
@@ -261,15 +259,15 @@ namespace FenveTix
         }
 
         // Шаг hub: в лог идут путь рабочей папки и ошибка, если они есть.
-        private void Hubbed(string name, string[] args, string what)
+        private void RunHubStep(string name, string[] args, string what)
         {
             RunSteps(new[] { HubStep(name, args, what,
                 (_, json) => { JsonObject? b = null;
                     try { b = JsonNode.Parse(json) as JsonObject; } catch { }
-                    string ws = b?["workspace"]?.ToString();
-                    if (ws != null && ws.Length > 0)
+                    string workspace = b?["workspace"]?.ToString();
+                    if (workspace != null && workspace.Length > 0)
                     {
-                        AppendLines(new[] { "[OK] " + Paths.Short(ws) }, false);
+                        AppendLines(new[] { "[OK] " + Paths.Short(workspace) }, false);
                     }
                     string e = b?["error"]?.ToString();
                     if (e != null && e.Length > 0) { AppendLines(new[] { "[ERR] " + e }, false); }
@@ -312,11 +310,11 @@ namespace FenveTix
                 (_, json) => {
                     JsonObject? b = null;
                     try { b = JsonNode.Parse(json) as JsonObject; } catch { }
-                    JsonObject? mix = b?["summary"] as JsonObject;
-                    if (mix != null)
+                    JsonObject? summary = b?["summary"] as JsonObject;
+                    if (summary != null)
                     {
                         AppendLines(new[] { "[OK] " + Lang.F("найдено {0}, добавлено {1}, уже были {2}",
-                            mix["candidates"], mix["imported"], mix["skipped"]) }, false);
+                            summary["candidates"], summary["imported"], summary["skipped"]) }, false);
                     }
                     string e = b?["error"]?.ToString();
                     if (e != null && e.Length > 0) { AppendLines(new[] { "[ERR] " + e }, false); }
@@ -412,7 +410,7 @@ namespace FenveTix
             }
             // Removal and reload go out as two separate step runs; the reload callback is what
             // redraws the record panel and the project table.
-            Hubbed("убрать из реестра", new[] { "projects", "remove", p.Id },
+            RunHubStep("убрать из реестра", new[] { "projects", "remove", p.Id },
                 "Убирает запись из реестра; папки не трогаются.");
             RunSteps(new[] { HubStep("реестр", new[] { "projects", "list", "--fast" }, "",
                 (_, _) => { LoadProjects().ContinueWith(_ => Dispatcher.UIThread.Post(() => {
@@ -460,7 +458,7 @@ namespace FenveTix
             }
             // The clean step and the registry reload are queued one after the other; the reload
             // through "projects list --fast" refreshes the view once the clean has finished.
-            Hubbed("почистить реестр", new[] { "projects", "clean" }, "Убирает из реестра записи без папок и дубли.");
+            RunHubStep("почистить реестр", new[] { "projects", "clean" }, "Убирает из реестра записи без папок и дубли.");
             RunSteps(new[] { HubStep("реестр", new[] { "projects", "list", "--fast" }, "",
                 (_, _) => { LoadProjects().ContinueWith(_ => Dispatcher.UIThread.Post(() => {
                     ShowProject(); _ = UpdateProjects(); })); }) });

@@ -21,17 +21,16 @@ public partial class MainWindow
     private Control BuildService()
     {
         var page = new Grid { RowDefinitions = new RowDefinitions("Auto,Auto,*") };
-        var d = page.Children;
 
         var pageTitle = new TextBlock { Text = Upper(Lang.T("ОБСЛУЖИВАНИЕ")), Margin = new Thickness(0, 0, 0, 10) };
         pageTitle.Classes.Add("pagetitle");
-        d.Add(pageTitle);
+        page.Children.Add(pageTitle);
 
-        var block = new Grid { Margin = new Thickness(0, 0, 0, 10),
+        var blocks = new Grid { Margin = new Thickness(0, 0, 0, 10),
             ColumnDefinitions = new ColumnDefinitions("*,10,*"), RowDefinitions = new RowDefinitions("Auto,10,Auto") };
 
         _checks = new StackPanel { Spacing = 4 };
-        block.Children.Add(Block("ПРОВЕРКИ", "GitRenamed", _checks));
+        blocks.Children.Add(Block("ПРОВЕРКИ", "GitRenamed", _checks));
 
         var reserve = new StackPanel { Spacing = 8, Children =
         {
@@ -39,9 +38,9 @@ public partial class MainWindow
                 "Поднимается командой git clone ‹файл›.", "note"),
             OpCanon("bundle", "git bundle create", BundleValues),
         }};
-        var block1 = Block("РЕЗЕРВ", "LogExplain", reserve);
-        Grid.SetColumn(block1, 2);
-        block.Children.Add(block1);
+        var reserveBlock = Block("РЕЗЕРВ", "LogExplain", reserve);
+        Grid.SetColumn(reserveBlock, 2);
+        blocks.Children.Add(reserveBlock);
 
         var health = new WrapPanel();
         foreach (Control b in new Control[]
@@ -54,9 +53,9 @@ public partial class MainWindow
             b.Margin = new Thickness(0, 0, 6, 6);
             health.Children.Add(b);
         }
-        var block2 = Block("ЗДОРОВЬЕ РЕПОЗИТОРИЯ", "GitStaged", health);
-        Grid.SetRow(block2, 2);
-        block.Children.Add(block2);
+        var healthBlock = Block("ЗДОРОВЬЕ РЕПОЗИТОРИЯ", "GitStaged", health);
+        Grid.SetRow(healthBlock, 2);
+        blocks.Children.Add(healthBlock);
 
         var cfg = new WrapPanel();
         foreach (Control b in new Control[]
@@ -70,13 +69,13 @@ public partial class MainWindow
             b.Margin = new Thickness(0, 0, 6, 6);
             cfg.Children.Add(b);
         }
-        var block3 = Block("НАСТРОЙКИ GIT", "CrumbInk", cfg);
-        Grid.SetRow(block3, 2);
-        Grid.SetColumn(block3, 2);
-        block.Children.Add(block3);
+        var gitConfigBlock = Block("НАСТРОЙКИ GIT", "CrumbInk", cfg);
+        Grid.SetRow(gitConfigBlock, 2);
+        Grid.SetColumn(gitConfigBlock, 2);
+        blocks.Children.Add(gitConfigBlock);
 
-        Grid.SetRow(block, 1);
-        d.Add(block);
+        Grid.SetRow(blocks, 1);
+        page.Children.Add(blocks);
 
         var tail = new Grid { ColumnDefinitions = new ColumnDefinitions("*,10,*") };
         _findings = Rows("findings");
@@ -119,7 +118,7 @@ public partial class MainWindow
                 "read", tag: "check_storage"),
             Op("BLAKE3", () => Check("blake3"), "Настоящий ли BLAKE3 стоит или запасной SHA-256.",
                 "read", tag: "check_blake3"),
-            null!,
+            null,
             Grow(new Border()),
             Op("открыть logs", () => OpenFolder(_project == null ? Paths.ProgramLogs : Path.Combine(Paths.ProgramLogs, _project.Id)),
                 "Папка отчётов проекта.", "read", tag: "open_logs")
@@ -139,7 +138,7 @@ public partial class MainWindow
         // The name has minute resolution, so two bundles made within the same minute for one
         // project get the same file name.
         string name = (_project?.Id ?? "repo") + "-" + DateTime.Now.ToString("yyyyMMdd-HHmm") + ".bundle";
-        string upstream = Upstream().Item2;
+        string upstream = Upstream().Branch;
         return new Dictionary<string, object>
         {
             ["bundle"] = Path.Combine(dir, name),
@@ -255,12 +254,12 @@ public partial class MainWindow
             _checks.Children.Add(row);
         }
 
-        var safety = _safety?["summary"] as JsonObject;
-        Line("shield-check", safety == null ? "CrumbInk"
-            : int.TryParse(safety["blockers"]?.ToString(), out var b) && b > 0 ? "BurnInk" : "GitStaged",
+        var summary = _safety?["summary"] as JsonObject;
+        Line("shield-check", summary == null ? "CrumbInk"
+            : int.TryParse(summary["blockers"]?.ToString(), out var b) && b > 0 ? "BurnInk" : "GitStaged",
             "секреты и тяжёлые файлы",
-            safety == null ? Pill("не проверялось", "")
-            : Pill(Lang.F("находок {0}", safety["findings"]), int.TryParse(safety["blockers"]?.ToString(), out var f) && f > 0 ? "bad" : "ok"));
+            summary == null ? Pill("не проверялось", "")
+            : Pill(Lang.F("находок {0}", summary["findings"]), int.TryParse(summary["blockers"]?.ToString(), out var f) && f > 0 ? "bad" : "ok"));
 
         Line("scan-search", "CrumbInk", "сверка зеркала BLAKE3", Pill("кнопка «сверка»", ""));
         Line("hard-drive", "CrumbInk", "корни хранилища", Pill("кнопка «хранилище»", ""));

@@ -19,7 +19,7 @@ namespace FenveTix;
 
 public partial class MainWindow
 {
-    // §7.1.1: запись кладёт тот же маршрут, что и у кнопки.
+    // Запись кладёт тот же маршрут, что и у кнопки.
     Step GitStep(CanonEntry entry, List<string> argv, string root, Action<int>? done = null,
                  string? name = null, string where = "") =>
         new()
@@ -40,7 +40,7 @@ public partial class MainWindow
             What = what, Quiet = true, Read = read, Done = done, Where = where,
         };
 
-    // §8.2: обычную — запросом; с тегом typed — напечатанным словом.
+    // Обычную — запросом; с тегом typed — напечатанным словом.
     Task<bool> Confirm(CanonEntry entry, List<string> argv) =>
         Confirm(argv, entry.What, entry.Undo, entry.Tags.Contains("typed"));
 
@@ -82,7 +82,7 @@ public partial class MainWindow
 
     // --- прогон ----------------------------------------------------------
 
-    // §8.1: очередь из отдельных прогонов. Первый идёт сразу, остальные
+    // Очередь из отдельных прогонов. Первый идёт сразу, остальные
     // ждут конца предыдущего; СТОП очередь сбрасывает.
     void RunSteps(params Step[] steps)
     {
@@ -110,20 +110,19 @@ public partial class MainWindow
         if (_sheet.Length > 0)
             ToggleSheet(_sheet);   // прогон — поверх и окна готовности
 
-        // §8.3 правило 8: перед выводом — заголовок, ровно что идёт и пояснение.
+        // Перед выводом — заголовок, ровно что идёт и пояснение.
         var head = new List<string> { "", $"===== {_runName} · {(step.Where.Length > 0 ? step.Where : LayerWord())} =====" };
         // Launches of Paths.Python are marked with › instead of $, so they stand apart from
         // shell-style commands.
         head.Add((step.Launch.Exe == Paths.Python ? "› " : "$ ") + step.Shown);
-        var echo = head;
         if (_settings.Explain && step.What.Length > 0)
         {
-            echo.Add("  ↳ " + Lang.T(step.What));
+            head.Add("  ↳ " + Lang.T(step.What));
             // A dash marks an entry with nothing to undo, so it is not echoed.
             if (step.Undo.Length > 0 && step.Undo != "—")
-                echo.Add("  ↳ " + Lang.T(step.Undo));
+                head.Add("  ↳ " + Lang.T(step.Undo));
         }
-        AppendLines(echo);
+        AppendLines(head);
 
         var error = _runner.Start(step.Launch);
         if (error is not null)
@@ -147,7 +146,7 @@ public partial class MainWindow
 
     void OnOutput(IReadOnlyList<string> lines)
     {
-        // §3.3: тихий шаг пишет в терминал только ошибки,
+        // Тихий шаг пишет в терминал только ошибки,
         // остальной вывод копится для разбора по окончании.
         if (_step?.Quiet == true)
         {
@@ -163,7 +162,7 @@ public partial class MainWindow
         AppendLines(lines, true);
     }
 
-    // §6.2.1: время идущей команды — справа, обновляется не реже раза в секунду.
+    // Время идущей команды — справа, обновляется не реже раза в секунду.
     void ShowClock()
     {
         var e = DateTime.Now - _started;
@@ -219,7 +218,7 @@ public partial class MainWindow
         // Clearing before ApplyBusy and the close check means a failed or stopped step never
         // starts the rest of a chain.
         if (stopped || code != 0)
-            _steps.Clear();      // §8.1: ошибка или СТОП обрывают длинную цепочку
+            _steps.Clear();      // ошибка или СТОП обрывают длинную цепочку
         ApplyBusy();
 
         // A close requested while a command ran sets this flag and stops the run; closing here
@@ -283,7 +282,7 @@ public partial class MainWindow
         finally { _closeAsking = false; }
     }
 
-    // --- разделы (§9.1) --------------------------------------------------
+    // --- разделы --------------------------------------------------
 
     // Разделы делят строку поровну, между ними зазор в 7.
     void BuildSections()
@@ -292,21 +291,21 @@ public partial class MainWindow
         SectionRow.ColumnDefinitions.Clear();
         _badges.Clear();
 
-        foreach (var (id, geo, labelKey, hintKey, tipKey) in SectionList)
+        foreach (var (id, icon, labelKey, hintKey, tipKey) in SectionList)
         {
             var head = new StackPanel
             {
                 Orientation = Orientation.Horizontal, Spacing = 7,
                 HorizontalAlignment = HorizontalAlignment.Center,
             };
-            head.Children.Add(Icons.Sign(geo));
+            head.Children.Add(Icons.Sign(icon));
             head.Children.Add(new TextBlock { Classes = { "sectionname" }, Text = Upper(Lang.T(labelKey)) });
 
             var body = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
             body.Children.Add(head);
             body.Children.Add(new TextBlock { Classes = { "hint" }, Text = Lang.T(hintKey), TextTrimming = TextTrimming.CharacterEllipsis });
 
-            // §9.1.1: синий намёк там, где внутри лежит то, что ждёт разбора.
+            // Синий намёк там, где внутри лежит то, что ждёт разбора.
             var label = new TextBlock();
             var badge = new Border
             {
@@ -354,7 +353,7 @@ public partial class MainWindow
         }
     }
 
-    // Значок и достоверность — два сигнала вместе (§6.4).
+    // Значок и достоверность — два сигнала вместе.
     void SetBadge(string id, string text, string kind)
     {
         if (!_badges.TryGetValue(id, out var pair))
@@ -375,7 +374,7 @@ public partial class MainWindow
         _ = UpdateSection();
     }
 
-    // §9.1: показывается только выбранное; остальное спрятано целиком.
+    // Показывается только выбранное; остальное спрятано целиком.
     void ShowSection()
     {
         MarkSection();

@@ -35,15 +35,15 @@ public partial class MainWindow
         };
 
         var name = Cell(p.Name); name.Classes.Add("side");
-        var cnt = new TextBlock();
-        var pill = new Border { Classes = { "pill", "mod" }, Child = cnt, Margin = new Thickness(6, 0, 0, 0), IsVisible = false, VerticalAlignment = VerticalAlignment.Center };
+        var count = new TextBlock();
+        var pill = new Border { Classes = { "pill", "mod" }, Child = count, Margin = new Thickness(6, 0, 0, 0), IsVisible = false, VerticalAlignment = VerticalAlignment.Center };
         // The pill is stored by project id so ShowSideCount can update the count later without
         // rebuilding the row.
-        _sidePills[p.Id] = (pill, cnt);
+        _sidePills[p.Id] = (pill, count);
         // The count is shown only when the batch status holds a positive parseable "files" value;
         // otherwise the pill stays hidden.
         if (_batchStatus.TryGetValue(p.Id, out var d) && int.TryParse(d["files"]?.ToString(), out var fc) && fc > 0)
-        { cnt.Text = fc.ToString(); pill.IsVisible = true; }
+        { count.Text = fc.ToString(); pill.IsVisible = true; }
         var row = Cells(SideColumns, tick, name, pill);
         row.MinHeight = 24; row.Margin = new Thickness(8, 0, 8, 0);
         ToolTip.SetTip(row, $"{p.Name}\n{p.Source}");
@@ -56,9 +56,9 @@ public partial class MainWindow
         // Nothing changes when no project is open or its row has not been built yet.
         if (_project == null || !_sidePills.TryGetValue(_project.Id, out var pill)) return;
         int n = _state?.Files.Count ?? 0;
-        pill.Item2.Text = n.ToString();
+        pill.Count.Text = n.ToString();
         // A zero count hides the pill, including when no state is loaded yet.
-        pill.Item1.IsVisible = n > 0;
+        pill.Border.IsVisible = n > 0;
     }
 
     // Корень под точкой левой кнопкой: как в проводнике - меню. Импорт и экспорт
@@ -136,14 +136,14 @@ public partial class MainWindow
             if (code != 0) return;
             // A failed step leaves everything as it was; only a successful change reloads places,
             // registry and folders.
-            if (JsonOf(json)?["result"]?["off_layout"] is JsonObject f)
+            if (JsonOf(json)?["result"]?["off_layout"] is JsonObject offLayout)
             {
                 var lost = new List<string>();
                 // Each off_layout entry is reported only when non-empty, and lines are appended
                 // together once at least one was found.
-                if (JoinList(f["source"]) is { Length: > 0 } s) lost.Add("[GUI] " + Lang.F("нет папки ИСХОДНИКА: {0}", s));
-                if (JoinList(f["projection"]) is { Length: > 0 } g) lost.Add("[GUI] " + Lang.F("GIT-КОПИЯ не в корне GIT-КОПИЙ: {0}", g));
-                if (JoinList(f["docs"]) is { Length: > 0 } d) lost.Add("[GUI] " + Lang.F("DOCS не в корне DOCS: {0}", d));
+                if (JoinList(offLayout["source"]) is { Length: > 0 } s) lost.Add("[GUI] " + Lang.F("нет папки ИСХОДНИКА: {0}", s));
+                if (JoinList(offLayout["projection"]) is { Length: > 0 } g) lost.Add("[GUI] " + Lang.F("GIT-КОПИЯ не в корне GIT-КОПИЙ: {0}", g));
+                if (JoinList(offLayout["docs"]) is { Length: > 0 } d) lost.Add("[GUI] " + Lang.F("DOCS не в корне DOCS: {0}", d));
                 if (lost.Count > 0) AppendLines(lost, false);
             }
             // Places are dropped before reloading so LoadPlaces reads them anew for the new root
@@ -270,14 +270,14 @@ public partial class MainWindow
         if (row.Distance is { } d) { drift.Children.Add(Cell("↑" + d.ahead, d.ahead > 0 ? "GitStaged" : "CrumbInk")); drift.Children.Add(Cell("↓" + d.behind, d.behind > 0 ? "GitNew" : "CrumbInk")); }
         else drift.Children.Add(Cell("—", null, true));
         // Единственное действие строки - fetch с этого remote
-        var get = new Button { Classes = { "tool" }, Content = Sign("cloud-download") };
-        ToolTip.SetTip(get, Lang.T(Canon.Get("fetch_remote").Tip(Canon.Show(Canon.Get("fetch_remote").Argv(new() { ["remote"] = row.Name })))));
-        get.Click += (_, _) => RunCanon("fetch_remote", new() { ["remote"] = row.Name });
+        var fetchButton = new Button { Classes = { "tool" }, Content = Sign("cloud-download") };
+        ToolTip.SetTip(fetchButton, Lang.T(Canon.Get("fetch_remote").Tip(Canon.Show(Canon.Get("fetch_remote").Argv(new() { ["remote"] = row.Name })))));
+        fetchButton.Click += (_, _) => RunCanon("fetch_remote", new() { ["remote"] = row.Name });
         // The button is registered in _starters together with other run buttons.
-        _starters.Add(get);
+        _starters.Add(fetchButton);
         // The column widths must match the header built in BuildSync so cells line up under their
         // titles.
-        var r = Cells("26,110,*,64,80,Auto", typeMark, Cell(row.Name, mono: true), addr, kind, drift, get);
+        var r = Cells("26,110,*,64,80,Auto", typeMark, Cell(row.Name, mono: true), addr, kind, drift, fetchButton);
         r.MinHeight = 30;
         return r;
     }
