@@ -102,7 +102,7 @@ public partial class MainWindow : Window
             head.Margin = new Thickness(10, 9, 8, 3);
             return head;
         }
-        var (ic, color) = row.Kind switch
+        var (icon, ink) = row.Kind switch
         {
             "remote" => ("cloud-download", "GitRenamed"),
             "tag" => ("tag", "AmberInk"),
@@ -115,7 +115,7 @@ public partial class MainWindow : Window
         if (row.Behind > 0) pills.Children.Add(Cell("↓" + row.Behind, "GitNew", false));
         if (row.Note.Length > 0) pills.Children.Add(Pill(row.Note, row.NoteKind));
         if (row.Current) pills.Children.Add(Pill("текущая", "ok"));
-        var g = Cells("22,Auto,*,Auto", Sign(ic, color), name, Cell("  " + row.Line, null, true), pills);
+        var g = Cells("22,Auto,*,Auto", Sign(icon, ink), name, Cell("  " + row.Line, null, true), pills);
         g.MinHeight = 28;                                           // строка ветки: 28px, без рамок-карточек
         g.Margin = new Thickness(10, 0, 8, 0);
         return g;
@@ -152,7 +152,7 @@ public partial class MainWindow : Window
             var actions = new WrapPanel();
             // One dictionary is shared by every action on this card; each lambda returns the same
             // instance.
-            var v = new Dictionary<string, object?> { ["branch"] = name };
+            var values = new Dictionary<string, object?> { ["branch"] = name };
             void Act(Control b)
             {
                 b.Margin = new Thickness(0, 0, 6, 6);
@@ -162,10 +162,10 @@ public partial class MainWindow : Window
             // only push -u.
             if (!row.Current)
             {
-                Act(OpCanon("switch", "перейти", () => v));
-                Act(OpCanon("merge", Lang.F("влить в {0}", current), () => v));
-                Act(OpCanon("compare", "сравнить с текущей", () => v));
-                Act(OpCanon("branch_delete", "удалить", () => v, null, "burn"));
+                Act(OpCanon("switch", "перейти", () => values));
+                Act(OpCanon("merge", Lang.F("влить в {0}", current), () => values));
+                Act(OpCanon("compare", "сравнить с текущей", () => values));
+                Act(OpCanon("branch_delete", "удалить", () => values, null, "burn"));
             }
             // Only the remote part of Upstream() is used; the branch name comes from the selected
             // row, not the current branch.
@@ -179,11 +179,11 @@ public partial class MainWindow : Window
         {
             inner.Children.Add(Text(Lang.F("Ветка на сервере, последний коммит: {0}", row.Ref?.Subject ?? ""), "note"));
             var actions = new WrapPanel();
-            var v = new Dictionary<string, object?> { ["branch"] = name };
+            var values = new Dictionary<string, object?> { ["branch"] = name };
             foreach (var b in new Control[]
             {
-                OpCanon("compare", "сравнить с текущей", () => v),
-                OpCanon("merge", "влить в текущую", () => v),
+                OpCanon("compare", "сравнить с текущей", () => values),
+                OpCanon("merge", "влить в текущую", () => values),
             })
             {
                 b.Margin = new Thickness(0, 0, 6, 6);
@@ -204,8 +204,7 @@ public partial class MainWindow : Window
             inner.Children.Add(Text("«Ящик» для правок, которые мешают перейти на другую ветку. Достать - последнее отложенное возвращается в рабочую папку.", "note"));
             // stash_pop takes no arguments, so it acts on the newest stash whichever stash row is
             // selected.
-            var pop = OpCanon("stash_pop", "достать последнее", () => null);
-            inner.Children.Add(pop);
+            inner.Children.Add(OpCanon("stash_pop", "достать последнее", () => null));
             _branchCard.Children.Add(Block(Lang.T("ОТЛОЖЕНО") + " " + name, "LogExplain", inner));
         }
         // прерывание слияния и переноса коммита, rebase -i - отдельным блоком с подписью
@@ -254,17 +253,17 @@ public partial class MainWindow : Window
     private void ShowUnderway()
     {
         if (_underway is null) return;
-        var u = _state?.Underway ?? "";
+        var underway = _state?.Underway ?? "";
         // The banner hides when no merge or cherry-pick is under way; the early return leaves its
         // last content in place while hidden.
-        _underway.IsVisible = u.Length > 0;
-        if (u.Length == 0) return;
+        _underway.IsVisible = underway.Length > 0;
+        if (underway.Length == 0) return;
         // Only merge and cherry-pick have an abort action; any other in-progress state shows the
         // banner without a stop button.
-        var abort = u switch { "merge" => "merge_abort", "cherry-pick" => "cherry_pick_abort", _ => "" };
+        var abort = underway switch { "merge" => "merge_abort", "cherry-pick" => "cherry_pick_abort", _ => "" };
         var g = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"), Margin = new Thickness(10, 7) };
         g.Children.Add(Sign("git-merge-conflict", "BurnInk"));
-        var text = Text(Lang.F("Идёт {0}: конфликтов {1}. Поправьте файлы с буквой U, положите в индекс (F5) и сделайте коммит - или прервите.", u, _state?.ConflictCount ?? 0), "note");
+        var text = Text(Lang.F("Идёт {0}: конфликтов {1}. Поправьте файлы с буквой U, положите в индекс (F5) и сделайте коммит - или прервите.", underway, _state?.ConflictCount ?? 0), "note");
         text.Margin = new Thickness(10, 0);
         Grid.SetColumn(text, 1);
         g.Children.Add(text);

@@ -19,7 +19,7 @@ public partial class MainWindow
 {
     private Control BuildComposer()
     {
-        _typeRow = new StackPanel { Orientation = Orientation.Horizontal };
+        _commitTypeRow = new StackPanel { Orientation = Orientation.Horizontal };
         MarkTypes();
         _scope = Field("область", _settings.CommitScope, 110, "Область коммита (scope): часть проекта - readme, mirror, ui. Можно пусто.", "commit_scope");
         _scope.MinHeight = _scope.Height = 24;
@@ -30,7 +30,7 @@ public partial class MainWindow
         };
         StackPanel type = new() { Orientation = Orientation.Horizontal, Spacing = 6 };
         type.Children.Add(Text("ТИП", "colhead"));
-        type.Children.Add(_typeRow);
+        type.Children.Add(_commitTypeRow);
         type.Children.Add(VSep(18));
         type.Children.Add(Text("ОБЛАСТЬ", "colhead"));
         type.Children.Add(_scope);
@@ -99,11 +99,11 @@ public partial class MainWindow
     private void MarkTypes()
     {
         // This can be called before BuildComposer has created the row.
-        if (_typeRow == null)
+        if (_commitTypeRow == null)
             return;
-        _typeRow.Children.Clear();
+        _commitTypeRow.Children.Clear();
         foreach (string type in CommitTypes)
-            _typeRow.Children.Add(Chip(type, _settings.CommitType == type,
+            _commitTypeRow.Children.Add(Chip(type, _settings.CommitType == type,
                 () =>
                 {
                     _settings.CommitType = type;

@@ -38,8 +38,7 @@ public partial class MainWindow : Window
         if (!row.IsDir)
         {
             // У файла на месте иконки стоит точка отметки: она видна, только если файл отмечен.
-            Ellipse dot = new() { Width = 7, Height = 7, IsVisible = _marked.Contains(row.Path), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
-            icon = Ui.Ink(dot, Shape.FillProperty, "Tangerine");
+            icon = Ui.Ink(new Ellipse { Width = 7, Height = 7, IsVisible = _marked.Contains(row.Path), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center }, Shape.FillProperty, "Tangerine");
         }
         else
         {
@@ -79,12 +78,12 @@ public partial class MainWindow : Window
             counts.Children.Add(Cell("−" + row.Del, "GitDeleted", false, false));
         }
         // A negative size means no size is shown, for example for folders.
-        TextBlock size = Cell(row.Size >= 0 ? Size(row.Size) : "", null, true, false);
+        TextBlock size = Cell(row.Size >= 0 ? SizeText(row.Size) : "", null, true, false);
         // Columns are dot or folder sign, letter, name, counts, size; letter may be null when the
         // row has none.
         Grid grid = Cells(
             "20,24,*,70,64",
-            icon, letter!, info, counts, size);
+            icon, letter, info, counts, size);
         grid.MinHeight = 25;
         // Подсказка: для файла вне профиля — причина, иначе путь и дата изменения.
         if (row.Out)
@@ -102,7 +101,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>Размер файла в подходящих единицах: байты/КБ/МБ.</summary>
-    private static string Size(long bytes)
+    private static string SizeText(long bytes)
     {
         // Example: 1536 bytes gives "1,5 КБ" (culture-dependent separator), 3145728 bytes gives "3
         // МБ"; under 1024 bytes are shown whole.
@@ -249,7 +248,7 @@ public partial class MainWindow : Window
         }
         // New files and whole-file views are read from disk since Git has no diff for them; a
         // failed Git answer shows its error text in place of the diff.
-        string text = mode is "new" or "file" ? ReadText(Path.Combine(root, row.Path)) : await Git.Diff(root, row.Path, mode) is GitAnswer da ? da.Ok ? da.Out : da.Err : "";
+        string text = mode is "new" or "file" ? ReadText(Path.Combine(root, row.Path)) : await Git.Diff(root, row.Path, mode) is GitAnswer answer ? answer.Ok ? answer.Out : answer.Err : "";
         if (ask != _diffAsk)
         {
             return; // пока ждали, выбран другой файл
@@ -275,11 +274,10 @@ public partial class MainWindow : Window
         if (row.Group is "changed" or "staged" or "conflict")
         {
             // Режим разницы — три переключателя рядом.
-            StackPanel variant = new() { Orientation = Orientation.Horizontal, Margin = new Thickness(10, 0, 0, 0) };
+            StackPanel modeSwitches = new() { Orientation = Orientation.Horizontal, Margin = new Thickness(10, 0, 0, 0) };
             foreach ((string m, string label, string id) in new[] { ("work", "НЕ В ИНДЕКСЕ", "diff"), ("cached", "В ИНДЕКСЕ", "diff_cached"), ("head", "ПРОТИВ HEAD", "diff_head") })
             {
-                bool current = mode == m;
-                Avalonia.Controls.Primitives.ToggleButton item = new() { Classes = { "switch" }, Content = Lang.T(label), IsChecked = current, Margin = new Thickness(0, 0, 3, 0) };
+                Avalonia.Controls.Primitives.ToggleButton item = new() { Classes = { "switch" }, Content = Lang.T(label), IsChecked = mode == m, Margin = new Thickness(0, 0, 3, 0) };
                 if (Canon.Find(id) is CanonEntry def)
                 {
                     ToolTip.SetTip(item, Lang.T(def.Tip(Canon.Show(def.Argv(new Dictionary<string, object?> { ["path"] = row.Path })))));
@@ -295,14 +293,14 @@ public partial class MainWindow : Window
                     ShowFiles();
                     // This indexes _rows with SelectedIndex, so it relies on a row being selected
                     // after ShowFiles.
-                    if (_rows[_files!.SelectedIndex] is FileRow row2)
+                    if (_rows[_files!.SelectedIndex] is FileRow selectedRow)
                     {
-                        await ShowDiff(row2);
+                        await ShowDiff(selectedRow);
                     }
                 };
-                variant.Children.Add(item);
+                modeSwitches.Children.Add(item);
             }
-            _diffHead.Children.Add(variant);
+            _diffHead.Children.Add(modeSwitches);
         }
         // Кнопки файла: авторство строк, история, открыть в VS Code.
         StackPanel tools = new() { Orientation = Orientation.Horizontal, Margin = new Thickness(6, 0, 0, 0) };

@@ -275,12 +275,12 @@ public partial class MainWindow
             "tags" => await TagLog(root),
             _ => await Git.Log(root, 400, _historyAll),
         };
-        // _log is replaced only after the await finishes, and only by the newest query: an older,
+        // _historyCommits is replaced only after the await finishes, and only by the newest query: an older,
         // slower one that finishes last is dropped. ShowCommits filters this cached list, so
         // typing in the finder does not rerun git.
         if (asked != _historyAsked)
             return;
-        _log = log;
+        _historyCommits = log;
         ShowCommits();
     }
 
@@ -352,7 +352,7 @@ public partial class MainWindow
     {
         if (_commits is null)
             return;
-        var rows = _log
+        var rows = _historyCommits
             .Where(c => _historyFind.Length == 0
                         || c.Subject.Contains(_historyFind, System.StringComparison.OrdinalIgnoreCase)
                         || c.Author.Contains(_historyFind, System.StringComparison.OrdinalIgnoreCase)

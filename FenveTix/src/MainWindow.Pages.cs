@@ -155,7 +155,7 @@ public partial class MainWindow
     {
         // Площадок шесть: в узкой колонке они переносятся, а не обрезаются
         _platformRow = new WrapPanel { Orientation = Orientation.Horizontal };
-        _typeRow2 = new StackPanel { Orientation = Orientation.Horizontal };
+        _urlTypeRow = new StackPanel { Orientation = Orientation.Horizontal };
         // Typed values survive a page rebuild.
         _remoteName = Field("origin", _remoteName?.Text ?? "origin", 120, "Имя remote в этом репозитории: обычно origin.", "remote_name");
         _owner = Field("владелец", _owner?.Text ?? "", 160, "Пользователь или организация на сервере: github.com/‹владелец›/….", "remote_owner");
@@ -180,7 +180,7 @@ public partial class MainWindow
             form.Children.Add(line);
         }
         Row("ПЛОЩАДКА", _platformRow);
-        Row("ВИД", _typeRow2);
+        Row("ВИД", _urlTypeRow);
         Row("ИМЯ", _remoteName);
         Row("ВЛАДЕЛЕЦ", _owner);
         Row("РЕПОЗИТОРИЙ", _repoName);
@@ -203,18 +203,18 @@ public partial class MainWindow
     /// <summary>Перерисовать отметки площадки и вида, показать поля своего сервера и собрать адрес в _url.</summary>
     private void MarkRemoteForm()
     {
-        if (_platformRow == null || _typeRow2 == null || _builtUrl == null) return;
+        if (_platformRow == null || _urlTypeRow == null || _builtUrl == null) return;
         _platformRow.Children.Clear();
         foreach ((string id, string _, string name) in Platforms)
             _platformRow.Children.Add(Chip(name, _platform == id, () => { _platform = id; MarkRemoteForm(); ShowAccess(); },
                 id is "forgejo" or "gitea" or "custom" ? "Свой сервер: впишите его имя и, если нужно, порт SSH." : Lang.F("Адрес на {0}.", name)));
-        _typeRow2.Children.Clear();
+        _urlTypeRow.Children.Clear();
         foreach ((string id, string name, string tip) in new[]
         {
             ("ssh", "SSH", "Вход по ключу SSH: один раз добавить публичный ключ на сервер - и без паролей."),
             ("https", "HTTPS", "Вход логином и токеном; их запомнит менеджер учётных данных git."),
         })
-            _typeRow2.Children.Add(Chip(name, _urlType == id, () => { _urlType = id; MarkRemoteForm(); ShowAccess(); }, tip));
+            _urlTypeRow.Children.Add(Chip(name, _urlType == id, () => { _urlType = id; MarkRemoteForm(); ShowAccess(); }, tip));
 
         bool own = _platform is "forgejo" or "gitea" or "custom";
         if (_server?.Parent is Control serverRow) serverRow.IsVisible = own;

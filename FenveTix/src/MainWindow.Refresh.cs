@@ -60,7 +60,7 @@ public partial class MainWindow : Window
             "mirror" => "GIT-КОПИЯ - чистое зеркало проекта: только то, что пропускает профиль (код, документы, конфиги без секретов). Свой .git - чистая история для GitHub. Git-команды пойдут сюда.",
             "docs" => "DOCS - слой для чтения: Markdown и тексты для Obsidian, LogSeq или просто папки.",
             _ => "ИСХОДНИК - живой проект целиком, источник истины, свой .git. Git-команды пойдут сюда.",
-        }) + "\n" + (_project?.Folder(layer) is { Length: > 0 } fd ? fd : Lang.T("папка не задана")));
+        }) + "\n" + (_project?.Folder(layer) is { Length: > 0 } folder ? folder : Lang.T("папка не задана")));
         toggle.Click += (_, _) => SelectLayer(layer);
         return toggle;
     }
@@ -226,7 +226,7 @@ public partial class MainWindow : Window
             var version = Regex.Replace(fact?["version"]?.ToString() ?? "", @"\.windows\.\d+$", "");
             var content = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
             content.Children.Add(Ui.Ink(new Ellipse { Width = 7, Height = 7, VerticalAlignment = VerticalAlignment.Center }, Shape.FillProperty, found ? "DotOk" : "DotIdle"));
-            if (icon.Length > 0) { var pk = Icons.Mark(icon, 12); if (pk is not null) content.Children.Add(pk); }
+            if (icon.Length > 0) { var mark = Icons.Mark(icon, 12); if (mark is not null) content.Children.Add(mark); }
             // The editor is shown by name only, without a version; a missing tool is shown by name
             // with a dash.
             content.Children.Add(new TextBlock { Classes = { "caption" }, Text = found ? (version.Length > 0 && key != "vscode" ? $"{title} {version}" : title) : $"{title} —" });
@@ -239,7 +239,7 @@ public partial class MainWindow : Window
     private void OpenInCode(string folder)
     {
         if (folder.Length == 0 || !Directory.Exists(folder) && !File.Exists(folder)) { SetStatus("Папки слоя нет."); return; }
-        var code = ((_tools?["vscode"] as JsonObject))?["path"]?.ToString() ?? "";
+        var code = (_tools?["vscode"] as JsonObject)?["path"]?.ToString() ?? "";
         try
         {
             // Started through cmd so that a "code" launcher script on PATH is found when no path

@@ -103,7 +103,7 @@ public partial class MainWindow
         _step = step;
         _runName = step.Name;
         _started = DateTime.Now;
-        _quiet.Clear();
+        _quietOutput.Clear();
         _ansi.Reset();
 
         // An open sheet is closed so the run output stays on top.
@@ -152,10 +152,10 @@ public partial class MainWindow
         {
             foreach (var line in lines)
             {
-                // Error lines are still shown live; everything else waits in _quiet until the step
+                // Error lines are still shown live; everything else waits in _quietOutput until the step
                 // ends.
                 if (line.StartsWith("[ERR] ", StringComparison.Ordinal)) AppendLines(new[] { line });
-                else _quiet.AppendLine(line);
+                else _quietOutput.AppendLine(line);
             }
             return;
         }
@@ -198,7 +198,7 @@ public partial class MainWindow
         {
             // Read and Done run inside try blocks so that a throwing callback still lets the
             // verdict print and the queue advance.
-            try { step.Read?.Invoke(code, _quiet.ToString()); }
+            try { step.Read?.Invoke(code, _quietOutput.ToString()); }
             catch (Exception ex) { AppendLines(new[] { "[GUI ERROR] " + ex.Message }); }
         }
 

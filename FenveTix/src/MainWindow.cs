@@ -79,7 +79,7 @@ namespace FenveTix
         private CheckBox? _tagBox;
         private CheckBox? _onlyMarked;
         private CheckBox? _amend;
-        private StackPanel? _typeRow;
+        private StackPanel? _commitTypeRow;
         private TextBlock? _preview;
         private TextBlock? _guard;
         private StackPanel? _modeRow;
@@ -120,7 +120,7 @@ namespace FenveTix
         private StackPanel? _commitDetails;
         private StackPanel? _historyTabs;
         private TextBox? _refField;
-        private List<GitCommit> _log = new();
+        private List<GitCommit> _historyCommits = new();
         private List<CommitRow> _commitRows = new();
         private int _commitAsk;
         private TextBox? _markedSubject;
@@ -164,7 +164,7 @@ namespace FenveTix
         private readonly DispatcherTimer _clock = new() { Interval = TimeSpan.FromSeconds(1) };
         private readonly Queue<Step> _steps = new();
         private Step? _step;
-        private readonly StringBuilder _quiet = new();
+        private readonly StringBuilder _quietOutput = new();
         private bool _asking;
         private readonly List<Control> _starters = new();
         private bool _closeAfterRun;
@@ -193,7 +193,7 @@ namespace FenveTix
         private string _platform = "github", _urlType = "ssh";
         private TextBox? _remoteName, _owner, _repoName, _server, _sshPort;
         private TextBlock? _builtUrl;
-        private Panel? _platformRow, _typeRow2;
+        private Panel? _platformRow, _urlTypeRow;
         private JsonObject _authReport;
         private string _url = "";
         private TextBox? _forgejoUrl, _forgejoLogin, _forgejoToken;
@@ -225,9 +225,9 @@ namespace FenveTix
             // The pixel grid follows later DPI changes, for example after moving to another
             // monitor.
             ScalingChanged += (_, _) => PixelGrid.Apply(RenderScaling);
-            var v = Paths.Version;
-            Title = v is null ? "FenveTix" : $"FenveTix v{v}";
-            VersionText.Text = $"{(v is null ? "version unknown" : "v" + v)} • {DateTime.Now.Year}";
+            var version = Paths.Version;
+            Title = version is null ? "FenveTix" : $"FenveTix v{version}";
+            VersionText.Text = $"{(version is null ? "version unknown" : "v" + version)} • {DateTime.Now.Year}";
             _runner.Output += OnOutput;
             _runner.Finished += OnFinished;
             // GUI errors go to the log rather than a dialog, and the status bar points the user
