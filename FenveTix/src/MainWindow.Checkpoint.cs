@@ -258,7 +258,7 @@ public partial class MainWindow
     // --- проекты: карточка записи регистра ------------------------
     // Builds one labelled row: a field, plus a button that copies the folder picked in the
     // side panel. The registry changes only when save is pressed.
-    private TextBox Row(Grid grid, int r, string name, string value, string tip)
+    private TextBox RecordRow(Grid grid, int r, string name, string value, string tip)
     {
         var head = Text(name, "colhead");
         Grid.SetRow(head, r);
@@ -299,11 +299,11 @@ public partial class MainWindow
             Width = App.SizeOf("RecordWidth", 640)
         };
         // Row 1 is left empty, and row 4 holds the action buttons.
-        _recSource = Row(grid, 0, Lang.T("Основной корень"), p.Source,
+        _recSource = RecordRow(grid, 0, Lang.T("Основной корень"), p.Source,
             Lang.T("Корень проекта. От него считаются архив, сверка и снимки."));
-        _recMirror = Row(grid, 2, Lang.T("Зеркало облака"), p.Mirror,
+        _recMirror = RecordRow(grid, 2, Lang.T("Зеркало облака"), p.Mirror,
             Lang.T("Локальная папка зеркала. Может быть другим диском или рядом."));
-        _recDocs = Row(grid, 3, Lang.T("Папка бэкапа"), p.Docs,
+        _recDocs = RecordRow(grid, 3, Lang.T("Папка бэкапа"), p.Docs,
             Lang.T("Разовые бэкапы из регистра - сюда."));
         var actions = new StackPanel
         {

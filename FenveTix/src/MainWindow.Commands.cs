@@ -20,22 +20,19 @@ public partial class MainWindow
 {
     void WireCommandHistory()
     {
-        TextBox? search = null;
-        StackPanel? rows = null, panel = null;
-        Flyout? flyout = null;
-        search = new TextBox { Classes = { "masks" }, PlaceholderText = Lang.T("поиск по списку"),
+        var search = new TextBox { Classes = { "masks" }, PlaceholderText = Lang.T("поиск по списку"),
             MinHeight = 24, Height = 24, Padding = new Thickness(8, 0), VerticalContentAlignment = Avalonia.Layout.VerticalAlignment.Center };
         PixelGrid.Field(search);
-        rows = new StackPanel { Spacing = 2 };
-        panel = new StackPanel { Children =
+        var rows = new StackPanel { Spacing = 2 };
+        var panel = new StackPanel { Children =
         {
             search,
             new ScrollViewer { Content = rows, MaxHeight = 380, Margin = new Thickness(0, 6, 0, 0),
                 HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled },
         } };
-        flyout = new Flyout { Content = panel, Placement = PlacementMode.TopEdgeAlignedRight };
+        var flyout = new Flyout { Content = panel, Placement = PlacementMode.TopEdgeAlignedRight };
         CommandHistoryButton.Flyout = flyout;
-        ((Avalonia.Controls.Primitives.PopupFlyoutBase)flyout).Opening += (_, _) => search.Text = "";
+        flyout.Opening += (_, _) => search.Text = "";
         flyout.Opened += (_, _) =>
         {
             // На открытии фокус уходит в окошко запуска: печатаешь мимо поиска. Поиск берёт фокус
@@ -61,13 +58,13 @@ public partial class MainWindow
         // application root.
         string folder = ActiveRoot(true) ?? (Directory.Exists(LayerFolder()) ? LayerFolder() : Paths.Root);
         bool asked = false;
-        foreach (List<string> eachCall in TypedCommand.GitCalls(_commands.Shell, text))
+        foreach (List<string> call in TypedCommand.GitCalls(_commands.Shell, text))
         {
-            (bool counted, string? label) = TypedCommand.Cost(eachCall);
-            if (!counted) continue;
+            (bool destructive, string? reasonKey) = TypedCommand.Cost(call);
+            if (!destructive) continue;
             asked = true;
             // Глагол есть в карточке: спрашиваем на его языке.
-            bool yes = label != null && Canon.Find(label) is { } known ? await Confirm(known, eachCall) : await ConfirmLoss(eachCall);
+            bool yes = reasonKey != null && Canon.Find(reasonKey) is { } known ? await Confirm(known, call) : await ConfirmLoss(call);
             if (!yes) return;
         }
         // Команда в оболочке: ловим очевидно опасное и спрашиваем.
@@ -78,7 +75,7 @@ public partial class MainWindow
             bool ok;
             try
             {
-                ok = await AskDialog.YesNo(this, "Опасная команда", $"{text}\n{Lang.T("Эта команда может стереть незакоммиченную работу или переписать историю, которую видят другие.")}\n{Lang.F("Папка: {0}", (object)folder)}", "burn");
+                ok = await AskDialog.YesNo(this, "Опасная команда", $"{text}\n{Lang.T("Эта команда может стереть незакоммиченную работу или переписать историю, которую видят другие.")}\n{Lang.F("Папка: {0}", folder)}", "burn");
             }
             finally { _asking = false; ApplyBusy(); }
             if (!ok) return;
@@ -97,7 +94,7 @@ public partial class MainWindow
         {
             // Одна папка, один запуск: git ставит блокировку в .git, второй тут же упал бы с отказом.
             _queued.Enqueue((_commands.Shell, text, folder));
-            SetStatus(Lang.F("Команда в очереди ({0}): пойдёт, когда закончится текущая.", (object)_queued.Count));
+            SetStatus(Lang.F("Команда в очереди ({0}): пойдёт, когда закончится текущая.", _queued.Count));
             return;
         }
         StartCommand(_commands.Shell, text, folder);
@@ -183,22 +180,22 @@ public partial class MainWindow
                 // The delay lets the section finish rendering before capture; numbering like
                 // 01-changes.png keeps files in visit order.
                 await Task.Delay(700);
-                Save(Path.Combine(folder, $"{++n:00}-{section}.png"));
+                SaveShot(Path.Combine(folder, $"{++n:00}-{section}.png"));
             }
             // Два листа кроме разделов: про и настройки.
             if (Environment.GetEnvironmentVariable("BRITEREL_SHOT_SHEETS") == "1")
             {
                 ToggleSheet("about"); await Task.Delay(400);
-                Save(Path.Combine(folder, $"{++n:00}-about.png"));
+                SaveShot(Path.Combine(folder, $"{++n:00}-about.png"));
                 ToggleSheet("settings"); await Task.Delay(400);
-                Save(Path.Combine(folder, $"{++n:00}-settings.png"));
+                SaveShot(Path.Combine(folder, $"{++n:00}-settings.png"));
             }
         }
         catch (Exception exception) { File.WriteAllText(Path.Combine(folder, "error.txt"), exception.ToString()); }
         Close();
     }
 
-    void Save(string file)
+    void SaveShot(string file)
     {
         // The bitmap is sized in physical pixels: at scaling 1.5 a 1000x700 window gives 1500x1050
         // at 144 DPI.
@@ -306,11 +303,11 @@ public partial class MainWindow
     {
         HubAnswer answer = await Hub.Ask("storage");
         var fixedPlaces = new List<(string, string, string)>();
-        if (answer.Json?["result"]?["roots"]?["full_projects_root"] is JsonObject cloud)
+        if (answer.Json?["result"]?["roots"]?["full_projects_root"] is JsonObject projectsRoot)
         {
-            _rootPath = cloud["path"]?.ToString() ?? "";
-            _rootShipped = cloud["shipped"]?.ToString() ?? "";
-            _rootChosenHere = cloud["chosen_here"]?.GetValue<bool>() ?? false;
+            _rootPath = projectsRoot["path"]?.ToString() ?? "";
+            _rootShipped = projectsRoot["shipped"]?.ToString() ?? "";
+            _rootChosenHere = projectsRoot["chosen_here"]?.GetValue<bool>() ?? false;
             ShowRootTip();
         }
         if (answer.Json?["result"]?["roots"] is JsonObject roots)

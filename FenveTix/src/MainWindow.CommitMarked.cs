@@ -232,7 +232,7 @@ namespace FenveTix
             }
 
             // разводка: нет своего репозитория в GIT-КОПИИ - рукой, в разделе ЗЕРКАЛО и ИЗМЕНЕНИЯ
-            if (!p.Layers.TryGetValue("mirror", out var live) || !live.Item1 || live.Item2 != "own")
+            if (!p.Layers.TryGetValue("mirror", out var mirrorLayer) || !mirrorLayer.Present || mirrorLayer.Kind != "own")
             { Stop(Lang.T("у GIT-КОПИИ нет своего репозитория - первый коммит делают по шагам, в разделе ЗЕРКАЛО и ИЗМЕНЕНИЯ.")); return; }
             AppendLines(new[] { "", "[GUI] " + Lang.F("{0} - контрольная точка", p.Name) });
             string where = Lang.T(LayerName("mirror")) + " · " + p.Name;
@@ -267,11 +267,11 @@ namespace FenveTix
             var existing = paths.Where(x => Directory.Exists(Path.Join(folder, x)) || File.Exists(Path.Join(folder, x))).ToList();
             if (existing.Count > 0)
             {
-                var ask = await Hub.Ask(new[] { "check-paths", p.Id, "--layer", "mirror", "--stdin" }, string.Join("\n", existing), 120);
+                var answer = await Hub.Ask(new[] { "check-paths", p.Id, "--layer", "mirror", "--stdin" }, string.Join("\n", existing), 120);
                 // Both "allowed" and "blocked" must be arrays; otherwise the check counts as
                 // failed and the project stops rather than committing unchecked paths.
-                if (!(ask.Json?["allowed"] is JsonArray allowedJson) || !(ask.Json?["blocked"] is JsonArray))
-                { stop(Lang.F("проверка профилем не состоялась: {0}", ask.Error.Length > 0 ? ask.Error : ask.Line)); return; }
+                if (!(answer.Json?["allowed"] is JsonArray allowedJson) || !(answer.Json?["blocked"] is JsonArray))
+                { stop(Lang.F("проверка профилем не состоялась: {0}", answer.Error.Length > 0 ? answer.Error : answer.Line)); return; }
                 // Paths are compared ignoring case, so a path the profile allows under different
                 // casing is not refused.
                 var allowed = new HashSet<string>(allowedJson.Select(n => n?.ToString() ?? ""), StringComparer.OrdinalIgnoreCase);

@@ -141,7 +141,7 @@ public partial class MainWindow
     /// <summary>Имя тега этого коммита: серия + номер.</summary>
     private string TagName()
     {
-        string serie = (_series?.Text ?? "").Trim().ToLowerInvariant();
+        string series = (_series?.Text ?? "").Trim().ToLowerInvariant();
         string part = (_version?.Text ?? "").Trim();
         // An empty version still becomes "v".
         if (!part.StartsWith('v'))
@@ -149,8 +149,8 @@ public partial class MainWindow
         // Runs of characters outside a-z, 0-9, '.', '_' and '-' become one dash, and the ends are
         // trimmed. A series of "My Proj" with "0.2.0" gives "my-proj-v0.2.0", and an empty series
         // gives "checkpoint-v0.2.0".
-        serie = Regex.Replace(serie, @"[^a-z0-9._-]+", "-").Trim('-', '.', '_');
-        return $"{(serie.Length > 0 ? serie : "checkpoint")}-{part}";
+        series = Regex.Replace(series, @"[^a-z0-9._-]+", "-").Trim('-', '.', '_');
+        return $"{(series.Length > 0 ? series : "checkpoint")}-{part}";
     }
     /// <summary>Обновить сообщение и отметку тега.</summary>
     private void ShowPreview()
@@ -453,8 +453,7 @@ public partial class MainWindow
     {
         // Templates are git commands, so the shell is switched to git, and that choice is saved.
         SetShell("git");
-        string show = Canon.Show(argv);
-        Put(show.StartsWith("git ", StringComparison.Ordinal) ? show : show);
+        Put(Canon.Show(argv));
         TemplateText.Text = $"{Lang.F("Шаблон: {0}", entry.What)}{(entry.Places.Count > 0 ? " " + Lang.F("Проверьте и поправьте: {0}. Enter - выполнить.", string.Join(", ", entry.Places)) : "")}";
         TemplateNote.IsVisible = true;
     }

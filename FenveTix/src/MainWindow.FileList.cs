@@ -24,11 +24,11 @@ namespace FenveTix;
 public partial class MainWindow : Window
 {
     /// <summary>Кнопка стадии потока: значок, имя и строка под ним. Щелчок сужает список до этой стадии, повторный снимает.</summary>
-    private ToggleButton Stage(string id, string icon, string ink, string name, string line, string tip)
+    private ToggleButton StageButton(string id, string icon, string ink, string name, string line, string tip)
     {
-        Border ikon = new() { Classes = { "stageicon" }, Child = Sign(icon, ink) };
+        Border iconFrame = new() { Classes = { "stageicon" }, Child = Sign(icon, ink) };
         StackPanel words = new() { VerticalAlignment = VerticalAlignment.Center, Children = { Text(name, "stagename"), new TextBlock { Classes = { "stageline" }, Text = line } } };
-        ToggleButton stageCell = new() { Classes = { "switch", "stage" }, IsChecked = _stageFilter == id, Content = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10, Children = { ikon, words } } };
+        ToggleButton stageCell = new() { Classes = { "switch", "stage" }, IsChecked = _stageFilter == id, Content = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10, Children = { iconFrame, words } } };
         AutomationProperties.SetAutomationId(stageCell, "stage_" + id);
         ToolTip.SetTip(stageCell, Lang.T(tip));
         stageCell.Click += (_, _) =>
@@ -156,8 +156,8 @@ public partial class MainWindow : Window
     /// </summary>
     private void MarkMode()
     {
-        // Called once from the Stage handler before the panel is built, so it must tolerate a
-        // missing row.
+        // Also called from the stage button's handler, which may run before the panel is built,
+        // so it must tolerate a missing row.
         if (_modeRow == null) return;
         _modeRow.Children.Clear();
         (string id, string name, string tip)[] modes =
@@ -254,8 +254,8 @@ public partial class MainWindow : Window
         // Reselects the previous row by key so a rebuild keeps the user's place; otherwise it
         // falls back to the first real file, skipping the ".." row and group headers. With no such
         // row the diff pane is cleared.
-        FileRow first = rows.FirstOrDefault(r => r.Key == keep) ?? rows.FirstOrDefault(r => r.Head.Length == 0 && !r.Up);
-        if (first != null) _files.SelectedItem = first;
+        FileRow toSelect = rows.FirstOrDefault(r => r.Key == keep) ?? rows.FirstOrDefault(r => r.Head.Length == 0 && !r.Up);
+        if (toSelect != null) _files.SelectedItem = toSelect;
         else ShowNoDiff();
         // The count is of all changed files in the state, not the rows shown after filtering.
         int n = s?.Files.Count ?? 0;

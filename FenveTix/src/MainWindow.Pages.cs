@@ -69,22 +69,22 @@ public partial class MainWindow
         string none = "—";
         // The conflicts cell stands for the whole list: conflicts show only unfiltered, so it
         // clears the stage filter.
-        Mount(Stage("all", "git-merge-conflict", s is { ConflictCount: > 0 } ? "BurnInk" : "CrumbInk", "КОНФЛИКТЫ",
+        Mount(StageButton("all", "git-merge-conflict", s is { ConflictCount: > 0 } ? "BurnInk" : "CrumbInk", "КОНФЛИКТЫ",
             s == null ? none : s.ConflictCount > 0 ? Lang.F("{0} - поправьте", s.ConflictCount) : Lang.T("нет"),
             "Файлы с конфликтом слияния (буква U): поправьте их и положите в индекс (F5). Щелчок - весь список, конфликты в нём сверху."), 0);
-        Mount(Stage("work", "folder-open", "GitModified", "РАБОЧАЯ ПАПКА",
+        Mount(StageButton("work", "folder-open", "GitModified", "РАБОЧАЯ ПАПКА",
             s == null ? none : Lang.F("изменено {0} · новых {1}", s.ChangedCount, s.NewCount),
             "Изменённые и новые файлы, ещё не в индексе. Щелчок - только они, повторный - все."), 2);
         Mount(FlowArrow("add", "git add", "в индекс"), 3);
-        Mount(Stage("index", "list-checks", "GitStaged", "ИНДЕКС",
+        Mount(StageButton("index", "list-checks", "GitStaged", "ИНДЕКС",
             s == null ? none : Lang.F("файлов {0}", s.StagedCount),
             "Индекс: что войдёт в следующий коммит. Щелчок - только он, повторный - все."), 4);
         Mount(FlowArrow("commit", "git commit", "коммит"), 5);
-        Mount(Stage("history", "git-graph", "GitRenamed", "ИСТОРИЯ",
+        Mount(StageButton("history", "git-graph", "GitRenamed", "ИСТОРИЯ",
             s == null ? none : s.NoCommits ? Lang.T("коммитов нет") : (s.Detached ? "HEAD " : s.Branch + " · ") + s.Head[..Math.Min(7, s.Head.Length)],
             "Коммиты ветки. Щелчок открывает ИСТОРИЮ."), 6);
         Mount(FlowArrow("push", "git push", "на сервер"), 7);
-        Mount(Stage("server", "cloud-sync", s is { Ahead: > 0 } or { Behind: > 0 } ? "AmberInk" : "CrumbInk", "СЕРВЕР",
+        Mount(StageButton("server", "cloud-sync", s is { Ahead: > 0 } or { Behind: > 0 } ? "AmberInk" : "CrumbInk", "СЕРВЕР",
             s == null ? none : s.Upstream.Length == 0 ? Lang.T("нет пары") : $"↑{s.Ahead} ↓{s.Behind} · {s.Upstream}",
             "Ветка на сервере: ↑ - ваши коммиты, которых там нет, ↓ - новые там. Щелчок открывает СИНХРОНИЗАЦИЮ."), 8);
         ShowGuard();

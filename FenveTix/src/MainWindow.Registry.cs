@@ -115,7 +115,7 @@ namespace FenveTix
                 RowDefinitions = new RowDefinitions("Auto,6,Auto,6,Auto,6,Auto,10,Auto"),
             };
             // Строка слоя: подпись, поле папки и кнопка, берущая папку из панели слева (как в RecordCard).
-            TextBox LayerRow(int r, string name, string value, string tip) => Row(grid, r, name, value, tip);
+            TextBox LayerRow(int r, string name, string value, string tip) => RecordRow(grid, r, name, value, tip);
             _recSource = LayerRow(0, "ИСХОДНИК", p.Source, "Папка живого проекта целиком - источник истины.");
             _recMirror = LayerRow(2, "GIT-КОПИЯ", p.Mirror, "Папка чистого зеркала проекта: сюда зеркало копирует то, что пропускает профиль.");
             _recDocs = LayerRow(4, "DOCS", p.Docs, "Папка документов для чтения (необязательно).");

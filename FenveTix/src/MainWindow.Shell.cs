@@ -174,8 +174,8 @@ public partial class MainWindow
         while (from < lines.Count)
         {
             if (_pageLines.Count == 0 || _pageLines[^1] >= PageLines) { pages.Add(new FenveTix.Controls.LogPage { TextWrapping = TextWrapping.Wrap }); _pageLines.Add(0); _pageRuns.Add(0); }
-            var page = _pageLines[^1];
-            var count = Math.Min(PageLines - page, lines.Count - from);
+            var linesOnPage = _pageLines[^1];
+            var count = Math.Min(PageLines - linesOnPage, lines.Count - from);
             var added = new List<Inline>();
             var run = new System.Text.StringBuilder();
             var kind = new Hue("LogPlain");
@@ -194,7 +194,7 @@ public partial class MainWindow
                 // A page's lines share one text run, so a newline goes before every line except
                 // the first on the page. This also holds when a batch carries on a page started
                 // earlier.
-                if (page + j > 0) run.Append('\n');
+                if (linesOnPage + j > 0) run.Append('\n');
                 foreach (var (text, shade) in pieces[from + j])
                 {
                     // Neighbouring pieces with the same hue are merged into one Run, so only a
@@ -206,25 +206,25 @@ public partial class MainWindow
             }
             Close();
             (((FenveTix.Controls.LogPage)pages[^1]).Inlines ??= new InlineCollection()).AddRange(added);
-            _pageLines[^1] = page + count;
+            _pageLines[^1] = linesOnPage + count;
             _pageRuns[^1] += added.Count;
             from += count;
         }
         // Whole pages are let go, not one line at a time.
-        var drop_ = 0;
+        var droppedPages = 0;
         var runs = 0;
         // The loop always stops short of the newest page, so the page being written to is never
         // dropped. A page goes only when the lines after it still number at least LogLimit.
-        while (drop_ < _pageLines.Count - 1 && _logShown - _pageLines[drop_] >= LogLimit)
+        while (droppedPages < _pageLines.Count - 1 && _logShown - _pageLines[droppedPages] >= LogLimit)
         {
-            _logShown -= _pageLines[drop_];
-            runs += _pageRuns[drop_++];
+            _logShown -= _pageLines[droppedPages];
+            runs += _pageRuns[droppedPages++];
         }
-        if (drop_ > 0)
+        if (droppedPages > 0)
         {
-            pages.RemoveRange(0, drop_);
-            _pageLines.RemoveRange(0, drop_);
-            _pageRuns.RemoveRange(0, drop_);
+            pages.RemoveRange(0, droppedPages);
+            _pageLines.RemoveRange(0, droppedPages);
+            _pageRuns.RemoveRange(0, droppedPages);
             // Runs are recorded in page order, so the runs of the dropped pages are the first ones
             // in _logRuns. Their summed count takes them off by position.
             _logRuns.RemoveRange(0, runs);
@@ -279,8 +279,8 @@ public partial class MainWindow
     private void Recolour()
     {
         // Only runs without a colour of their own follow the theme.
-        foreach (var (last, kind) in _logRuns)
-            if (kind.Own == null) last.Foreground = App.Ink(kind.Key);
+        foreach (var (run, kind) in _logRuns)
+            if (kind.Own == null) run.Foreground = App.Ink(kind.Key);
     }
 
     // What stood in the log is set onto the clipboard.
