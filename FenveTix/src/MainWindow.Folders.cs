@@ -189,9 +189,9 @@ public partial class MainWindow
         lists.Children.Add(new Border { Classes = { "pane" }, Child = graph });
 
         _commitDetails = new StackPanel { Spacing = 9, Margin = new Avalonia.Thickness(12, 10) };
-        var second = new Border { Classes = { "pane" }, Child = new ScrollViewer { Content = _commitDetails } };
-        Grid.SetColumn(second, 2);
-        lists.Children.Add(second);
+        var detailsPane = new Border { Classes = { "pane" }, Child = new ScrollViewer { Content = _commitDetails } };
+        Grid.SetColumn(detailsPane, 2);
+        lists.Children.Add(detailsPane);
 
         var page = new Grid { RowDefinitions = new RowDefinitions("Auto,*") };
         page.Children.Add(head);
@@ -288,32 +288,29 @@ public partial class MainWindow
     {
         // --follow tracks the single path across renames, and git allows it for only one pathspec.
         // The "--" keeps a path that looks like an option or a revision from being read as one.
-        var so = (await Git.Ask(root, [
+        return ParseLog((await Git.Ask(root, [
             "log", "--follow", "-n", "200",
             "--format=%H%x1f%P%x1f%D%x1f%an%x1f%ae%x1f%at%x1f%s%x1e",
             "--", path,
-        ])).Out;
-        return ParseLog(so);
+        ])).Out);
     }
 
     /// <summary>The reflog: where every ref pointed and what moved it.</summary>
     static async Task<List<GitCommit>> Reflog(string root)
     {
-        var so = (await Git.Ask(root, [
+        return ParseLog((await Git.Ask(root, [
             "reflog", "-n", "200",
             "--format=%H%x1f%P%x1f%gd · %gs%x1f%an%x1f%ae%x1f%ct%x1f%s%x1e",
-        ])).Out;
-        return ParseLog(so);
+        ])).Out);
     }
 
     /// <summary>Tagged commits.</summary>
     static async Task<List<GitCommit>> TagLog(string root)
     {
-        var so = (await Git.Ask(root, [
+        return ParseLog((await Git.Ask(root, [
             "log", "--no-walk", "--tags", "--date-order",
             "--format=%H%x1f%P%x1f%D%x1f%an%x1f%ae%x1f%at%x1f%s%x1e",
-        ])).Out;
-        return ParseLog(so);
+        ])).Out);
     }
 
     internal static List<GitCommit> ParseLog(string text)

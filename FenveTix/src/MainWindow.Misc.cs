@@ -11,7 +11,6 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using Avalonia.Threading;
-using Os = FenveTix.Core.Lang;
 using static FenveTix.Core.Lang;
 
 namespace FenveTix;
@@ -28,7 +27,7 @@ public partial class MainWindow
             Margin = new Thickness(0, 0, 0, 10),
         });
 
-        var quick = new StackPanel { Spacing = 8 };
+        var sizes = new StackPanel { Spacing = 8 };
         var shifts = new StackPanel { Orientation = Orientation.Horizontal };
         foreach (var (value, label) in new (double Value, string Label)[]
         {
@@ -52,7 +51,7 @@ public partial class MainWindow
         foreach (var value in new[] { 9.5, 10.5, 11.5, 12.5 })
         {
             // Format "0.#" shows 9.5 as "9.5" in the program culture and 10.0 would show as "10".
-            logs.Children.Add(Chip(value.ToString("0.#", Os.Culture),
+            logs.Children.Add(Chip(value.ToString("0.#", Lang.Culture),
                 Math.Abs(_settings.LogSize - value) < 0.01, () =>
                 {
                     _settings.LogSize = value;
@@ -61,9 +60,9 @@ public partial class MainWindow
                     FillSheet();
                 }));
         }
-        quick.Children.Add(Pair("текст окна", shifts));
-        quick.Children.Add(Pair("текст терминала", logs));
-        SheetBody.Children.Add(Block("РАЗМЕРЫ", "Quasar", quick));
+        sizes.Children.Add(Pair("текст окна", shifts));
+        sizes.Children.Add(Pair("текст терминала", logs));
+        SheetBody.Children.Add(Block("РАЗМЕРЫ", "Quasar", sizes));
 
         var safety = new StackPanel { Spacing = 6 };
         var typed = new CheckBox
@@ -130,7 +129,7 @@ public partial class MainWindow
         catch (Exception ex)
         {
             // A failure only shows in the status line; the page stays open.
-            SetStatus(Os.F("Ссылка не открылась: {0}", ex.Message));
+            SetStatus(Lang.F("Ссылка не открылась: {0}", ex.Message));
         }
     }
 
@@ -224,14 +223,14 @@ public partial class MainWindow
                 sites.Children.Add(row);
             }
 
-        var model = new StackPanel { Spacing = 4, Margin = new Thickness(0, 12, 0, 0) };
-        model.Children.Add(Pair("папка программы", Text(Paths.Root, "caption")));
-        model.Children.Add(Pair("консольная команда", Text(Paths.Door + "  (hub_cli.cmd --help)", "caption")));
-        model.Children.Add(Pair("канон Git", Text(Os.F("{0} операций - system_core\\core\\git_canon.py", Core.Canon.All.Count), "caption")));
-        model.Children.Add(Pair("учебная лаборатория", Text(System.IO.Path.Combine(Paths.Root, "examples", "lab"), "caption")));
-        model.Children.Add(Pair("лицензия", Text("Apache-2.0 · LICENSE, licenses\\", "caption")));
-        model.Children.Add(Pair("значки", Text("Lucide (ISC), Simple Icons (CC0), JetBrains Mono (SIL OFL)", "caption")));
-        SheetBody.Children.Add(model);
+        var details = new StackPanel { Spacing = 4, Margin = new Thickness(0, 12, 0, 0) };
+        details.Children.Add(Pair("папка программы", Text(Paths.Root, "caption")));
+        details.Children.Add(Pair("консольная команда", Text(Paths.Door + "  (hub_cli.cmd --help)", "caption")));
+        details.Children.Add(Pair("канон Git", Text(Lang.F("{0} операций - system_core\\core\\git_canon.py", Core.Canon.All.Count), "caption")));
+        details.Children.Add(Pair("учебная лаборатория", Text(System.IO.Path.Combine(Paths.Root, "examples", "lab"), "caption")));
+        details.Children.Add(Pair("лицензия", Text("Apache-2.0 · LICENSE, licenses\\", "caption")));
+        details.Children.Add(Pair("значки", Text("Lucide (ISC), Simple Icons (CC0), JetBrains Mono (SIL OFL)", "caption")));
+        SheetBody.Children.Add(details);
     }
 
     /// <summary>Колонка проектов с плашкой, РОДИТЕЛЬ и списком.</summary>
@@ -355,9 +354,9 @@ public partial class MainWindow
     /// в узком (меньше 1550) она открывается наложением поверх страницы.</summary>
     private void ShowSideMode()
     {
-        // Same 1550 threshold as OpenSide; both must change together or the folded state is saved
-        // in one mode and read in the other.
-        bool wide = ClientSize.Width >= 1550;
+        // OpenSide uses the same Settings.SideRoom threshold, so the folded state is saved and read
+        // in the same mode.
+        bool wide = ClientSize.Width >= Settings.SideRoom;
         if (wide)
         {
             _sideOverOpen = false;         // в широком окне бургером не пользуются
@@ -381,7 +380,7 @@ public partial class MainWindow
     {
         // Only the docked state in a wide window is persisted; opening the overlay in a narrow
         // window does not touch the settings file.
-        if (ClientSize.Width >= 1550)
+        if (ClientSize.Width >= Settings.SideRoom)
         {
             _settings.SideFolded = !open;
             _settings.Save();

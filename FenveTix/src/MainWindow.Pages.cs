@@ -285,8 +285,8 @@ public partial class MainWindow
 
     private string RegistryFolder => Path.GetDirectoryName(RegistryFile) ?? "";
 
-    /// <summary>Выбор для сохранения: JSON и все файлы.</summary>
-    private static readonly FilePickerFileType[] FilesExportFilter =
+    /// <summary>Типы файлов для окон выбора реестра: JSON и все файлы.</summary>
+    private static readonly FilePickerFileType[] JsonFileTypes =
         [new("JSON") { Patterns = ["*.json"], MimeTypes = ["application/json"] }, FilePickerFileTypes.All];
 
     /// <summary>Окно выбора файла; null - отменено или окна выбора на машине нет (тогда сказано в строке состояния).</summary>

@@ -148,7 +148,7 @@ namespace FenveTix
         // ===== поля и переключатели =====
 
         /// <summary>Поле ввода: подсказка внутри, значение, ширина (NaN - по месту), всплывающая подсказка, имя для автоматизации.</summary>
-        private static TextBox Field(string placeholder, string value = "", double width = double.NaN, string hint = "", string kind = "")
+        private static TextBox Field(string placeholder, string value = "", double width = double.NaN, string hint = "", string automationId = "")
         {
             var box = new TextBox
             {
@@ -158,7 +158,7 @@ namespace FenveTix
                 VerticalAlignment = VerticalAlignment.Center,
             };
             if (hint.Length > 0) ToolTip.SetTip(box, Lang.T(hint));
-            if (kind.Length > 0) AutomationProperties.SetAutomationId(box, kind);
+            if (automationId.Length > 0) AutomationProperties.SetAutomationId(box, automationId);
             return box;
         }
 
@@ -190,10 +190,10 @@ namespace FenveTix
 
         /// <summary>
         /// Кнопка операции: точка риска, надпись, короткая метка команды и клавиша. Входит в _starters:
-        /// пока идёт шаг или открыт вопрос, ApplyBusy её выключает. tag - имя для автоматизации.
+        /// пока идёт шаг или открыт вопрос, ApplyBusy её выключает. automationId - имя для автоматизации.
         /// </summary>
         private Button Op(string label, Action run, string tip, string risk, string? key = null, string style = "",
-            string? tag = null, bool small = false, string? mark = null)
+            string? automationId = null, bool small = false, string? mark = null)
         {
             var content = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
             if (risk.Length > 0)
@@ -213,15 +213,15 @@ namespace FenveTix
             if (style.Length > 0) button.Classes.Add(style);
             if (small) button.Classes.Add("small");
             if (tip.Length > 0) ToolTip.SetTip(button, Lang.T(tip));
-            if (tag is { Length: > 0 }) AutomationProperties.SetAutomationId(button, tag);
+            if (automationId is { Length: > 0 }) AutomationProperties.SetAutomationId(button, automationId);
             button.Click += (_, _) => run();
             _starters.Add(button);
             return button;
         }
 
         private Button Op(string label, Func<Task> run, string tip, string risk, string? key = null, string style = "",
-            string? tag = null, bool small = false, string? mark = null) =>
-            Op(label, (Action)(async () => await run()), tip, risk, key, style, tag, small, mark);
+            string? automationId = null, bool small = false, string? mark = null) =>
+            Op(label, (Action)(async () => await run()), tip, risk, key, style, automationId, small, mark);
 
         /// <summary>Операция канона: подсказка, риск и метка - из его записи, запуск - RunCanon со значениями на момент щелчка.</summary>
         private Button OpCanon(string id, string label, Func<Dictionary<string, object?>?> values, string? key = null,

@@ -111,17 +111,17 @@ public partial class MainWindow
         SetOps(
             Op("секреты", () => Check("safety"),
                 "Ищет похожие на секреты файлы, ключи и токены в тексте, тяжёлые бинарники - в слое ИСХОДНИК или GIT-КОПИЯ.",
-                "read", "F2", tag: "check_safety"),
+                "read", "F2", automationId: "check_safety"),
             Op("сверка", () => MirrorRun("verify"), "Сверяет ИСХОДНИК и GIT-КОПИЮ по хэшам BLAKE3.",
-                "read", tag: "check_verify"),
+                "read", automationId: "check_verify"),
             Op("хранилище", () => Check("storage"), "Проверяет корни: программа, GIT-КОПИИ, DOCS, проекты - и что роли не перепутаны.",
-                "read", tag: "check_storage"),
+                "read", automationId: "check_storage"),
             Op("BLAKE3", () => Check("blake3"), "Настоящий ли BLAKE3 стоит или запасной SHA-256.",
-                "read", tag: "check_blake3"),
+                "read", automationId: "check_blake3"),
             null,
             Grow(new Border()),
             Op("открыть logs", () => OpenFolder(_project == null ? Paths.ProgramLogs : Path.Combine(Paths.ProgramLogs, _project.Id)),
-                "Папка отчётов проекта.", "read", tag: "open_logs")
+                "Папка отчётов проекта.", "read", automationId: "open_logs")
 );
         // F2 starts the safety scan, matching the hotkey shown on the button.
         _keys[Key.F2] = () => Check("safety");

@@ -360,8 +360,8 @@ public partial class MainWindow
         Grid.SetColumn(card, 2);
         body.Children.Add(card);
 
-        _newBranch = Grow(Field("имя новой ветки: feature/что-то", hint: "Имя ветки: латиница, цифры, дефисы, «/» для группы - feature/report, fix/encoding.", kind: "branch_new"));
-        _stashMessage = Grow(Field("что откладываете", hint: "Пара слов о правках, которые откладываются: по ним их потом узнают в списке.", kind: "stash_message"));
+        _newBranch = Grow(Field("имя новой ветки: feature/что-то", hint: "Имя ветки: латиница, цифры, дефисы, «/» для группы - feature/report, fix/encoding.", automationId: "branch_new"));
+        _stashMessage = Grow(Field("что откладываете", hint: "Пара слов о правках, которые откладываются: по ним их потом узнают в списке.", automationId: "stash_message"));
         SetOps(
             _newBranch,
             OpCanon("switch_new", "создать и перейти", () => NewBranchValues(), "F7", "quiet"),

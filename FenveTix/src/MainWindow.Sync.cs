@@ -100,7 +100,7 @@ public partial class MainWindow
         var imp = new MenuItem { Header = Lang.T("Импорт реестра из файла…") };
         imp.Click += async (_, _) =>
         {
-            var path = await PickFile(Lang.T("Реестр проектов"), new[] { "*.json" }, FilesExportFilter, false);
+            var path = await PickFile(Lang.T("Реестр проектов"), new[] { "*.json" }, JsonFileTypes, false);
             if (path == null) return;
             // The file is copied only after it parses as JSON; a null parse result or a read error
             // leaves the current registry untouched and returns before any reload.
@@ -115,7 +115,7 @@ public partial class MainWindow
         var exp = new MenuItem { Header = Lang.T("Экспорт реестра в файл…") };
         exp.Click += async (_, _) =>
         {
-            var path = await SaveFile(Lang.T("Реестр проектов"), "hub_projects.json", FilesExportFilter);
+            var path = await SaveFile(Lang.T("Реестр проектов"), "hub_projects.json", JsonFileTypes);
             // A cancelled pick leaves no message; a failed copy is reported in the terminal.
             if (path != null) { try { File.Copy(RegistryFile, path, true); } catch (Exception ex) { AppendLines(new[] { "[GUI] " + Lang.F("реестр не записан: {0}", ex.Message) }, false); } }
         };
