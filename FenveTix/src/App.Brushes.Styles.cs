@@ -28,12 +28,12 @@ namespace FenveTix
                 return new SolidColorBrush { Color = Color.FromUInt32(0xFFDC6B5Du) };
             }
 
-            public static object CreateBrushFFF702A0(IServiceProvider serviceProvider)
+            public static object CreateBrushFFF57C00(IServiceProvider serviceProvider)
             {
                 return new SolidColorBrush { Color = Color.FromUInt32(0xFFF57C00u) };
             }
 
-            public static object CreateBrushFF8D139F(IServiceProvider serviceProvider)
+            public static object CreateBrushFF8B8CFF(IServiceProvider serviceProvider)
             {
                 return new SolidColorBrush { Color = Color.FromUInt32(0xFF8B8CFFu) };
             }
@@ -53,7 +53,7 @@ namespace FenveTix
                 return new SolidColorBrush { Color = Color.FromUInt32(0xFF01AAFFu) };
             }
 
-            public static object CreateBrushFF8D139FSecond(IServiceProvider serviceProvider)
+            public static object CreateBrushFF8B8CFFSecond(IServiceProvider serviceProvider)
             {
                 return new SolidColorBrush { Color = Color.FromUInt32(0xFF8B8CFFu) };
             }
@@ -123,7 +123,7 @@ namespace FenveTix
                 return new SolidColorBrush { Color = Color.FromUInt32(0xFFFFFFFFu) };
             }
 
-            public static object CreateBrushFF1855D8(IServiceProvider serviceProvider)
+            public static object CreateBrushFF185678(IServiceProvider serviceProvider)
             {
                 return new SolidColorBrush { Color = Color.FromUInt32(0xFF185678u) };
             }

@@ -150,7 +150,7 @@ public partial class App : Application
         // when Data changes. Only the first two children are recomputed here.
         var tail = path.RenderTransform is TransformGroup { Children.Count: 3 } group
             ? group.Children[2]
-            : (Transform)new TranslateTransform();
+            : new TranslateTransform();
         path.RenderTransform = new TransformGroup
         {
             Children =

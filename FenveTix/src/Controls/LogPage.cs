@@ -3,14 +3,12 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Avalonia.Media.TextFormatting;
 
 namespace FenveTix.Controls
 {
     /// <summary>Selectable text of the operation log; it takes exactly the size it is arranged with.</summary>
     public class LogPage : SelectableTextBlock
     {
-        protected override TextLayout CreateTextLayout(string text) => base.CreateTextLayout(text);
         /// <summary>
         /// Occupies the whole arranged size instead of shrinking to the measured text.
         /// </summary>

@@ -281,21 +281,21 @@ public static class Git
 	{
 		var files = new List<(char Status, string Path, int Add, int Del)>();
 		var at = new Dictionary<string, int>();
-		var t = text.Split('\0');
-		for (var i = 0; i < t.Length; i++)
+		var items = text.Split('\0');
+		for (var i = 0; i < items.Length; i++)
 		{
-			if (t[i].StartsWith(':'))
+			if (items[i].StartsWith(':'))
 			{
-				var letter = t[i][t[i].LastIndexOf(' ') + 1];
+				var letter = items[i][items[i].LastIndexOf(' ') + 1];
 				if (letter is 'R' or 'C') i++;
-				if (++i >= t.Length) break;
-				at[t[i]] = files.Count;
-				files.Add((letter, t[i], 0, 0));
+				if (++i >= items.Length) break;
+				at[items[i]] = files.Count;
+				files.Add((letter, items[i], 0, 0));
 			}
-			else if (t[i].Split('\t', 3) is [var add, var del, var path])
+			else if (items[i].Split('\t', 3) is [var add, var del, var path])
 			{
 				/* у переименования путь пуст, дальше идут старый и новый */
-				if (path.Length == 0) { i += 2; path = i < t.Length ? t[i] : ""; }
+				if (path.Length == 0) { i += 2; path = i < items.Length ? items[i] : ""; }
 				if (at.TryGetValue(path, out var k))
 				{
 					int.TryParse(add, out var n);

@@ -38,7 +38,7 @@ public static class Hub
 	/// <summary>
 	/// Что мешает вызову; пусто, если окружение готово.
 	/// </summary>
-	public static string Trouble => Paths.Python.Length == 0 ? Lang.F("нет Python программы: {0} - соберите окружение (builder_main.cmd)", Path.Combine(Paths.Root, "runtime", "python.exe")) :
+	public static string Trouble => Paths.Python.Length == 0 ? Lang.F("нет Python программы: {0} - соберите окружение (builder_main.cmd)", Path.Combine(Paths.Runtime, "python.exe")) :
 		!File.Exists(Paths.DoorScript) ? Lang.F("нет консольной команды: {0}", Paths.DoorScript) : "";
 
 	/// <summary>Окружение готово к вызову.</summary>

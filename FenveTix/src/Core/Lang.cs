@@ -98,9 +98,9 @@ public static class Lang
 		/* впервые увиденный текст без кириллицы не трогается */
 		if (!slot.ContainsKey(property) && !basis.Any(IsCyrillic))
 			return null;
-		var ru = T(basis);
-		slot[property] = (basis, ru);
-		return ru;
+		var translated = T(basis);
+		slot[property] = (basis, translated);
+		return translated;
 	}
 
 	/// <summary>

@@ -74,7 +74,7 @@ namespace FenveTix.Core
             var rest = argv.Skip(at + 1).ToList();
 
             // Positional arguments before the pathspec separator, used to spot a revision.
-            var noFilters = rest.TakeWhile(a => a != "--").Where(a => !a.StartsWith('-')).ToList();
+            var positionals = rest.TakeWhile(a => a != "--").Where(a => !a.StartsWith('-')).ToList();
             switch (verb)
             {
                 case "reset":
@@ -83,7 +83,7 @@ namespace FenveTix.Core
                     // A revision such as HEAD~1 or a 7 to 40 digit lowercase hex id moves the
                     // branch. A plain git reset path only unstages and is not flagged.
                     if (Has(rest, "--mixed", "--merge", "--keep")
-                        || noFilters.Any(a => a.Contains('~') || a.Contains('^')
+                        || positionals.Any(a => a.Contains('~') || a.Contains('^')
                                 || a.StartsWith("HEAD", StringComparison.Ordinal)
                                 || Regex.IsMatch(a, @"^[0-9a-f]{7,40}$")))
                         return (true, null);
@@ -136,8 +136,8 @@ namespace FenveTix.Core
                 case "filter-repo":
                     return (true, null);
                 case "reflog":
-                    var re = rest.FirstOrDefault();
-                    if (re == "expire" || re == "delete") return (true, null);
+                    var reflogAction = rest.FirstOrDefault();
+                    if (reflogAction == "expire" || reflogAction == "delete") return (true, null);
                     break;
                 case "gc":
                     if (Has(rest, "--prune")) return (true, null);

@@ -128,7 +128,7 @@ public sealed class GraphCell : Control
         var middle = height / 2;
         foreach (var (from, to) in _row.Top)
             Line(context, from, to, 0, middle,
-                to == _row.Node && from != to ? from : from); // линия сверху красится своей дорожкой
+                from); // линия сверху красится своей дорожкой
         foreach (var (from, to) in _row.Bottom)
             Line(context, from, to, middle, height,
                 from == _row.Node && from != to ? to : from);
