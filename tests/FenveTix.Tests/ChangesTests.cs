@@ -160,8 +160,12 @@ public class ChangesTests
 		File.WriteAllText(Path.Combine(repo, "big.txt"), new string('x', 1_100_000));
 		var w = await Harness.Open();
 		await Harness.Until(() => FileRows(w).Count == 5);
-		Select(w, "readme.txt", "changed");
-		await Harness.Until(() => Texts(w).Contains("work line") && Texts(w).Contains("-- old") && Texts(w).Contains("++ new"));
+		// A refresh landing after the pick reselects the first row with that path, the staged one: pick again until it holds.
+		await Harness.Until(() =>
+		{
+			if (Files(w).SelectedItem is not { } picked || Field<string>(picked, "Group") != "changed") Select(w, "readme.txt", "changed");
+			return Texts(w).Contains("work line") && Texts(w).Contains("-- old") && Texts(w).Contains("++ new");
+		});
 		Toggle(w, "В ИНДЕКСЕ");
 		await Harness.Until(() => Texts(w).Contains("staged line") && !Texts(w).Contains("work line"));
 		Toggle(w, "ПРОТИВ HEAD");
