@@ -138,6 +138,10 @@ public partial class MainWindow : Window
                 int index = _files!.SelectedIndex;
                 ShowFiles();
                 _files!.SelectedIndex = e.Key == Avalonia.Input.Key.Insert ? Math.Min(index + 1, _rows.Count - 1) : index;
+                // The rebuild dropped the focused row; once laid out, the selected row takes the focus
+                // so the next key reaches it.
+                _files.UpdateLayout();
+                _files.ContainerFromIndex(_files.SelectedIndex)?.Focus();
             }
             e.Handled = true;
             return;

@@ -124,7 +124,8 @@ public partial class MainWindow : Window
             }
         };
         _files.DoubleTapped += (_, _) => OpenRow();
-        _files.KeyDown += OnPanelKey;
+        // Tunnelling, the keys reach the panel before the ListBox takes Space for its own selection.
+        _files.AddHandler(KeyDownEvent, OnPanelKey, RoutingStrategies.Tunnel);
 
         _panelStatus = new TextBlock { Classes = { "status" } };
         Grid cols = Heads("20,24,*,70,64", ["", "", Lang.T("ИМЯ"), "±", Lang.T("РАЗМЕР")]);

@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -27,6 +28,9 @@ public class ChangesTests
 
 	static void Select(MainWindow w, string path, string group = "") => Files(w).SelectedItem = Files(w).ItemsSource!.Cast<object>()
 		.First(o => Field<string>(o, "Path") == path && Field<string>(o, "Head").Length == 0 && (group.Length == 0 || Field<string>(o, "Group") == group));
+
+	/// <summary>Щелчок по строке даёт ей фокус: клавиши от клавиатуры приходят к строке с фокусом.</summary>
+	static void FocusRow(MainWindow w, string path) { Select(w, path); Files(w).ContainerFromItem(Files(w).SelectedItem!)!.Focus(); }
 
 	static void Key(Control c, Key key, KeyModifiers mods = KeyModifiers.None) =>
 		c.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = key, KeyModifiers = mods });
@@ -110,11 +114,16 @@ public class ChangesTests
 		Assert.Equal(["docs/plan.md", "notes.md"], FileRows(w).Select(r => r.Path).Order());
 		await Type(w, "panel_quick", "");
 
-		Select(w, "readme.txt");
-		Key(Files(w), Avalonia.Input.Key.Space);
+		FocusRow(w, "readme.txt");
+		w.KeyPressQwerty(PhysicalKey.Space, RawInputModifiers.None);
 		Assert.Contains("отмечено 1", PanelStatus(w));
-		Key(Files(w), Avalonia.Input.Key.Space);
+		w.KeyPressQwerty(PhysicalKey.Space, RawInputModifiers.None);
 		Assert.DoesNotContain("отмечено", PanelStatus(w));
+		// Insert marks the row it is on and moves one down: the two new files.
+		FocusRow(w, FileRows(w).First(r => r.Group == "new").Path);
+		w.KeyPressQwerty(PhysicalKey.Insert, RawInputModifiers.None);
+		w.KeyPressQwerty(PhysicalKey.Insert, RawInputModifiers.None);
+		Assert.Contains("отмечено 2", PanelStatus(w));
 
 		Mask(w, "Отметить *.md");
 		Assert.Contains("отмечено 2", PanelStatus(w));
