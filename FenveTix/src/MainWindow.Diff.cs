@@ -364,24 +364,30 @@ public partial class MainWindow : Window
             // a and b are the running old and new line numbers; each "@@" hunk header resets them,
             // then context lines advance both, "-" lines only a, "+" lines only b.
             int a = 0, b = 0;
+            // A file in conflict gets a combined diff ("diff --cc", "@@@ -1,3 -1,3 +1,7 @@@"): one
+            // sign column for each parent, as many as the hunk header's '@' less one.
+            int signs = 1;
             bool inHunk = false;
             foreach (string l in text.Replace("\r\n", "\n").Split('\n').Take(6000))
             {
                 // Git's file headers carry no line content, so they are dropped before numbering
                 // starts; "--- " and "+++ " must be skipped there or they would be taken for a
                 // deleted and an added line. Inside a hunk they are such lines ("-- x" removed).
-                inHunk &= !l.StartsWith("diff --git");
-                if (!inHunk && (l.StartsWith("diff --git") || l.StartsWith("index ") || l.StartsWith("--- ") || l.StartsWith("+++ ")
+                inHunk &= !l.StartsWith("diff --");
+                if (!inHunk && (l.StartsWith("diff --") || l.StartsWith("index ") || l.StartsWith("--- ") || l.StartsWith("+++ ")
                     || l.StartsWith("new file") || l.StartsWith("deleted file") || l.StartsWith("similarity") || l.StartsWith("rename ")))
                 {
                     continue;
                 }
+                int cut = Math.Min(signs, l.Length);
                 if (l.StartsWith("@@"))
                 {
                     inHunk = true;
+                    signs = l.TakeWhile(c => c == '@').Count() - 1;
                     // Only the start lines are read; the counts after the commas are optional in a
-                    // hunk header and unused. Example: "@@ -12,5 +14,7 @@" gives a = 12, b = 14.
-                    Match hunk = Regex.Match(l, @"@@ -(\d+)(?:,\d+)? \+(\d+)");
+                    // hunk header and unused. Example: "@@ -12,5 +14,7 @@" gives a = 12, b = 14; a
+                    // combined header's further "-" ranges are skipped, a is the first parent's.
+                    Match hunk = Regex.Match(l, @"@@ -(\d+)(?:,\d+)? (?:-\d+(?:,\d+)? )*\+(\d+)");
                     if (hunk.Success)
                     {
                         a = int.Parse(hunk.Groups[1].Value);
@@ -389,13 +395,16 @@ public partial class MainWindow : Window
                     }
                     rows.Add(new DiffLine("hunk", "", "", l));
                 }
-                else if (l.StartsWith('+'))
+                // A "+" in any sign column means the line is in the result only, a "-" that it left it.
+                // The old number is the first parent's, so it counts only where the first column
+                // says that parent has the line (" +" kept from it, "-" removed from it).
+                else if (l[..cut].Contains('+'))
                 {
-                    rows.Add(new DiffLine("add", "", (b++).ToString(), l[1..]));
+                    rows.Add(new DiffLine("add", l[0] == '+' ? "" : (a++).ToString(), (b++).ToString(), l[cut..]));
                 }
-                else if (l.StartsWith('-'))
+                else if (l[..cut].Contains('-'))
                 {
-                    rows.Add(new DiffLine("del", (a++).ToString(), "", l[1..]));
+                    rows.Add(new DiffLine("del", l[0] == '-' ? (a++).ToString() : "", "", l[cut..]));
                 }
                 else if (l.StartsWith('\\'))
                 {
@@ -403,7 +412,7 @@ public partial class MainWindow : Window
                 }
                 else if (l.Length > 0 || b > 0)
                 {
-                    rows.Add(new DiffLine("", (a++).ToString(), (b++).ToString(), l.Length > 0 ? l[1..] : ""));
+                    rows.Add(new DiffLine("", (a++).ToString(), (b++).ToString(), l[cut..]));
                 }
             }
             // Splitting on '\n' leaves an empty last piece after the final newline; trailing empty

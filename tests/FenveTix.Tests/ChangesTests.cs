@@ -67,8 +67,8 @@ public class ChangesTests
 		File.WriteAllText(Path.Combine(folder, file), text);
 	}
 
-	/// <summary>Репозиторий с конфликтом слияния (c.txt), изменённым, новым и положенным в индекс файлами.</summary>
-	static string Mixed()
+	/// <summary>Репозиторий с конфликтом слияния в c.txt: ours против theirs.</summary>
+	static string Conflicted()
 	{
 		var repo = Harness.Project();
 		Write(repo, "c.txt", "base\n");
@@ -81,6 +81,13 @@ public class ChangesTests
 		Write(repo, "c.txt", "ours\n");
 		Harness.Git(repo, "commit", "-q", "-am", "ours");
 		Harness.Git(repo, "merge", "other");
+		return repo;
+	}
+
+	/// <summary>Репозиторий с конфликтом слияния (c.txt), изменённым, новым и положенным в индекс файлами.</summary>
+	static string Mixed()
+	{
+		var repo = Conflicted();
 		Write(repo, "readme.txt", "second\n");
 		Write(repo, "notes.md", "new\n");
 		Write(repo, "docs/plan.md", "plan\n");
@@ -158,9 +165,9 @@ public class ChangesTests
 	}
 
 	[AvaloniaFact]
-	public async Task Diff_modes_new_file_whole_binary_and_big_notes()
+	public async Task Diff_modes_conflict_new_file_whole_binary_and_big_notes()
 	{
-		var repo = Harness.Project();
+		var repo = Conflicted();
 		Write(repo, "readme.txt", "first\n-- old\nstaged line\n");
 		Harness.Git(repo, "add", "readme.txt");
 		Write(repo, "readme.txt", "first\nstaged line\nwork line\n++ new\n");
@@ -168,7 +175,13 @@ public class ChangesTests
 		File.WriteAllBytes(Path.Combine(repo, "blob.bin"), [1, 0, 2]);
 		File.WriteAllText(Path.Combine(repo, "big.txt"), new string('x', 1_100_000));
 		var w = await Harness.Open();
-		await Harness.Until(() => FileRows(w).Count == 5);
+		await Harness.Until(() => FileRows(w).Count == 6);
+		// The file in conflict has a combined diff: two sign columns, new numbers from the hunk's "+" range, old ones the first parent's.
+		Select(w, "c.txt");
+		await Harness.Until(() => Texts(w).Any(t => t.EndsWith("theirs") && t.Length < 8));
+		var lines = w.GetVisualDescendants().OfType<ItemsControl>().Select(i => i.ItemsSource).OfType<IEnumerable<object>>().Single(s => s.GetType().ToString().Contains("DiffLine"))
+			.Select(o => string.Join(" ", new[] { "Kind", "Old", "New", "Text" }.Select(p => o.GetType().GetProperty(p)!.GetValue(o)))).Skip(1);
+		Assert.Equal(["add  1 <<<<<<< HEAD", "add 1 2 ours", "add  3 =======", "add  4 theirs", "add  5 >>>>>>> other"], lines);
 		// A refresh landing after the pick reselects the first row with that path, the staged one: pick again until it holds.
 		await Harness.Until(() =>
 		{
